@@ -1,7 +1,4 @@
-using ZalriTix_Library.Property;
 using ZalriTix_Library.Services;
-using ZalriTix_Queue_Service.EntityModel;
-using ZalriTix_Queue_Service.SendData;
 using MidaDex.Views.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -9,7 +6,6 @@ using System;
 using System.Windows.Forms;
 using System.Timers;
 using System.Diagnostics;
-using static ZalriTix_Library.Constants.Constants;
 using System.Linq;
 using System.Net;
 using System.Net.Http.Headers;

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using ZalriTix_Library.Errors;
-using ZalriTix_Library.Log;
 using ZalriTix_Library.Models;
 using ZalriTix_Library.Properties;
 using ZalriTix_Library.Services;

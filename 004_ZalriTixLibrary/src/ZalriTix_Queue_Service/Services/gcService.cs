@@ -9,7 +9,6 @@ using ZalriTix_Library.Enums;
 using ZalriTix_Library.Models;
 using ZalriTix_Library.Services;
 
-using File = ZalriTix_Library.Services.FileOperation;
 
 namespace ZalriTix_Queue_Service.Services
 {

@@ -1,9 +1,6 @@
 using ZalriTix_Library.Models;
-using ZalriTix_Library.Models.FileSystem;
 using ZalriTix_Library.Services;
 using System;
-using static ZalriTix_Library.Models.GlobalModels;
-using static ZalriTix_Library.Services.apiService;
 
 namespace ZalriTix_Queue_Service.Services
 {

@@ -11,7 +11,6 @@ using System.Net.Http.Headers;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text.Json;
-using static ZalriTix_Library.Models.GlobalModels;
 
 namespace ZalriTix_Queue_Service.Services
 {

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Text;
-using ZalriTix_Library.Utils;
 using Microsoft.Win32.SafeHandles;
 using System.Collections.Specialized;
 using System.Runtime.InteropServices.ComTypes;

@@ -1,4 +1,3 @@
-using ZalriTix_Library.Models.Common;
 using ZalriTix_Library.Services;
 using Newtonsoft.Json.Linq;
 using System;

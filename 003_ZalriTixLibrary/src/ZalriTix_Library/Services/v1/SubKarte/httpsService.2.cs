@@ -1,8 +1,5 @@
 using ZalriTix_Library.Errors;
-using ZalriTix_Library.Exceptions;
-using ZalriTix_Library.Models.PublicClasses;
 using ZalriTix_Library.Properties;
-using ZalriTix_Library.Tools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -9,14 +9,8 @@ using System.Security.Cryptography;
 using Newtonsoft.Json.Linq;
 using ZalriTix_Library.Errors;
 using System.Windows.Forms;
-using Organization;
 using ZalriTix_Library;
-using ZalriTix_Library.Forms.Dialogs;
 using ZalriTix_Library.Models;
-using ZalriTix_Library.Forms;
-using ZalriTix_Library.ApiModels.v1.SubKarte;
-using ZalriTix_Library.ApiModels;
-using Patient;
 
 namespace ZalriTix_Library.Services.v1.SubKarte
 {
