@@ -37,7 +37,7 @@ namespace MidaDex.Service
         public static bool stopFlag = false;
         private static double nowCount = 0d;
         private static readonly asUtilityService asUtilityService = asUtilityService.Instance();
-        private static string versionCheckUrl = "https://service.example/api/v1/nexus-app/versions";
+        private static string versionCheckUrl = System.Configuration.ConfigurationManager.AppSettings["versionCheckUrl"] ?? "https://service.example/api/v1/nexus-app/versions";
         #endregion
         #region スレッド
         public static void StartThread()

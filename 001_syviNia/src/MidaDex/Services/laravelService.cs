@@ -1444,13 +1444,13 @@ namespace MidaDex.Services
                         { "size", file.Length.ToString()},
                         { "last_updated_at", imageDate},
                     };
-                    var uploadFileId = http.uploadFile(Settings.Default.workspaceKey, uploadNodeId.data.key.ToString(), file, parameter);
-                    http.updateMetaData(Settings.Default.workspaceKey, uploadFileId.data.key.ToString(), metaData);
+                    var uploadFileId = http.uploadFile(uploadNodeId.data.key.ToString(), file, parameter);
+                    http.updateMetaData(uploadFileId.data.key.ToString(), metaData);
                     NameValueCollection thumbnailParameter = new NameValueCollection()
                     {
                         { "name", thumbnailFile.Name},
                     };
-                    http.uploadThumnail(Settings.Default.workspaceKey, uploadFileId.data.key.ToString(), thumbnailFile, thumbnailParameter);
+                    http.uploadThumnail(uploadFileId.data.key.ToString(), thumbnailFile, thumbnailParameter);
                 }
                 return true;
             }
