@@ -196,7 +196,7 @@ namespace StandInServer
                     foreach (string pair in raw.Substring(q + 1).Split('&').Where(p => p != ""))
                     {
                         int eq = pair.IndexOf('=');
-                        Query.Add(Uri.UnescapeDataString(eq < 0 ? pair : pair.Substring(0, eq)), eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' ')));
+                        Query.Add(Uri.UnescapeDataString(eq < 0 ? pair : pair.Substring(0, eq)), eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1)));
                     }
                 }
                 using (var buffer = new MemoryStream())

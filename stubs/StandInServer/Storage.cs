@@ -39,7 +39,7 @@ namespace StandInServer
                     byte[] payload = Payload(c);
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     File.WriteAllBytes(path, payload);
-                    Console.WriteLine($"  stored object s3://{bucket}/{key} ({payload.Length} bytes) at {path}");
+                    Console.WriteLine($"  stored object s3://{bucket}/{key} ({payload.Length} bytes{(payload.Length != c.Body.Length ? ", aws-chunked body decoded" : "")}) at {path}");
                     c.Context.Response.AddHeader("ETag", Md5(payload));
                     c.Send(200, "application/xml", new byte[0]);
                 }
@@ -147,7 +147,8 @@ namespace StandInServer
 
         static void Xml(Call c, int status, string root, params string[] fields)
         {
-            var text = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<" + root + " xmlns=\"http://s3.amazonaws.com/doc/2006-03-01/\">");
+            string space = root == "Error" ? "" : " xmlns=\"http://s3.amazonaws.com/doc/2006-03-01/\"";
+            var text = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<" + root + space + ">");
             for (int i = 0; i + 1 < fields.Length; i += 2)
             {
                 text.Append($"<{fields[i]}>{SecurityElement.Escape(fields[i + 1])}</{fields[i]}>");

@@ -2,7 +2,8 @@ namespace ZalriTix_Library.Properties {
     
     
     /// <summary>
-    /// User-scoped values that sign-in and the upload passes write and Save(); the program's config file holds their starting values.
+    /// User-scoped values that sign-in and the upload passes write and Save(). Their starting values
+    /// stand both here and in the program's config file (Mono reads only these).
     /// </summary>
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "17.8.0.0")]
@@ -248,7 +249,7 @@ namespace ZalriTix_Library.Properties {
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("i-exp")]
         public string iExpPath {
             get {
                 return ((string)(this["iExpPath"]));
@@ -292,7 +293,7 @@ namespace ZalriTix_Library.Properties {
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("False")]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
         public bool isEnabledZalriTix {
             get {
                 return ((bool)(this["isEnabledZalriTix"]));
