@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -17,7 +18,7 @@ namespace SolraBex
         static string basic_pass = "pass";
         static string currentVersion = null;
         static string deviceGuid = Environment.MachineName;
-        static string versionCheckUrl = "https://service.vendor.example/api/v1/nexus-app/versions";
+        static string versionCheckUrl = ConfigurationManager.AppSettings["versionCheckUrl"] ?? "https://service.vendor.example/api/v1/nexus-app/versions";
         static string tempPath = Path.Combine(Path.GetTempPath(), "NexusUpdate");
         static string backupPath = Path.Combine(tempPath, "backup");
         static string installPath = @"C:\Nexus";
@@ -287,6 +288,15 @@ namespace SolraBex
 
         static void UpdateVersionServer(string version)
         {
+            var wc = new WebClient();
+
+            try{
+                wc.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(basic_user + ":" + basic_pass));
+                wc.Headers[HttpRequestHeader.ContentType] = "application/json";
+                wc.UploadString(versionCheckUrl, "POST", JsonSerializer.Serialize(new { device_guid = deviceGuid, version = version }));
+            } finally {
+                wc.Dispose();
+            }
         }
 
         static void RestoreBackup()
