@@ -2,8 +2,8 @@ namespace ZalriTix_Library.Properties {
     
     
     /// <summary>
-    /// User-scoped values that sign-in and the upload passes write and Save(). Their starting values
-    /// stand both here and in the program's config file (Mono reads only these).
+    /// User-scoped values that sign-in and the upload passes write and Save() to the user's
+    /// user.config; their starting values are the defaults here.
     /// </summary>
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "17.8.0.0")]
