@@ -164,15 +164,19 @@ namespace MidaDex.Views.Forms
             progressText.Text = $"{nowCount} / {totalCount} 件　{nowSize} / {totalSize} バイト";
         }
 
+        /// <summary>
+        /// Pause and stop are shown on the progress line: every pass ends by setting the status to
+        /// "レディ状態", which would hide them at once.
+        /// </summary>
         public void pauseLaravel(double totalCount, double pauseCount)
         {
-            setStatus($"一時停止中：{pauseCount} 件を再試行します（処理 {totalCount} 件）");
+            progressText.Text = $"一時停止中：{pauseCount} 件を再試行します（処理 {totalCount} 件）";
         }
 
         public void stopLaravel()
         {
             laravelService.StopThread();
-            setStatus("停止：再試行できないエラーのためアップロードを止めました。エラー一覧を確認してください。");
+            progressText.Text = "停止：再試行できないエラーのためアップロードを止めました。エラー一覧を確認してください。";
         }
 
         public void logoutAndLogin()
@@ -183,7 +187,7 @@ namespace MidaDex.Views.Forms
                 return;
             }
             laravelService.StopThread();
-            setStatus("停止：サインインできないためアップロードを止めました。");
+            progressText.Text = "停止：サインインできないためアップロードを止めました。";
         }
 
         /// <summary>
