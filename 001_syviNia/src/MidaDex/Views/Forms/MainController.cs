@@ -192,7 +192,8 @@ namespace MidaDex.Views.Forms
 
         /// <summary>
         /// Saves the queue, ends the timers and hands over to the updater in the install folder,
-        /// which waits for this program to end and starts it again with the same arguments.
+        /// which waits for this program to end and starts it again with the same arguments. It runs
+        /// from the drive's root, against which the updater reads its install folder C:\Nexus.
         /// </summary>
         public void EndApplicationAndUpdate()
         {
@@ -201,7 +202,7 @@ namespace MidaDex.Views.Forms
             {
                 FileName = Path.Combine(Application.StartupPath, "AG-NEXUS Updater.exe"),
                 Arguments = string.Join(" ", new[] { "--ReBootMode" }.Concat(Environment.GetCommandLineArgs().Skip(1))),
-                WorkingDirectory = Path.GetDirectoryName(Application.StartupPath),
+                WorkingDirectory = Path.GetPathRoot(Application.StartupPath),
                 UseShellExecute = false
             });
             Close();
