@@ -82,13 +82,6 @@ namespace StandInServer
                     }
                     c.Send(204, "application/xml", new byte[0]);
                 }
-                else if (c.Method == "GET" || c.Method == "HEAD")
-                {
-                    Need(File.Exists(path), 404, "NoSuchKey: " + key);
-                    byte[] bytes = File.ReadAllBytes(path);
-                    c.Context.Response.AddHeader("ETag", Md5(bytes));
-                    c.Send(200, "application/octet-stream", bytes);
-                }
                 else
                 {
                     Need(false, 501, "NotImplemented: " + c.Method);

@@ -8,6 +8,7 @@ using ZalriTix_Library.Properties;
 using ZalriTix_Queue_Service.Models;
 using ZalriTix_Library.Services.v1;
 using static AGNexus.Tests.Lib;
+using static AGNexus.Tests.StandIn;
 
 namespace AGNexus.Tests
 {
@@ -45,7 +46,7 @@ namespace AGNexus.Tests
         static void Upload(object answer, string text) =>
             Upload(((JObject)answer)["data"]["s3_config"], (string)((JObject)answer)["data"]["s3_object_key"], text);
 
-        static string Stored(string s3Key) => File.ReadAllText(Path.Combine(new[] { Data, "s3", "standin-uploads" }.Concat(s3Key.Split('/')).ToArray()));
+        static string Stored(string s3Key) => File.ReadAllText(S3(s3Key));
 
         [Fact]
         public void LoginRenewAndLogoutKeepTheSession()

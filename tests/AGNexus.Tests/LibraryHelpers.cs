@@ -14,8 +14,6 @@ namespace AGNexus.Tests
     // three modules switched on, empty queues; the settings and the v1 failure flags are put back after.
     public sealed class Lib : IDisposable
     {
-        public static readonly string Url = Environment.GetEnvironmentVariable("STANDIN_URL") ?? "http://127.0.0.1:18080";
-        public static readonly string Data = Environment.GetEnvironmentVariable("STANDIN_DATA") ?? Path.GetFullPath("standin-data");
         public readonly WorkingFolder W = new WorkingFolder(withNexus: false);
         public string Exp => Path.Combine(W.Root, "i-exp");
 
@@ -41,24 +39,7 @@ namespace AGNexus.Tests
             return path;
         }
 
-        // What the stand-in server has stored.
-        public static JObject State() => JObject.Parse(System.IO.File.ReadAllText(Path.Combine(Data, "state.json")));
-        public static JToken Node(string key) => State()["nodes"][key];
-
-        // While the returned object lives, the stand-in answers 503.
-        public static IDisposable Fail503()
-        {
-            var path = Path.Combine(Data, "fail503");
-            System.IO.File.WriteAllText(path, "");
-            return new Undo(() => System.IO.File.Delete(path));
-        }
-
-        sealed class Undo : IDisposable
-        {
-            readonly Action undo;
-            public Undo(Action undo) { this.undo = undo; }
-            public void Dispose() => undo();
-        }
+        public static JToken Node(string key) => StandIn.State()["nodes"][key];
 
         public static NameValueCollection Body(params string[] pairs)
         {

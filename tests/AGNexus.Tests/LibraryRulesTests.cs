@@ -20,7 +20,7 @@ namespace AGNexus.Tests
         static WebException Failure(string kind)
         {
             var client = new WebClient();
-            string api = Lib.Url + "/gshare/api/v2/";
+            string api = StandIn.Url + "/gshare/api/v2/";
             try
             {
                 switch (kind)
@@ -31,14 +31,14 @@ namespace AGNexus.Tests
                         break;
                     case "unknown S3 key":
                         client.Headers["Authorization"] = "AWS4-HMAC-SHA256 Credential=AKIANOTISSUED/20240101/ap-northeast-1/s3/aws4_request";
-                        client.UploadString(Lib.Url + "/standin-uploads/a.txt", "PUT", "x");
+                        client.UploadString(StandIn.Url + "/standin-uploads/a.txt", "PUT", "x");
                         break;
                     case "unknown workspace":
                         client.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pw"));
                         client.DownloadString(api + "workspaces/unknown/nodes");
                         break;
                     case "503":
-                        using (Lib.Fail503()) client.DownloadString(api + "health-check");
+                        using (StandIn.Fail503()) client.DownloadString(api + "health-check");
                         break;
                     case "no server":
                         client.DownloadString("http://127.0.0.1:1/");

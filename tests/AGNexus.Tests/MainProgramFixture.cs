@@ -11,7 +11,6 @@ using System.Windows.Forms;
 using MidaDex.Service;
 using MidaDex.Services;
 using MidaDex.Views.Forms;
-using Newtonsoft.Json.Linq;
 using ZalriTix_Library.Properties;
 using ZalriTix_Queue_Service.Services;
 using Xunit;
@@ -51,8 +50,6 @@ namespace AGNexus.Tests
     // working folder, and the stand-in server that .ci/test starts.
     public sealed class MainProgram : IDisposable
     {
-        public static readonly string Url = Environment.GetEnvironmentVariable("STANDIN_URL") ?? "http://127.0.0.1:18080";
-        public static readonly string Data = Environment.GetEnvironmentVariable("STANDIN_DATA") ?? Path.GetFullPath("standin-data");
         static readonly Encoding ShiftJis = Encoding.GetEncoding("shift_jis");
 
         public readonly WorkingFolder Folder = new WorkingFolder(withNexus: false);
@@ -164,10 +161,6 @@ namespace AGNexus.Tests
         }
 
         public static void Pass(string method) => OnTimerThread(typeof(laravelService), method);
-
-        public static JObject State() => JObject.Parse(File.ReadAllText(Path.Combine(Data, "state.json")));
-
-        public static string S3(string key) => Path.Combine(new[] { Data, "s3", "standin-uploads" }.Concat(key.Split('/')).ToArray());
 
         public string[] Rows(ListView list) => list.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
 

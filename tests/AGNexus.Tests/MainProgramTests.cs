@@ -30,7 +30,7 @@ namespace AGNexus.Tests
             }
         }
 
-        internal static JObject[] Nodes(string workspace) => ((JObject)MainProgram.State()["nodes"] ?? new JObject()).Properties()
+        internal static JObject[] Nodes(string workspace) => ((JObject)StandIn.State()["nodes"] ?? new JObject()).Properties()
             .Select(n => (JObject)n.Value).Where(n => (string)n["workspace_key"] == workspace && (string)n["type"] == "file").ToArray();
 
         internal static Zalri.QueueItem[] ZalriItems => MainProgram.Queue<Zalri.QueueItem>(typeof(Zalri.QueueManagement)).Values.ToArray();
@@ -58,15 +58,15 @@ namespace AGNexus.Tests
                 Assert.Equal(new[] { "1001_1.csv", "ct1.zip", "doc1.pdf", "img1.jpg", "todaykan.csv" }, Sorted(p.Rows(p.Results)));
                 Assert.Empty(p.Errors.Items);
                 var ws = Settings.Default.workspaceKey;
-                var state = MainProgram.State();
+                var state = StandIn.State();
                 Assert.Equal("山田 太郎", (string)state["patients"][$"gshare/{ws}/1001"]["name"]);
                 Assert.Equal(new[] { "1001" }, state["latest_patients"][$"gshare/{ws}"]["latest_patients"].Values<string>());
                 var nodes = Nodes(ws).OrderBy(n => (string)n["name"], StringComparer.Ordinal).ToArray();
                 Assert.Equal(new[] { "ct1.zip", "doc1.pdf", "img1.jpg" }, nodes.Select(n => (string)n["name"]));
-                Assert.All(nodes, n => Assert.True(File.Exists(MainProgram.S3((string)n["thumbnail"]["s3_object_key"]))));
+                Assert.All(nodes, n => Assert.True(File.Exists(StandIn.S3((string)n["thumbnail"]["s3_object_key"]))));
                 Assert.All(nodes, n => Assert.Equal("2021/04/05 10:00:00", (string)n["meta_data"]["image_date"]));
-                Assert.Equal(zipBytes, File.ReadAllBytes(MainProgram.S3((string)nodes[0]["s3_object_key"])));
-                Assert.Equal(File.ReadAllBytes(pdf), File.ReadAllBytes(MainProgram.S3((string)nodes[1]["s3_object_key"])));
+                Assert.Equal(zipBytes, File.ReadAllBytes(StandIn.S3((string)nodes[0]["s3_object_key"])));
+                Assert.Equal(File.ReadAllBytes(pdf), File.ReadAllBytes(StandIn.S3((string)nodes[1]["s3_object_key"])));
                 Assert.False(File.Exists(zip)); // the CT zip is deleted once uploaded
             }
         }
@@ -86,7 +86,7 @@ namespace AGNexus.Tests
                 Assert.Equal(2, items.Count(i => i.ExecutingStatus == Status.完了));
                 Assert.Equal(new[] { "1001_1.csv", "todaykan.csv", "カルテ番号: 1001" }, Sorted(p.Rows(p.Results)));
                 var org = Settings.Default.organizationKey;
-                var state = MainProgram.State();
+                var state = StandIn.State();
                 Assert.Equal("山田 太郎", (string)state["patients"][$"carenavi/{org}/1001"]["name"]);
                 Assert.Equal(new[] { "1001" }, state["latest_patients"][$"carenavi/{org}"]["karte_numbers"].Values<string>());
             }
@@ -109,14 +109,14 @@ namespace AGNexus.Tests
                 Assert.Equal(3, items.Count(i => i.ExecutingStatus == Status.完了));
                 Assert.Equal(new[] { "ExpKarte1.pdf", "questionnaire1.pdf", "scan1.pdf" }, Sorted(p.Rows(p.Results)));
                 var org = Settings.Default.subKarteOrganizationPublicId;
-                var records = MainProgram.State()["records"].Children<JProperty>().Select(r => (JObject)r.Value)
+                var records = StandIn.State()["records"].Children<JProperty>().Select(r => (JObject)r.Value)
                     .Where(r => ((string)r["s3_object_key"]).StartsWith($"subkarte/{org}/1001/")).OrderBy(r => (string)r["kind"]).ToArray();
                 Assert.Equal(new[] { "kartes", "questionnaires", "scans" }, records.Select(r => (string)r["kind"]));
                 Assert.All(records, r => Assert.Equal("stored", (string)r["status"]));
-                Assert.All(records, r => Assert.Equal(pdf, File.ReadAllBytes(MainProgram.S3((string)r["s3_object_key"]))));
+                Assert.All(records, r => Assert.Equal(pdf, File.ReadAllBytes(StandIn.S3((string)r["s3_object_key"]))));
                 Assert.All(records, r =>
                 {
-                    using (var thumbnail = Image.FromFile(MainProgram.S3((string)r["thumbnail_s3_object_key"]))) Assert.Equal(new Size(600, 800), thumbnail.Size);
+                    using (var thumbnail = Image.FromFile(StandIn.S3((string)r["thumbnail_s3_object_key"]))) Assert.Equal(new Size(600, 800), thumbnail.Size);
                 });
             }
         }
@@ -139,7 +139,7 @@ namespace AGNexus.Tests
 
                 Assert.Equal(new[] { "1001_1.csv" }, p.Rows(p.Errors));
                 Assert.Contains("G-Share：サインインしました。", p.Log);
-                var token = MainProgram.State()["tokens"][Settings.Default.token];
+                var token = StandIn.State()["tokens"][Settings.Default.token];
                 Assert.Equal("access", (string)token["kind"]);
                 Assert.True(laravelService.execTimer.Enabled && laravelService.execTimer2.Enabled);
             }
@@ -153,16 +153,8 @@ namespace AGNexus.Tests
                 Zalri.QueueManagement.Create(p.Patient("1001"));
                 MainProgram.Age();
                 var item = MainProgramUploadTests.ZalriItems.Single();
-                var fail = Path.Combine(MainProgram.Data, "fail503");
-                File.WriteAllText(fail, "");
-                try
-                {
+                using (StandIn.Fail503())
                     MainProgram.Pass("execQueue");
-                }
-                finally
-                {
-                    File.Delete(fail);
-                }
                 Assert.Equal(Status.一時停止, item.ExecutingStatus);
                 Assert.StartsWith("一時停止中", p.Progress);
 
@@ -171,7 +163,7 @@ namespace AGNexus.Tests
 
                 MainProgram.Pass("execQueue");
                 Assert.Equal(Status.完了, item.ExecutingStatus);
-                Assert.NotNull(MainProgram.State()["patients"][$"gshare/{Settings.Default.workspaceKey}/1001"]);
+                Assert.NotNull(StandIn.State()["patients"][$"gshare/{Settings.Default.workspaceKey}/1001"]);
             }
         }
 

@@ -28,11 +28,11 @@ namespace AGNexus.Tests
         // Offers the given versions and points the check at the stand-in while it runs.
         static void WithVersions(Action check, params string[] versions)
         {
-            var updates = Directory.CreateDirectory(Path.Combine(MainProgram.Data, "updates")).FullName;
+            var updates = Directory.CreateDirectory(Path.Combine(StandIn.Data, "updates")).FullName;
             foreach (var f in Directory.GetFiles(updates)) File.Delete(f);
             foreach (var v in versions) File.WriteAllBytes(Path.Combine(updates, $"AG-NEXUS-{v}.zip"), new byte[0]);
             var old = UrlField.GetValue(null);
-            UrlField.SetValue(null, MainProgram.Url + "/api/v1/nexus-app/versions");
+            UrlField.SetValue(null, StandIn.Url + "/api/v1/nexus-app/versions");
             try
             {
                 check();
@@ -48,7 +48,7 @@ namespace AGNexus.Tests
         [Fact]
         public void LatestVersionIsTheNewestOnTheVersionServer()
         {
-            WithVersions(() => Assert.Equal(("1.0.0.7", MainProgram.Url + "/downloads/AG-NEXUS-1.0.0.7.zip"), updateVersionCheck.GetLatestVersion()), "1.0.0.5", "1.0.0.7");
+            WithVersions(() => Assert.Equal(("1.0.0.7", StandIn.Url + "/downloads/AG-NEXUS-1.0.0.7.zip"), updateVersionCheck.GetLatestVersion()), "1.0.0.5", "1.0.0.7");
         }
 
         [Fact]

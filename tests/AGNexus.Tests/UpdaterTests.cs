@@ -12,8 +12,8 @@ namespace AGNexus.Tests
     [Collection("WorkingFolder")]
     public class UpdaterTests
     {
-        static readonly string Url = (Environment.GetEnvironmentVariable("STANDIN_URL") ?? "http://127.0.0.1:18080") + "/api/v1/nexus-app/versions";
-        static readonly string Data = Environment.GetEnvironmentVariable("STANDIN_DATA") ?? Path.GetFullPath("standin-data");
+        static readonly string Url = StandIn.Url + "/api/v1/nexus-app/versions";
+        static readonly string Data = StandIn.Data;
 
         // Offers one update zip as the latest version, runs a copy of the updater whose config points at
         // the stand-in in the working folder, and returns what it printed.

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net;
 
 namespace ZalriTix_Library.Errors
@@ -20,21 +19,6 @@ namespace ZalriTix_Library.Errors
         {
             var response = ex.Response as HttpWebResponse;
             Status = response == null ? 0 : (int)response.StatusCode;
-            string body = "";
-            if (response != null)
-            {
-                try
-                {
-                    using (var reader = new StreamReader(response.GetResponseStream()))
-                    {
-                        body = reader.ReadToEnd();
-                    }
-                }
-                catch (Exception)
-                {
-                }
-            }
-            Message = Status == 0 ? ex.Message : $"HTTP {Status}: {(body != "" ? body : ex.Message)}";
 
             if (Status == 401)
             {
@@ -56,8 +40,6 @@ namespace ZalriTix_Library.Errors
                 ErrorAction = "Error";
             }
         }
-
-        public override string Message { get; }
 
         /// <summary>
         /// HTTP status code of the response, 0 when none arrived.
