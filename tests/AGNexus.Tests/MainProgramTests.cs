@@ -4,6 +4,8 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using MidaDex.Services;
 using Newtonsoft.Json.Linq;
 using ZalriTix_Library.Properties;
@@ -168,24 +170,70 @@ namespace AGNexus.Tests
         }
 
         [Fact]
-        public void DocumentWithoutThumbnailWaitsUntilTheThumbnailIsThere()
+        public void DocumentWithoutThumbnailAndMovieNotYetWrittenWaitUntilTheyAreThere()
         {
             using (var p = new MainProgram(zalriTix: true))
             {
                 p.Patient("1001");
                 p.Write("1001/doc1.pdf", MainProgram.Pdf());
+                p.Write("1001/mov1.jpg", MainProgramUploadTests.Jpeg());
+                var movie = Path.Combine(p.IExp, "1001", "mov1.mp4");
                 Zalri.QueueManagement.Create(p.Write("1001/doc1.xml", MainProgram.Sidecar()));
+                Zalri.QueueManagement.Create(p.Write("1001/mov1.xml", MainProgram.Sidecar($"<SourceMovieFile>{movie}</SourceMovieFile>")));
                 MainProgram.Age();
-                var item = MainProgramUploadTests.ZalriItems.Single();
+                var items = MainProgramUploadTests.ZalriItems;
 
                 MainProgram.Pass("execQueue");
-                Assert.Equal(Status.待機中, item.ExecutingStatus);
+                Assert.All(items, item => Assert.Equal(Status.待機中, item.ExecutingStatus));
                 Assert.Empty(p.Results.Items);
                 Assert.Empty(MainProgramUploadTests.Nodes(Settings.Default.workspaceKey));
 
                 p.Write("1001/doc1.jpg", MainProgramUploadTests.Jpeg());
+                p.Write("1001/mov1.mp4", "movie");
                 MainProgram.Pass("execQueue");
+                Assert.All(items, item => Assert.Equal(Status.完了, item.ExecutingStatus));
+            }
+        }
+
+        [Fact]
+        public void CareNaviAndSubKartePatientsTheServerRefusesAreMarkedAsErrors()
+        {
+            using (var p = new MainProgram(careNavi: true, subKarte: true))
+            {
+                Care.QueueManagement.Create(p.Patient("1001"));
+                Karte.QueueManagement.Create(p.Patient("1001"));
+                MainProgram.Age();
+
+                using (StandIn.Fail503())
+                {
+                    MainProgram.Pass("execFutureCareNaviQueue");
+                    MainProgram.Pass("execSubKarteQueue");
+                }
+
+                Assert.Equal(Status.エラー, MainProgram.Queue<Care.QueueItem>(typeof(Care.QueueManagement)).Values.Single().ExecutingStatus);
+                Assert.Equal(Status.エラー, MainProgram.Queue<Karte.QueueItem>(typeof(Karte.QueueManagement)).Values.Single().ExecutingStatus);
+                Assert.Equal(new[] { "1001_1.csv", "1001_1.csv" }, p.Rows(p.Errors));
+                Assert.Empty(p.Results.Items);
+            }
+        }
+
+        [Fact]
+        public void EndThreadWaitsForTheRunningPassToEnd()
+        {
+            using (var p = new MainProgram(zalriTix: true))
+            {
+                Zalri.QueueManagement.Create(p.Patient("1001"));
+                MainProgram.Age();
+                var item = MainProgramUploadTests.ZalriItems.Single();
+                var tick = typeof(laravelService).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Static);
+                new Thread(() => tick.Invoke(null, new object[] { null, EventArgs.Empty })) { IsBackground = true }.Start();
+                while (item.ExecutingStatus == Status.待機中) Thread.Sleep(1);
+
+                laravelService.EndThread();
+
                 Assert.Equal(Status.完了, item.ExecutingStatus);
+                Assert.Equal("完了 1 件　エラー 0 件", p.Progress);
+                Assert.False(laravelService.execTimer.Enabled);
             }
         }
 

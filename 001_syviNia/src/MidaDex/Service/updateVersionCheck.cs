@@ -35,6 +35,8 @@ namespace MidaDex.Service
         public static bool exitFlag = false;
         public static bool canceledFlag = false;
         public static bool stopFlag = false;
+        // True while a tick's check runs, so EndThread can wait for it.
+        private static volatile bool execRunning = false;
         private static double nowCount = 0d;
         private static readonly asUtilityService asUtilityService = asUtilityService.Instance();
         private static string versionCheckUrl = System.Configuration.ConfigurationManager.AppSettings["versionCheckUrl"] ?? "https://service.example/api/v1/nexus-app/versions";
@@ -67,8 +69,8 @@ namespace MidaDex.Service
             if (outputText != null && outputText.InvokeRequired)
                 outputText.Invoke(new Action<string>(setText), "updateVersionCheck終了");
             exitFlag = true;
-            // When the timer is off, a tick is running right now. The loop pumps messages until
-            // that tick returns without re-enabling the timer, because exitFlag is already set.
+            // When the timer is off, a tick may be running right now. The loop pumps messages until
+            // that tick returns, without re-enabling the timer, because exitFlag is already set.
             if (execTimer.Enabled)
                 execTimer.Stop();
             else
@@ -77,7 +79,7 @@ namespace MidaDex.Service
                 do
                 {
                     Application.DoEvents();
-                    if (execTimer.Enabled == false)
+                    if (execRunning == false)
                         canceledFlag = true;
                 }
                 while (canceledFlag == false);
@@ -113,6 +115,7 @@ namespace MidaDex.Service
         /// </summary>
         private static void timer1_Tick(object sender, EventArgs e)
         {
+            execRunning = true;
             execTimer.Enabled = false;
 
             try
@@ -128,6 +131,7 @@ namespace MidaDex.Service
             // during this tick, so a stop requested mid-check takes effect.
             if (exitFlag == false && stopFlag == false)
                 execTimer.Enabled = true;
+            execRunning = false;
         }
         /// <summary>
         /// バージョンチェック処理
@@ -173,11 +177,13 @@ namespace MidaDex.Service
                 // Network or parse failures are thrown from here and caught in timer1_Tick, so a
                 // failed check just waits for the next tick.
                 var json = webClient.DownloadString(versionCheckUrl);
-                var document = JsonDocument.Parse(json);
-                var dataJsonArray = document.RootElement.GetProperty("data");
-                // Only the first element of "data" is used. An empty array makes First throw.
-                var dataJson = dataJsonArray.EnumerateArray().First();
-                return (version: dataJson.GetProperty("version").GetString(), url: dataJson.GetProperty("url").GetString());
+                using (var document = JsonDocument.Parse(json))
+                {
+                    var dataJsonArray = document.RootElement.GetProperty("data");
+                    // Only the first element of "data" is used. An empty array makes First throw.
+                    var dataJson = dataJsonArray.EnumerateArray().First();
+                    return (version: dataJson.GetProperty("version").GetString(), url: dataJson.GetProperty("url").GetString());
+                }
             }
         }
     }

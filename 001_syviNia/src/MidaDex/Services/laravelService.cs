@@ -40,6 +40,9 @@ namespace MidaDex.Services
         public static bool exitFlag = false;
         public static bool canceledFlag = false;
         public static bool stopFlag = false;
+        // True while a tick's pass runs, so EndThread can wait for it.
+        private static volatile bool execRunning = false;
+        private static volatile bool execRunning2 = false;
         private static double nowCount = 0;
 
         private static readonly asUtilityService asUtilityService = asUtilityService.Instance();
@@ -88,8 +91,7 @@ namespace MidaDex.Services
 
 
             // If the timer is already off, a pass may still be running. DoEvents keeps the UI
-            // thread pumping until Enabled stays false, so the caller waits for the pass to
-            // finish.
+            // thread pumping until that pass has ended, so the caller waits for it to finish.
             if (execTimer.Enabled)
             {
                 execTimer.Stop();
@@ -100,7 +102,7 @@ namespace MidaDex.Services
                 do
                 {
                     Application.DoEvents();
-                    if (!execTimer.Enabled)
+                    if (!execRunning)
                     {
                         canceledFlag = true;
                     }
@@ -117,9 +119,7 @@ namespace MidaDex.Services
                 do
                 {
                     Application.DoEvents();
-                    // This waits on execTimer, not execTimer2, so the retry timer's own running
-                    // pass is not waited for.
-                    if (!execTimer.Enabled)
+                    if (!execRunning2)
                     {
                         canceledFlag = true;
                     }
@@ -172,8 +172,7 @@ namespace MidaDex.Services
         public static void setView(string filename, string description, QueueItem queueItem)
         {
             // The icon index comes from the extension. Later checks override earlier ones, unknown
-            // extensions get 7 and no extension gets 0. Only the ".pdf" test is case-sensitive.
-            // For example, "scan.PDF" gets 7.
+            // extensions get 7 and no extension gets 0. The checks ignore case, so "scan.PDF" gets 3.
             string[] imageExtensions = new[] { ".jpg", ".jpeg", ".gif", ".png", ".bmp", ".tiff", ".svg", ".eps", ".webp", ".heif" }; //アイコン画像2
             string[] movieExtensions = new[] { ".mp4", ".avi", ".mov", ".wmv", ".flv", ".webm", ".mpg", ".mkv", ".asf", ".vob" }; //アイコン画像3
             string[] excelExtensions = new[] { ".xlsm", ".xlsx", ".xla", ".xlam", ".xll", ".xlm", ".xls", ".xlt", ".xltm", ".xltx", }; //アイコン画像4
@@ -197,7 +196,7 @@ namespace MidaDex.Services
             {
                 img = 2;
             }
-            if (ext == ".pdf")
+            if (ext.ToLower() == ".pdf")
             {
                 img = 3;
             }
@@ -248,7 +247,7 @@ namespace MidaDex.Services
             {
                 img = 2;
             }
-            if (ext == ".pdf")
+            if (ext.ToLower() == ".pdf")
             {
                 img = 3;
             }
@@ -332,12 +331,12 @@ namespace MidaDex.Services
         {
             var key = thumbnailPath;
             ListViewItem item;
-            // The thumbnail path is the image-list key. A second Add with the same path adds
-            // another image under the same key. Image.FromFile keeps the file open while the image
-            // lives.
+            // The thumbnail path is the image-list key, one image for each path. The image is read
+            // from the file's bytes, so the file is not held open while the image lives.
             if (File.Exists(thumbnailPath))
             {
-                var image = Image.FromFile(thumbnailPath);
+                var image = Image.FromStream(new MemoryStream(File.ReadAllBytes(thumbnailPath)));
+                outputView.LargeImageList.Images.RemoveByKey(key);
                 outputView.LargeImageList.Images.Add(key, image);
                 item = new ListViewItem(filename, key);
             }
@@ -507,6 +506,7 @@ namespace MidaDex.Services
             // The timer is disabled while the three queues run, so a slow pass cannot overlap the
             // next Elapsed event. It is re-enabled at the end only when neither exitFlag nor
             // stopFlag is set, so setting either flag ends the cycle after the current pass.
+            execRunning = true;
             execTimer.Enabled = false;
             
             try
@@ -537,26 +537,28 @@ namespace MidaDex.Services
             {
                 execTimer.Enabled = true;
             }
+            execRunning = false;
         }
         
         private static void timer2_Tick(object sender, EventArgs e)
         {
+            execRunning2 = true;
             try
             {
-                // The retry pass turns off its own timer for the same reason. If execQueue2
-                // throws, the re-enable step is skipped and the retry timer stays off until
-                // RestartThread.
+                // The retry pass turns off its own timer for the same reason, and turns it on
+                // again after the pass, also when execQueue2 throws.
                 execTimer2.Enabled = false;
                 execQueue2();
-                if (!exitFlag && !stopFlag)
-                {
-                    execTimer2.Enabled = true;
-                }
             }
             catch (Exception ex)
             {
                 loggerService.Exception(ex);
             }
+            if (!exitFlag && !stopFlag)
+            {
+                execTimer2.Enabled = true;
+            }
+            execRunning2 = false;
         }
 
         
@@ -693,7 +695,7 @@ namespace MidaDex.Services
                             try
                             {
                                 // If Path.GetFullPath throws on a bad path, the item goes back to
-                                // 待機中 silently, without the once-only log used for a missing file.
+                                // 待機中 and the error is logged once, as for a path left empty.
                                 if (!System.IO.File.Exists(Path.GetFullPath(tempZipFilePath)))
                                 {
                                     QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.待機中;
@@ -706,8 +708,13 @@ namespace MidaDex.Services
                                     continue;
                                 }
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                if (QueueManagement.getItem(item.Key).HasCtPathError == false)
+                                {
+                                    loggerService.Exception(ex, item.Value.NewFullPath);
+                                    QueueManagement.getItem(item.Key).HasCtPathError = true;
+                                }
                                 QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.待機中;
                                 tempZipFileExistFlag = false;
                                 continue;
@@ -787,8 +794,8 @@ namespace MidaDex.Services
                                 QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.待機中;
                                 continue;
                             }
-                            // If the movie path is set but the file does not exist yet, nothing
-                            // changes. The item keeps the 実行中 status set above.
+                            // If the movie path is set but the file does not exist yet, the item
+                            // goes back to 待機中 for the next pass.
                             if (File.Exists(tempMovieFilePath))
                             {
                                 var movieFile = new FileInfo(tempMovieFilePath);
@@ -817,6 +824,10 @@ namespace MidaDex.Services
                                     QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
                                     outputView.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(movieFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                                 }
+                            }
+                            else
+                            {
+                                QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.待機中;
                             }
                         }
                         else
@@ -955,10 +966,8 @@ namespace MidaDex.Services
                             }
 
                             outputView2.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(item.Value.NewFullPath), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に" + type + "エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
-                            // A general error is logged only when outputView2 is set, so without
-                            // the second list it is silent.
-                            loggerService.Exception(ex, item.Value.NewFullPath);
                         }
+                        loggerService.Exception(ex, item.Value.NewFullPath);
                     }
                 }
             }
@@ -1090,6 +1099,8 @@ namespace MidaDex.Services
                                 else
                                 {
                                     loggerService.Exception(null, file.FullName, "☆【未来ケアナビ】csvのアップロードに失敗しました。");
+                                    FutureCareNavi.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
+                                    outputView.Invoke(new Action<string, string, FutureCareNavi.QueueItem>(setView2), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に未来ケアナビへのアップロードエラーが発生しました。", FutureCareNavi.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                                 }
                             }
                         }
@@ -1259,6 +1270,8 @@ namespace MidaDex.Services
                                 else
                                 {
                                     loggerService.Exception(null, file.FullName, "☆【e-Record】csvのアップロードに失敗しました。");
+                                    SubKarte.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
+                                    outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setView2), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "にe-Recordへのアップロードエラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                                 }
                             }
 

@@ -33,7 +33,7 @@ namespace syviNia.Services
             {
                 string token = this.token;
                 // The token is put into settings before the request, so httpsService presumably
-                // reads it from there; it stays in settings even when activation fails.
+                // reads it from there; a rejected token is cleared from settings again.
                 Settings.Default.token = token;
 
                 NameValueCollection post_data = new NameValueCollection()
@@ -51,6 +51,7 @@ namespace syviNia.Services
             {
                 // Only HttpException is caught; other exceptions reach the caller.
                 this.token = "";
+                Settings.Default.token = "";
                 return false;
             }
         }
@@ -112,8 +113,8 @@ namespace syviNia.Services
         {
             try
             {
-                ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
-                ManagementObjectCollection mbsList = mo.Get();
+                using ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+                using ManagementObjectCollection mbsList = mo.Get();
                 string id = "";
                 // Only the first row is examined; an empty or null UUID there gives an empty id
                 // rather than checking later rows.

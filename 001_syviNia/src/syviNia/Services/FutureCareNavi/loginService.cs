@@ -29,7 +29,7 @@ namespace syviNia.Services.FutureCareNavi
             try
             {
                 string token = this.token;
-                // Set before the request and left in settings even when activation fails.
+                // Set before the request and cleared from settings again when it is rejected.
                 Settings.Default.careNaviToken = token;
 
                 NameValueCollection post_data = new NameValueCollection()
@@ -47,6 +47,7 @@ namespace syviNia.Services.FutureCareNavi
             {
                 // Only HttpException is caught; other exceptions reach the caller.
                 this.token = "";
+                Settings.Default.careNaviToken = "";
                 return false;
             }
         }
@@ -97,8 +98,8 @@ namespace syviNia.Services.FutureCareNavi
         {
             try
             {
-                ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
-                ManagementObjectCollection mbsList = mo.Get();
+                using ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+                using ManagementObjectCollection mbsList = mo.Get();
                 string id = "";
                 // The first row alone sets the id; an empty UUID yields an empty string.
                 foreach (ManagementObject mj in mbsList)

@@ -29,8 +29,8 @@ namespace syviNia.Services.SubKarte
             try
             {
                 string token = this.token;
-                // The token goes into settings before the request and is not cleared from settings
-                // if activation fails.
+                // The token goes into settings before the request and is cleared from settings
+                // again if it is rejected.
                 Settings.Default.subKarteToken = token;
 
                 NameValueCollection post_data = new NameValueCollection()
@@ -48,6 +48,7 @@ namespace syviNia.Services.SubKarte
             {
                 // Only HttpException is caught; any other exception propagates.
                 this.token = "";
+                Settings.Default.subKarteToken = "";
                 return false;
             }
         }
@@ -99,8 +100,8 @@ namespace syviNia.Services.SubKarte
         {
             try
             {
-                ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
-                ManagementObjectCollection mbsList = mo.Get();
+                using ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+                using ManagementObjectCollection mbsList = mo.Get();
                 string id = "";
                 // Only the first row decides the id; an empty UUID there gives an empty string.
                 foreach (ManagementObject mj in mbsList)
