@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using AGCAM40D.Utilities;
 using Common.AGXML;
 using Xunit;
@@ -34,6 +37,36 @@ namespace AGNexus.Tests
                 Assert.True(CommonAGEX.WriteCommonAGEXXML());
                 Assert.Contains("<MYPAGE_COMMENT2>次回予約</MYPAGE_COMMENT2>", File.ReadAllText(Shared + "CommonAGEX.xml"));
             }
+        }
+
+        // A broken My Page file and a missing Common.xml give the defaults. The first use of both
+        // classes happens in a new application domain, as at a program's start.
+        [Fact]
+        public void BrokenMyPageSettingsAndMissingCommonSettingsGiveDefaults()
+        {
+            using (new WorkingFolder(withNexus: false))
+            {
+                File.WriteAllText(Shared + "CommonAGEX.xml", "<CommonAGEXSetting><MYPAGE_KIGEN>30");
+                var domain = AppDomain.CreateDomain("first use", null, AppDomain.CurrentDomain.SetupInformation);
+                try
+                {
+                    domain.DoCallBack(ReadSettings);
+                    Assert.Equal(new object[] { 60L, "" }, (object[])domain.GetData("settings"));
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                }
+            }
+        }
+
+        static void ReadSettings()
+        {
+            // The message that Common.xml is missing is closed, as its user would.
+            var ok = new Timer { Interval = 100, Enabled = true };
+            ok.Tick += (s, e) => { foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Close(); };
+            AppDomain.CurrentDomain.SetData("settings", new object[] { CommonAGEX.m_CommonAGEXSettingItem?.MYPAGE_IMAGES_QUALITY, CommonXML.m_CommonSettingItem?.Patient });
+            ok.Dispose();
         }
     }
 }

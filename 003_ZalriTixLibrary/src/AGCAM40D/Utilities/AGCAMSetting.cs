@@ -163,7 +163,7 @@ namespace AGCAM40D.Utilities
                 }
 
                 // Touching CommonXML here runs its static read. If Common.xml was missing the item
-                // is null, this throws, and the catch ends the process.
+                // holds the defaults.
                 if (CommonXML.m_CommonSettingItem.Patient != CommonXML_PatientDelta)
                 {
                     // Outside "Delta" mode, PAT_FOLDER_PATH is replaced by the export path.

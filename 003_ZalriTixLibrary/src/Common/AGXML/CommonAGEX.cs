@@ -33,7 +33,7 @@ namespace Common.AGXML
 
         /// <summary>
         /// Settings stored in CommonAGEX.xml; the constructor defaults apply whenever the file is
-        /// missing.
+        /// missing or cannot be read.
         /// </summary>
         public class CommonAGEXSetting
         {
@@ -91,8 +91,6 @@ namespace Common.AGXML
                     xmlDoc.Load(CommonRegistry.GetIExpPath(null) + "\\" + CommonAGEXSettingFileName);
 
                     XmlNodeReader reader = new XmlNodeReader(xmlDoc.DocumentElement);
-                    // If loading or deserializing fails, the field keeps its previous value, which
-                    // is null on the first read.
                     m_CommonAGEXSettingItem = ((CommonAGEXSetting)(xs.Deserialize(reader)));
                     reader.Close();
                     ret = true;
@@ -101,6 +99,8 @@ namespace Common.AGXML
                 {
                     Console.Write(DateTime.Now);
                     Console.WriteLine(error.Message);
+                    // A file that cannot be loaded or deserialized gives the defaults too.
+                    m_CommonAGEXSettingItem = new CommonAGEXSetting();
                 }
             }
             else

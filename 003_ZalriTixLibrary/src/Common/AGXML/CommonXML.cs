@@ -69,15 +69,15 @@ namespace Common.AGXML
                 }
                 else
                 {
-                    // A missing file shows a message but leaves the field null, so callers that
-                    // read it without a check will throw.
+                    // A missing file shows a message and gives the defaults.
                     MessageBox.Show(_strCommonXMLPath + "が見つかりませんでした");
+                    m_CommonSettingItem = new CommonSettingItem();
                 }
                 return ret;
             }
             catch (Exception)
             {
-                // Only a load or parse failure falls back to defaults.
+                // A load or parse failure falls back to defaults as well.
                 m_CommonSettingItem = new CommonSettingItem();
 
             }
