@@ -1005,7 +1005,7 @@ namespace ZalriTix_Library.Services.v1
                     }
 
                     // request execute
-                    response = client.UploadString(new Uri(_apiUrl + apiUrn), "DELETE");
+                    response = client.UploadString(new Uri(_apiUrl + apiUrn), "DELETE", string.Empty);
                 }
                 catch (WebException ex)
                 {

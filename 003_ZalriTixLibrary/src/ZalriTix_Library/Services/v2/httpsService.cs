@@ -974,9 +974,8 @@ namespace ZalriTix_Library.Services.v2
                         webClient.Headers[HttpRequestHeader.Authorization] = "Basic " + authorization;
                     }
 
-                    // This DELETE uses UploadString, so it sends an empty body. No placeholder
-                    // JSON is added here.
-                    response = webClient.UploadString((new Uri(apiUrl + apiUrn)), "DELETE");
+                    // This DELETE sends an empty body. No placeholder JSON is added here.
+                    response = webClient.UploadString((new Uri(apiUrl + apiUrn)), "DELETE", string.Empty);
                 }
                 catch (WebException ex)
                 {

@@ -584,7 +584,7 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                         wc.Headers[HttpRequestHeader.Authorization] = "Basic " + encoded;
                     }
                     //APIに対してリクエストを送信し、レスポンスを取得
-                    responseMessage = wc.UploadString(new Uri(apiUrl + apiUrn), "DELETE");
+                    responseMessage = wc.UploadString(new Uri(apiUrl + apiUrn), "DELETE", string.Empty);
                 }
                 catch (WebException e)
                 {

@@ -928,7 +928,7 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                     }
 
                     //APIへのリクエスト実行
-                    strBuf = wc.UploadString(new Uri(this.apiUrl + apiUrn), "DELETE");
+                    strBuf = wc.UploadString(new Uri(this.apiUrl + apiUrn), "DELETE", string.Empty);
                 }
                 catch (WebException webEx)
                 {
