@@ -192,8 +192,8 @@ namespace AGCAM40D.Utilities
         /// </summary>
         public string GetValueFromRegistry(string pathFromXml)
         {
-            var regParentKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyFolderReistry, false);
-            var regKey = regParentKey?.OpenSubKey(IsOs64Bit() ? RegistryKey64 : RegistryNormalKey, false);
+            using var regParentKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyFolderReistry, false);
+            using var regKey = regParentKey?.OpenSubKey(IsOs64Bit() ? RegistryKey64 : RegistryNormalKey, false);
             if (regKey == null)
             {
                 if (!string.IsNullOrEmpty(pathFromXml))

@@ -34,10 +34,10 @@ namespace Common.Utilities
                 return localPath;
             }
 
-            var regParentKey = Registry.LocalMachine.OpenSubKey(SubKeyFolderReistry, false);
+            using var regParentKey = Registry.LocalMachine.OpenSubKey(SubKeyFolderReistry, false);
             // A 64-bit process looks under the Wow6432Node key and a 32-bit one under the plain
             // key.
-            var regKey = regParentKey?.OpenSubKey(Environment.Is64BitProcess ? RegistryKey64 : RegistryNormalKey, false);
+            using var regKey = regParentKey?.OpenSubKey(Environment.Is64BitProcess ? RegistryKey64 : RegistryNormalKey, false);
             if (regKey != null)
             {
                 // The value found is returned as is and may be null or empty when the key exists

@@ -182,7 +182,7 @@ namespace ZalriTix_Library.Services.v2
             {
                 return JObject.Parse(apiGet($"/api/{apiVersion}/ag-workspaces/{method}"));
             }
-            catch (HttpException)   // 404が返却された場合
+            catch (HttpException ex) when (ex.Status == 404)   // 404が返却された場合
             {
                 // Patient details come from the local CSV through the shared reader instance.
                 // LoadFromCsv replaces whatever patient that instance held before.
@@ -1157,13 +1157,13 @@ namespace ZalriTix_Library.Services.v2
             try
             {
                 // S3クライアントを作成
-                AmazonS3Client client = new AmazonS3Client(accessKey, secretKey, sessionToken, Amazon.RegionEndpoint.APNortheast1);
-
+                using (AmazonS3Client client = new AmazonS3Client(accessKey, secretKey, sessionToken, Amazon.RegionEndpoint.APNortheast1))
                 // TransferUtilityオブジェクトを作成
-                TransferUtility transferUtility = new TransferUtility(client);
-
-                // ファイルをアップロード
-                transferUtility.Upload(filePath, bucketName, keyName);
+                using (TransferUtility transferUtility = new TransferUtility(client))
+                {
+                    // ファイルをアップロード
+                    transferUtility.Upload(filePath, bucketName, keyName);
+                }
             }
             catch (AmazonS3Exception s3Ex)
             {

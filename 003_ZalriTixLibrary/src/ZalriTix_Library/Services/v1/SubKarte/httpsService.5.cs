@@ -782,9 +782,12 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 // TransferUtility chooses between a single upload and a multipart upload based on
                 // the file size. The object is stored under keyName in bucketName.
-                var transferUtility = new TransferUtility(s3Client);
-                //アップロード開始
-                transferUtility.Upload(filePath, bucketName, keyName);
+                using (s3Client)
+                using (var transferUtility = new TransferUtility(s3Client))
+                {
+                    //アップロード開始
+                    transferUtility.Upload(filePath, bucketName, keyName);
+                }
             }
             catch (AmazonS3Exception es3)
             {

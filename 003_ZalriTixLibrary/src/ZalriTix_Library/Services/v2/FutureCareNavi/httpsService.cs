@@ -1106,11 +1106,13 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
         {
             try
             {
-                var s3Client = new Amazon.S3.AmazonS3Client(accessKey, secretKey, sessionToken, Amazon.RegionEndpoint.APNortheast1);
-                var transferUtility = new Amazon.S3.Transfer.TransferUtility(s3Client);
-                // TransferUtility chooses between a single and a multipart upload based on the
-                // file size.
-                transferUtility.Upload(filePath, bucketName, keyName);
+                using (var s3Client = new Amazon.S3.AmazonS3Client(accessKey, secretKey, sessionToken, Amazon.RegionEndpoint.APNortheast1))
+                using (var transferUtility = new Amazon.S3.Transfer.TransferUtility(s3Client))
+                {
+                    // TransferUtility chooses between a single and a multipart upload based on the
+                    // file size.
+                    transferUtility.Upload(filePath, bucketName, keyName);
+                }
             }
             catch (AmazonS3Exception ex)
             {
