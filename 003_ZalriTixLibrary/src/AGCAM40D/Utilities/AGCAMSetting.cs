@@ -163,7 +163,7 @@ namespace AGCAM40D.Utilities
                 }
 
                 // Touching CommonXML here runs its static read. If Common.xml was missing the item
-                // is null, this throws, and the catch ends the process.
+                // holds the defaults.
                 if (CommonXML.m_CommonSettingItem.Patient != CommonXML_PatientDelta)
                 {
                     // Outside "Delta" mode, PAT_FOLDER_PATH is replaced by the export path.
@@ -192,8 +192,8 @@ namespace AGCAM40D.Utilities
         /// </summary>
         public string GetValueFromRegistry(string pathFromXml)
         {
-            var regParentKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyFolderReistry, false);
-            var regKey = regParentKey?.OpenSubKey(IsOs64Bit() ? RegistryKey64 : RegistryNormalKey, false);
+            using var regParentKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyFolderReistry, false);
+            using var regKey = regParentKey?.OpenSubKey(IsOs64Bit() ? RegistryKey64 : RegistryNormalKey, false);
             if (regKey == null)
             {
                 if (!string.IsNullOrEmpty(pathFromXml))

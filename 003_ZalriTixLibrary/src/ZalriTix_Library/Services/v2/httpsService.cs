@@ -182,7 +182,7 @@ namespace ZalriTix_Library.Services.v2
             {
                 return JObject.Parse(apiGet($"/api/{apiVersion}/ag-workspaces/{method}"));
             }
-            catch (HttpException)   // 404が返却された場合
+            catch (HttpException ex) when (ex.Status == 404)   // 404が返却された場合
             {
                 // Patient details come from the local CSV through the shared reader instance.
                 // LoadFromCsv replaces whatever patient that instance held before.
@@ -974,9 +974,8 @@ namespace ZalriTix_Library.Services.v2
                         webClient.Headers[HttpRequestHeader.Authorization] = "Basic " + authorization;
                     }
 
-                    // This DELETE uses UploadString, so it sends an empty body. No placeholder
-                    // JSON is added here.
-                    response = webClient.UploadString((new Uri(apiUrl + apiUrn)), "DELETE");
+                    // This DELETE sends an empty body. No placeholder JSON is added here.
+                    response = webClient.UploadString((new Uri(apiUrl + apiUrn)), "DELETE", string.Empty);
                 }
                 catch (WebException ex)
                 {
@@ -1158,13 +1157,13 @@ namespace ZalriTix_Library.Services.v2
             try
             {
                 // S3クライアントを作成
-                AmazonS3Client client = new AmazonS3Client(accessKey, secretKey, sessionToken, Amazon.RegionEndpoint.APNortheast1);
-
+                using (AmazonS3Client client = new AmazonS3Client(accessKey, secretKey, sessionToken, Amazon.RegionEndpoint.APNortheast1))
                 // TransferUtilityオブジェクトを作成
-                TransferUtility transferUtility = new TransferUtility(client);
-
-                // ファイルをアップロード
-                transferUtility.Upload(filePath, bucketName, keyName);
+                using (TransferUtility transferUtility = new TransferUtility(client))
+                {
+                    // ファイルをアップロード
+                    transferUtility.Upload(filePath, bucketName, keyName);
+                }
             }
             catch (AmazonS3Exception s3Ex)
             {
