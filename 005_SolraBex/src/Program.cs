@@ -208,6 +208,7 @@ namespace SolraBex
             try{
                 // 一時ディレクトリ作成
                 Directory.CreateDirectory(tempPath);
+                Directory.CreateDirectory(installPath); // 初回インストールではインストール先がまだない
 
                 string zipPath = Path.Combine(tempPath, Path.GetFileName(lastVersionZip));
                 string jsonLogPath = Path.Combine(installPath, "delayedUpdate.json"); // エラーファイルを遅延するファイルをログ記録する

@@ -71,6 +71,18 @@ namespace AGNexus.Tests
         }
 
         [Fact]
+        public void FirstInstallCreatesTheInstallFolder()
+        {
+            using (var w = new WorkingFolder(withNexus: false))
+            {
+                var output = Run(w, "1.0.0.1", "AG-NEXUS Library.dll");
+                Assert.Contains("アップデート完了。", output);
+                Assert.Equal("new", Installed(w, "AG-NEXUS Library.dll"));
+                Assert.Equal("1.0.0.1", Reports().Last().GetProperty("body").GetProperty("version").GetString());
+            }
+        }
+
+        [Fact]
         public void SameVersionLeavesEverythingAsItIs()
         {
             using (var w = new WorkingFolder())
