@@ -275,7 +275,7 @@ namespace SolraBex
 
                                 using (var outputFile = new StreamWriter(jsonLogPath, true))
                                 {
-                                    outputFile.WriteLine($"{{\"file\":\"{entry.FullName}\",\"error\":\"{ex.Message}\"}}");
+                                    outputFile.WriteLine(JsonSerializer.Serialize(new { file = entry.FullName, error = ex.Message }));
                                 }
                             }
 
