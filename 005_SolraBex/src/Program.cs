@@ -7,6 +7,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Linq;
 
@@ -132,7 +133,7 @@ namespace SolraBex
                             FileName = nexusAppPath,   // 完全パスを指定
                             UseShellExecute = true,     // シェル経由で起動
                             WorkingDirectory = installPath, // 作業ディレクトリ指定
-                            Arguments = String.Join(" ", args)
+                            Arguments = String.Join(" ", args.Select(arg => "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""))
                         });
                         Console.WriteLine("「AG-NEXUS.exe」を起動しました。");
                     }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using MidaDex.Service;
 using MidaDex.Services;
@@ -201,7 +202,7 @@ namespace MidaDex.Views.Forms
             Process.Start(new ProcessStartInfo
             {
                 FileName = Path.Combine(Application.StartupPath, "AG-NEXUS Updater.exe"),
-                Arguments = string.Join(" ", new[] { "--ReBootMode" }.Concat(Environment.GetCommandLineArgs().Skip(1))),
+                Arguments = string.Join(" ", new[] { "--ReBootMode" }.Concat(Environment.GetCommandLineArgs().Skip(1).Select(arg => "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""))),
                 WorkingDirectory = Path.GetPathRoot(Application.StartupPath),
                 UseShellExecute = false
             });
