@@ -24,10 +24,9 @@ namespace AG_NEXUS__Updater_Garbage_Cleaning
             {
                 foreach (string ext in extensions)
                 {
-                    // A three-character extension pattern also matches longer extensions, so
-                    // "*.xml" can catch names like "a.xmlx". One file can match two patterns; the
-                    // second pass won't list it after deletion.
-                    string[] files = Directory.GetFiles(targetFolder, "*" + ext, SearchOption.TopDirectoryOnly);
+                    // A three-character extension pattern also matches longer extensions ("*.xml"
+                    // catches "a.xmlx"), so only names ending in the extension itself are kept.
+                    string[] files = Array.FindAll(Directory.GetFiles(targetFolder, "*" + ext, SearchOption.TopDirectoryOnly), f => f.EndsWith(ext, StringComparison.OrdinalIgnoreCase));
 
                     foreach (string file in files)
                     {
