@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalriTix_Library.Properties;
 using ZalriTix_Queue_Service.Models;
@@ -20,9 +22,9 @@ namespace AGNexus.Tests
             {
                 var m = Module.Named(name);
                 string csv = lib.File(@"123/123_1.csv"), kan = lib.File("todaykan.csv");
-                m.Call("Create", csv);
-                m.Call("Create", csv);
-                m.Call("Create", kan);
+                Assert.Equal(csv, ((dynamic)m.Call("Create", csv)).NewFullPath); // the queued item comes back
+                Assert.Null(m.Call("Create", csv));
+                Assert.Equal(kan, ((dynamic)m.Call("Create", kan)).NewFullPath);
                 string a = m.Key(csv), b = m.Key(kan);
                 Assert.NotNull(a);
                 Assert.NotNull(b);
@@ -78,6 +80,41 @@ namespace AGNexus.Tests
                 m.Call("loadQueueManagement");
                 Assert.Equal(new[] { (int)S.待機中, (int)S.待機中, (int)S.完了 }, keys.Select(k => (int)m.Item(k).ExecutingStatus));
                 Assert.Equal(files, keys.Select(k => (string)m.Item(k).NewFullPath));
+            }
+        }
+
+        [Theory, InlineData("ZalriTix"), InlineData("FutureCareNavi"), InlineData("SubKarte")]
+        public void FilesQueuedFromSeveralThreadsAtOnceAreAllQueuedAndSaved(string name)
+        {
+            using (var lib = new Lib())
+            {
+                var m = Module.Named(name);
+                var files = Enumerable.Range(0, 800).Select(n => lib.File($"123/123_{n}.csv")).ToArray();
+                var threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+                {
+                    for (int n = t; n < files.Length; n += 4) m.Call("Create", files[n]);
+                })).ToList();
+                threads.ForEach(t => t.Start());
+                while (threads.Any(t => t.IsAlive)) m.Call("saveQueueManagement"); // saved while the others queue
+                m.Call("saveQueueManagement");
+                Assert.All(files, f => Assert.NotNull(m.Key(f)));
+                Assert.Equal(files.Length, JObject.Parse(File.ReadAllText(m.QueueFile)).Count);
+            }
+        }
+
+        [Theory, InlineData("ZalriTix"), InlineData("FutureCareNavi"), InlineData("SubKarte")]
+        public void RenamedFolderMovesItsOwnItemsOnly(string name)
+        {
+            using (var lib = new Lib())
+            {
+                var m = Module.Named(name);
+                string a = lib.File(@"12/12_1.csv"), b = lib.File(@"123/123_1.csv");
+                m.Call("Create", a);
+                m.Call("Create", b);
+                string ka = m.Key(a), kb = m.Key(b);
+                m.Call("replaceEntryQueuePath", Path.Combine(lib.Exp, "12"), Path.Combine(lib.Exp, "99"));
+                Assert.Equal(Path.Combine(lib.Exp, "99", "12_1.csv"), (string)m.Item(ka).NewFullPath);
+                Assert.Equal(b, (string)m.Item(kb).NewFullPath);
             }
         }
 

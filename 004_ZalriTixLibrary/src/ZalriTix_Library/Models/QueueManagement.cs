@@ -13,6 +13,7 @@ namespace ZalriTix_Library.Models
 	{
 
         private static Dictionary<string, QueueItem> QueueItems = new Dictionary<string, QueueItem>();
+        private static readonly object queueLock = new object();
         /// <summary>
         /// Lazy copy of the queue that holds only AG_NEXUS items. Returns null if no copy can be
         /// made within five minutes.
@@ -31,9 +32,12 @@ namespace ZalriTix_Library.Models
                     {
                         try
                         {
-                            // Copying throws if another caller changes the dictionary mid-copy, so
-                            // the copy is retried until it succeeds.
-                            queue_items = new Dictionary<string, QueueItem>(QueueItems);
+                            // The copy is taken under the queue lock, so no other caller changes
+                            // the dictionary mid-copy.
+                            lock (queueLock)
+                            {
+                                queue_items = new Dictionary<string, QueueItem>(QueueItems);
+                            }
                             copied = true;
                         }
                         catch (Exception ex)
@@ -82,12 +86,15 @@ namespace ZalriTix_Library.Models
                 // 処理中のファイルは処理停止
                 foreach (KeyValuePair<string, QueueItem> qI in NonSuccessQueueItems(newChildDir.FullName.Replace(newFullPath, oldFullPath)).ToList())
                 {
-                    // Only the first matching item is touched. Both branches break after it.
+                    // Only the first matching item is touched. Both branches break after it: an
+                    // upload is dropped, any other kind gets its status back.
                     QueueItem item = getItem(qI.Key);
 
+                    Enums.structures.executeStatus buf = item.ExecutingStatus;
                     item.ExecutingStatus = Enums.structures.executeStatus.Cancel;
                     if (item.ExecType != Enums.structures.queueType.Upload)
                     {
+                        item.ExecutingStatus = buf;
                         break;
                     }
 
@@ -139,7 +146,10 @@ namespace ZalriTix_Library.Models
         {
             try
             {
-                return QueueItems[key];
+                lock (queueLock)
+                {
+                    return QueueItems[key];
+                }
             }
             catch (Exception)
             {
@@ -150,12 +160,15 @@ namespace ZalriTix_Library.Models
 
         public static void RemoveQueue(string key)
         {
-            QueueItems.Remove(key);
+            lock (queueLock)
+            {
+                QueueItems.Remove(key);
+            }
         }
 
         /// <summary>
-        /// Queues a newly seen file for upload. Returns null if the file has no patient id, is
-        /// already waiting, or cannot be read.
+        /// Queues a newly seen file for upload and returns its new item. Returns null if the file has
+        /// no patient id, is already waiting, is not a kind that is queued, or cannot be read.
         /// </summary>
         public static QueueItem Create(string fullPath)
         {
@@ -193,8 +206,11 @@ namespace ZalriTix_Library.Models
                 if (asUtilityService.isTodayKanCsv(fI.Name))
                 {
                     var item = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fI.FullName, AppType = Enums.structures.appType.AG_NEXUS };
-                    QueueItems.Add(item.GUID, item);
-                    return qI_e;
+                    lock (queueLock)
+                    {
+                        QueueItems.Add(item.GUID, item);
+                    }
+                    return item;
                 }
                 else if (fI.Extension.ToLower() == ".csv")
                 {
@@ -202,14 +218,18 @@ namespace ZalriTix_Library.Models
                     if (fI.Name.Contains(patientId))
                     {
                         var item = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fI.FullName, AppType = Enums.structures.appType.AG_NEXUS };
-                        QueueItems.Add(item.GUID, item);
+                        lock (queueLock)
+                        {
+                            QueueItems.Add(item.GUID, item);
+                        }
+                        return item;
                     }
                 }
                 else if (File.Exists(fullPath))
                 {
                     // Files that are neither CSV nor todaykan go through processFile, which
                     // accepts only XML.
-                    processFile(fullPath);
+                    return processFile(fullPath);
                 }
 
                 return qI_e;
@@ -549,7 +569,11 @@ namespace ZalriTix_Library.Models
         /// </summary>
         public static void saveQueueManagement()
         {
-            string queueitems_json = JsonSerializer.Serialize(QueueItems);
+            string queueitems_json;
+            lock (queueLock)
+            {
+                queueitems_json = JsonSerializer.Serialize(QueueItems);
+            }
             File.WriteAllText("QueueItems.json", queueitems_json);
         }
 
@@ -557,14 +581,22 @@ namespace ZalriTix_Library.Models
         {
             // Works on a copy of the entries, so the loop does not enumerate the live dictionary.
             // Every app type is affected.
-            foreach (KeyValuePair<string, QueueItem> qI in QueueItems.ToList())
+            List<KeyValuePair<string, QueueItem>> entries;
+            lock (queueLock)
+            {
+                entries = QueueItems.ToList();
+            }
+            foreach (KeyValuePair<string, QueueItem> qI in entries)
             {
                 QueueItem oItem = getItem(qI.Key);
 
-                // This is a plain substring replacement on the new path only, and OldFullPath is
-                // left unchanged. With oldPath C:\A and newPath C:\B, C:\A\x.xml becomes
-                // C:\B\x.xml.
-                oItem.NewFullPath = oItem.NewFullPath.Replace(oldPath, newPath);
+                // Only the leading oldPath of the new path, as a whole folder, is replaced, and
+                // OldFullPath is left unchanged. With oldPath C:\A and newPath C:\B, C:\A\x.xml
+                // becomes C:\B\x.xml, and C:\AB\x.xml stays.
+                if (oItem.NewFullPath == oldPath || oItem.NewFullPath.StartsWith(oldPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                {
+                    oItem.NewFullPath = newPath + oItem.NewFullPath.Substring(oldPath.Length);
+                }
             }
         }
         /// <summary>
@@ -585,7 +617,7 @@ namespace ZalriTix_Library.Models
 
         private static readonly Services.asUtilityService asUtilityService = Services.asUtilityService.Instance();
 
-        private static void processFile(string filePath)
+        private static QueueItem processFile(string filePath)
         {
             FileInfo fI = new FileInfo(filePath);
 
@@ -593,7 +625,7 @@ namespace ZalriTix_Library.Models
             // without logging.
             if (!asUtilityService.isXml(fI.FullName))
             {
-                return;
+                return null;
             }
 
             var qItem = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fI.FullName, AppType = Enums.structures.appType.AG_NEXUS };
@@ -602,7 +634,11 @@ namespace ZalriTix_Library.Models
             ZalriTix_Library.Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
 
             // Add throws if the GUID key is already present.
-            QueueItems.Add(qItem.GUID, qItem);
+            lock (queueLock)
+            {
+                QueueItems.Add(qItem.GUID, qItem);
+            }
+            return qItem;
         }
         private static void processAutoRetryFile(string filePath)
         {
@@ -617,7 +653,10 @@ namespace ZalriTix_Library.Models
             var qItem = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.AutoRetry, ExecType = Enums.structures.queueType.Upload, NewFullPath = fI.FullName, AppType = Enums.structures.appType.AG_NEXUS };
             ZalriTix_Library.Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
 
-            QueueItems.Add(qItem.GUID, qItem);
+            lock (queueLock)
+            {
+                QueueItems.Add(qItem.GUID, qItem);
+            }
         }
     }
 }

@@ -13,6 +13,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
     public class QueueManagement
     {
         private static Dictionary<string, QueueItem> QueueItems = new Dictionary<string, QueueItem>();
+        private static readonly object queueLock = new object();
 
         private static readonly asUtilityService asUtilityService = asUtilityService.Instance();
 
@@ -30,14 +31,17 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                 {
                     Dictionary<string, QueueItem> _queueItems = null;
                     bool copied = false;
-                    // Copying throws if another caller changes the dictionary mid-copy, so the
-                    // copy is retried until it succeeds. Application.DoEvents keeps the UI message
-                    // loop running between attempts.
+                    // The copy is taken under the queue lock, so no other caller changes the
+                    // dictionary mid-copy. Application.DoEvents keeps the UI message loop running
+                    // between attempts.
                     do
                     {
                         try
                         {
-                            _queueItems = new Dictionary<string, QueueItem>(QueueItems);
+                            lock (queueLock)
+                            {
+                                _queueItems = new Dictionary<string, QueueItem>(QueueItems);
+                            }
                             copied = true;
                         }
                         catch (Exception e)
@@ -76,14 +80,16 @@ namespace ZalriTix_Library.Models.FutureCareNavi
 
                 // The subfolder's path under the old name is rebuilt by substituting newFullPath
                 // with oldFullPath in its full path. Only the first matching entry is handled,
-                // because both branches break.
+                // because both branches break. An entry other than Create gets its status back.
                 foreach (KeyValuePair<string, QueueItem> queueItem in NonSuccessQueueItems(subDirInfo.FullName.Replace(newFullPath, oldFullPath)).ToList())
                 {
                     QueueItem item = getItem(queueItem.Key);
+                    structures.executeStatus status = item.ExecutingStatus;
                     item.ExecutingStatus = structures.executeStatus.Changing;
 
                     if (item.ExecType != structures.queueType.Create)
                     {
+                        item.ExecutingStatus = status;
                         break;
                     }
 
@@ -129,7 +135,10 @@ namespace ZalriTix_Library.Models.FutureCareNavi
         {
             try
             {
-                return QueueItems[key];
+                lock (queueLock)
+                {
+                    return QueueItems[key];
+                }
             }
             catch (Exception)
             {
@@ -139,12 +148,15 @@ namespace ZalriTix_Library.Models.FutureCareNavi
 
         public static void RemoveQueue(string key)
         {
-            QueueItems.Remove(key);
+            lock (queueLock)
+            {
+                QueueItems.Remove(key);
+            }
         }
 
         /// <summary>
         /// todaykan.csv is accepted without a patient ID. Any other file whose patient ID cannot be
-        /// read is ignored and null is returned.
+        /// read is ignored and null is returned. A queued file's new entry is returned.
         /// </summary>
         public static QueueItem Create(string fullPath)
         {
@@ -185,8 +197,11 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                             NewFullPath = fileInfo.FullName,
                             AppType = structures.appType.CareNavi
                         };
-                    QueueItems.Add(qItem.GUID, qItem);
-                    return newQueueItem;
+                    lock (queueLock)
+                    {
+                        QueueItems.Add(qItem.GUID, qItem);
+                    }
+                    return qItem;
                 }
 
                 // A CSV is queued only when its file name contains the patient ID. Files with
@@ -203,7 +218,11 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                                 NewFullPath = fileInfo.FullName,
                                 AppType = structures.appType.CareNavi
                             };
-                        QueueItems.Add(qItem.GUID, qItem);
+                        lock (queueLock)
+                        {
+                            QueueItems.Add(qItem.GUID, qItem);
+                        }
+                        return qItem;
                     }
                     return newQueueItem;
                 }
@@ -449,20 +468,32 @@ namespace ZalriTix_Library.Models.FutureCareNavi
         /// </summary>
         public static void saveQueueManagement()
         {
-            string json = JsonSerializer.Serialize(QueueItems);
+            string json;
+            lock (queueLock)
+            {
+                json = JsonSerializer.Serialize(QueueItems);
+            }
             File.WriteAllText("CareNaviQueueItems.json", json);
         }
 
         /// <summary>
-        /// Replaces oldPath wherever it occurs in NewFullPath, including in the middle of a path.
+        /// Replaces oldPath where it leads NewFullPath as a whole folder (or the whole path).
         /// OldFullPath is not changed. An item with a null NewFullPath throws.
         /// </summary>
         public static void replaceEntryQueuePath(string oldPath, string newPath)
         {
-            foreach (KeyValuePair<string, QueueItem> queueItem in QueueItems.ToList())
+            List<KeyValuePair<string, QueueItem>> entries;
+            lock (queueLock)
+            {
+                entries = QueueItems.ToList();
+            }
+            foreach (KeyValuePair<string, QueueItem> queueItem in entries)
             {
                 QueueItem item = getItem(queueItem.Key);
-                item.NewFullPath = item.NewFullPath.Replace(oldPath, newPath);
+                if (item.NewFullPath == oldPath || item.NewFullPath.StartsWith(oldPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                {
+                    item.NewFullPath = newPath + item.NewFullPath.Substring(oldPath.Length);
+                }
             }
         }
 
@@ -502,7 +533,10 @@ namespace ZalriTix_Library.Models.FutureCareNavi
             // The time is stored with seven fractional-second digits. The settings value is
             // changed in memory only and is not saved here.
             Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
-            QueueItems.Add(qItem.GUID, qItem);
+            lock (queueLock)
+            {
+                QueueItems.Add(qItem.GUID, qItem);
+            }
         }
 
         private static void processAutoRetryFile(string filePath)
@@ -522,7 +556,10 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                     AppType = structures.appType.CareNavi
                 };
             Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
-            QueueItems.Add(qItem.GUID, qItem);
+            lock (queueLock)
+            {
+                QueueItems.Add(qItem.GUID, qItem);
+            }
         }
     }
 }

@@ -12,13 +12,14 @@ namespace ZalriTix_Library.Models.SubKarte
     public class QueueManagement
     {
         private static Dictionary<string, QueueItem> QueueItems = new Dictionary<string, QueueItem>();
+        private static readonly object queueLock = new object();
         private static readonly asUtilityService asUtilityService = asUtilityService.Instance();
 
         /// <summary>
-        /// Hands out a copy filtered to SubKarte entries. Copying can throw while another thread
-        /// changes the dictionary, so it retries, pumping the Windows message loop between
-        /// attempts. After five minutes of failures it logs and returns null, and the query methods
-        /// below then log again and return null too.
+        /// Hands out a copy filtered to SubKarte entries. The copy is taken under the queue lock, so
+        /// no other thread changes the dictionary mid-copy; a failed copy is retried, pumping the
+        /// Windows message loop between attempts. After five minutes of failures it logs and returns
+        /// null, and the query methods below then log again and return null too.
         /// </summary>
         private static IEnumerable<KeyValuePair<string, QueueItem>> QueueItemsSnapshot
         {
@@ -34,7 +35,8 @@ namespace ZalriTix_Library.Models.SubKarte
                     {
                         try
                         {
-                            queue_item_copy = new Dictionary<string, QueueItem>(QueueItems);
+                            lock (queueLock)
+                                queue_item_copy = new Dictionary<string, QueueItem>(QueueItems);
                             retBool = true;
                         }
                         catch (Exception ex)
@@ -83,10 +85,14 @@ namespace ZalriTix_Library.Models.SubKarte
                 {
                     QueueItem item = getItem(nonSuccessQueueItem.Key);
                     // The entry is cancelled first. Create entries for the folder are then dropped
-                    // from the queue, and other types stay cancelled.
+                    // from the queue, and other types get their status back.
+                    executeStatus executingStatus = item.ExecutingStatus;
                     item.ExecutingStatus = executeStatus.Cancel;
                     if (item.ExecType != queueType.Create)
+                    {
+                        item.ExecutingStatus = executingStatus;
                         break;
+                    }
                     RemoveQueue(nonSuccessQueueItem.Key);
                     break;
                 }
@@ -121,7 +127,8 @@ namespace ZalriTix_Library.Models.SubKarte
         {
             try
             {
-                return QueueItems[key];
+                lock (queueLock)
+                    return QueueItems[key];
             }
             catch (Exception)
             {
@@ -132,12 +139,14 @@ namespace ZalriTix_Library.Models.SubKarte
 
         public static void RemoveQueue(string key)
         {
-            QueueItems.Remove(key);
+            lock (queueLock)
+                QueueItems.Remove(key);
         }
 
         /// <summary>
         /// The todaykan.csv list and exported record PDFs carry no patient ID, so the ID lookup is
-        /// skipped for them. Any other file whose ID cannot be read is not queued.
+        /// skipped for them. Any other file whose ID cannot be read is not queued. A queued file's
+        /// new entry is returned, and null when nothing was queued.
         /// </summary>
         public static QueueItem Create(string fullPath)
         {
@@ -175,10 +184,9 @@ namespace ZalriTix_Library.Models.SubKarte
                         AppType = appType.SubKarte
                     };
                     // タスク追加
-                    QueueItems.Add(item.GUID, item);
-                    // queueItem is always null once execution reaches this point, so callers get
-                    // null whether or not an entry was added.
-                    return queueItem;
+                    lock (queueLock)
+                        QueueItems.Add(item.GUID, item);
+                    return item;
                 }
                 if (fileInfo.Extension.ToLower() == ".csv")
                 {
@@ -192,14 +200,16 @@ namespace ZalriTix_Library.Models.SubKarte
                             NewFullPath = fileInfo.FullName,
                             AppType = appType.SubKarte
                         };
-                        QueueItems.Add(item.GUID, item);
+                        lock (queueLock)
+                            QueueItems.Add(item.GUID, item);
+                        return item;
                     }
                     return queueItem;
                 }
                 // The file may already be gone by now, and processFile applies the type filter for
                 // scans, questionnaires and exported PDFs.
                 if (File.Exists(fullPath))
-                    processFile(fullPath);
+                    return processFile(fullPath);
                 return queueItem;
             }
             catch (Exception ex)
@@ -448,20 +458,27 @@ namespace ZalriTix_Library.Models.SubKarte
         {
             // Writes every entry, including ones that are not SubKarte, and overwrites the
             // previous file.
-            string jsonData = JsonSerializer.Serialize(QueueItems);
+            string jsonData;
+            lock (queueLock)
+                jsonData = JsonSerializer.Serialize(QueueItems);
             File.WriteAllText("SubKarteQueueItems.json", jsonData);
         }
 
         /// <summary>
-        /// A plain substring replace on NewFullPath only, applied to all entries. For example, with
-        /// oldPath "C:\A" and newPath "C:\B", "C:\A\x.pdf" becomes "C:\B\x.pdf".
+        /// Replaces a leading oldPath, as a whole folder, on NewFullPath only, applied to all entries.
+        /// For example, with oldPath "C:\A" and newPath "C:\B", "C:\A\x.pdf" becomes "C:\B\x.pdf"
+        /// and "C:\AB\x.pdf" stays.
         /// </summary>
         public static void replaceEntryQueuePath(string oldPath, string newPath)
         {
-            foreach (KeyValuePair<string, QueueItem> queueItem in QueueItems.ToList())
+            List<KeyValuePair<string, QueueItem>> entries;
+            lock (queueLock)
+                entries = QueueItems.ToList();
+            foreach (KeyValuePair<string, QueueItem> queueItem in entries)
             {
                 QueueItem item = getItem(queueItem.Key);
-                item.NewFullPath = item.NewFullPath.Replace(oldPath, newPath);
+                if (item.NewFullPath == oldPath || item.NewFullPath.StartsWith(oldPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                    item.NewFullPath = newPath + item.NewFullPath.Substring(oldPath.Length);
             }
         }
 
@@ -477,11 +494,11 @@ namespace ZalriTix_Library.Models.SubKarte
                 processDirectory(dirPath);
         }
 
-        private static void processFile(string filePath)
+        private static QueueItem processFile(string filePath)
         {
             FileInfo fileInfo = new FileInfo(filePath);
             if (!asUtilityService.isScan(fileInfo.FullName) && !asUtilityService.isQuestionnaires(fileInfo.FullName) && !(asUtilityService.isExpKartePdf(fileInfo.FullName)))
-                return;
+                return null;
             QueueItem val = new QueueItem()
             {
                 ExecutingStatus = executeStatus.NonExec,
@@ -494,7 +511,9 @@ namespace ZalriTix_Library.Models.SubKarte
             Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
             // Entries are keyed by their GUID. Dictionary.Add throws if that key is already
             // present.
-            QueueItems.Add(val.GUID, val);
+            lock (queueLock)
+                QueueItems.Add(val.GUID, val);
+            return val;
         }
 
         private static void processAutoRetryFile(string filePath)
@@ -510,7 +529,8 @@ namespace ZalriTix_Library.Models.SubKarte
                 AppType = appType.SubKarte
             };
             Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
-            QueueItems.Add(val.GUID, val);
+            lock (queueLock)
+                QueueItems.Add(val.GUID, val);
         }
     }
 }
