@@ -209,5 +209,28 @@ namespace AGNexus.Tests
                 Assert.Equal(new[] { "1002_1.csv" }, MainProgramUploadTests.ZalriItems.Select(i => Path.GetFileName(i.NewFullPath)));
             }
         }
+
+        [Fact]
+        public void GcTimerRunsAgainAfterAPassThatFailsOnAClosedWindow()
+        {
+            using (var p = new MainProgram())
+            {
+                Settings.Default.isEnabledZalriTix = true;
+                Zalri.QueueManagement.Create(p.Patient("1001"));
+                var item = MainProgramUploadTests.ZalriItems.Single();
+                item.ExecutingStatus = Status.完了;
+                item.CompleteQueueDateTime = DateTime.Now.AddMinutes(-6);
+                p.Form.Dispose();
+                try
+                {
+                    typeof(gcService).GetMethod("timer1_Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { null, EventArgs.Empty });
+                    Assert.True(gcService.execTimer.Enabled);
+                }
+                finally
+                {
+                    gcService.execTimer.Enabled = false;
+                }
+            }
+        }
     }
 }

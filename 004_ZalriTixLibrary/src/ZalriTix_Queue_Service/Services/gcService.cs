@@ -35,6 +35,7 @@ namespace ZalriTix_Queue_Service.Services
             catch (Exception ex)
             {
                 loggerService.Exception(ex);
+                if (!exitFlag) execTimer.Enabled = true;
             }
         }
         public static void tmpExec()
@@ -53,6 +54,7 @@ namespace ZalriTix_Queue_Service.Services
             catch (Exception ex)
             {
                 loggerService.Exception(ex);
+                if (!exitFlag) execTimer.Enabled = true;
             }
         }
         public static void StartThread()
