@@ -26,9 +26,11 @@ namespace ZalriTix_Queue_Service.Services
             {
                 // The region is fixed, so every upload goes to APNortheast1 whatever bucket is
                 // named.
-                var client = new AmazonS3Client(accessKey, secretKey, Amazon.RegionEndpoint.APNortheast1);
-                var utility = new TransferUtility((IAmazonS3)client);
-                utility.Upload(filePath, bucketName, keyName);
+                using (var client = new AmazonS3Client(accessKey, secretKey, Amazon.RegionEndpoint.APNortheast1))
+                using (var utility = new TransferUtility((IAmazonS3)client))
+                {
+                    utility.Upload(filePath, bucketName, keyName);
+                }
             }
             catch (AmazonS3Exception ex)
             {
