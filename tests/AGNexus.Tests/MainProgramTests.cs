@@ -271,7 +271,7 @@ namespace AGNexus.Tests
                 p.Form.Dispose();
                 try
                 {
-                    typeof(gcService).GetMethod("timer1_Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { null, EventArgs.Empty });
+                    typeof(gcService).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, EventArgs.Empty });
                     Assert.True(gcService.execTimer.Enabled);
                 }
                 finally
