@@ -181,7 +181,7 @@ namespace AGCAM40D.Utilities
 
         }
 
-        private bool IsOs64Bit()
+        private bool IsProcess64Bit()
         {
             return Environment.Is64BitProcess;
         }
@@ -193,7 +193,7 @@ namespace AGCAM40D.Utilities
         public string GetValueFromRegistry(string pathFromXml)
         {
             using var regParentKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyFolderReistry, false);
-            using var regKey = regParentKey?.OpenSubKey(IsOs64Bit() ? RegistryKey64 : RegistryNormalKey, false);
+            using var regKey = regParentKey?.OpenSubKey(IsProcess64Bit() ? RegistryKey64 : RegistryNormalKey, false);
             if (regKey == null)
             {
                 if (!string.IsNullOrEmpty(pathFromXml))

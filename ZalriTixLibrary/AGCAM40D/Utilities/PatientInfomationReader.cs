@@ -102,38 +102,38 @@ namespace AGCAM40D.Utilities
                     }
                 }
                 // Import to list.
-                string csvIfPath = ZalriTix_Library.Properties.Settings.Default.iExpPath + "\\" + FolderName + "\\" + csvFilename;
-                List<string> listOfString = new List<string>();
+                string csvFilePath = ZalriTix_Library.Properties.Settings.Default.iExpPath + "\\" + FolderName + "\\" + csvFilename;
+                List<string> lines = new List<string>();
                 // Code page 932 is the Shift_JIS family, so the file must be saved in that
                 // encoding.
-                using (StreamReader sr = new StreamReader(System.IO.File.OpenRead(csvIfPath), Encoding.GetEncoding(932)))
+                using (StreamReader sr = new StreamReader(System.IO.File.OpenRead(csvFilePath), Encoding.GetEncoding(932)))
                 {
                     while (!sr.EndOfStream)
                     {
                         string line = sr.ReadLine();
-                        listOfString.Add(line);
+                        lines.Add(line);
                     }
                 }
-                if (listOfString.Count > 0)
+                if (lines.Count > 0)
                 {
                     // Only the first line is used, and it is read as data. A plain comma split
                     // means a quoted field that contains a comma shifts every later column.
-                    string[] columnHeader = listOfString[0].Split(new char[] { ',' });
+                    string[] columns = lines[0].Split(new char[] { ',' });
                     for (int i = 0; i < 26; i++)
                     {
-                        if (i >= columnHeader.Length)
+                        if (i >= columns.Length)
                         {
                             continue;
                         }
 
                         // Empty columns are skipped, so the matching fields stay null and the
                         // lists get shorter.
-                        if (string.IsNullOrEmpty(columnHeader[i]))
+                        if (string.IsNullOrEmpty(columns[i]))
                         {
                             continue;
                         }
 
-                        string strColumnValue = columnHeader[i];
+                        string strColumnValue = columns[i];
                         // Remove Quote Character 
                         if (strColumnValue.StartsWith("\""))
                         {

@@ -124,10 +124,10 @@ namespace Common.AGXML
                 try
                 {
 
-                    XmlSerializer serialize = new XmlSerializer(typeof(CommonAGEXSetting));
+                    XmlSerializer serializer = new XmlSerializer(typeof(CommonAGEXSetting));
                     // UTF-8 without a byte order mark, and the existing file is overwritten.
                     StreamWriter sw = new StreamWriter(CommonRegistry.GetIExpPath(null) + "\\" + CommonAGEXSettingFileName, false, new System.Text.UTF8Encoding(false));
-                    serialize.Serialize(sw, m_CommonAGEXSettingItem);
+                    serializer.Serialize(sw, m_CommonAGEXSettingItem);
                     sw.Close();
                     ret = true;
                 }

@@ -626,7 +626,6 @@ namespace ZalriTix_Library.Services.v1
         private string apiGet(string apiUrn)
         {
             // api url
-            var _apiUrl = this.apiUrl;
 
             // response
             string response = null;
@@ -637,7 +636,6 @@ namespace ZalriTix_Library.Services.v1
             {
                 try
                 {
-                    var encodeing = System.Text.Encoding.GetEncoding("UTF-8");
                     // UTF-8 is used both to decode the response and to encode any upload body.
                     client.Encoding = System.Text.Encoding.UTF8;
 
@@ -661,7 +659,7 @@ namespace ZalriTix_Library.Services.v1
                     }
 
                     // request execute
-                    response = client.DownloadString(new Uri(_apiUrl + apiUrn));
+                    response = client.DownloadString(new Uri(apiUrl + apiUrn));
                 }
                 catch (WebException ex)
                 {
@@ -706,7 +704,6 @@ namespace ZalriTix_Library.Services.v1
         private string apiPost(string apiUrn)
         {
             // api url
-            var _apiUrl = this.apiUrl;
 
             // response
             string response = null;
@@ -716,7 +713,6 @@ namespace ZalriTix_Library.Services.v1
             {
                 try
                 {
-                    var encodeing = System.Text.Encoding.GetEncoding("UTF-8");
                     client.Encoding = System.Text.Encoding.UTF8;
 
                     // request header setting
@@ -736,7 +732,7 @@ namespace ZalriTix_Library.Services.v1
                     var postData = new NameValueCollection() {
                         { "dummy", "" },
                     };
-                    response = client.UploadString(new Uri(_apiUrl + apiUrn), "POST", convertJson(postData));
+                    response = client.UploadString(new Uri(apiUrl + apiUrn), "POST", convertJson(postData));
                 }
                 catch (WebException ex)
                 {
@@ -775,7 +771,6 @@ namespace ZalriTix_Library.Services.v1
         private string apiPost(string apiUrn, NameValueCollection postData)
         {
             // api url
-            var _apiUrl = this.apiUrl;
 
             // response
             string response = null;
@@ -787,7 +782,6 @@ namespace ZalriTix_Library.Services.v1
             {
                 try
                 {
-                    var encodeing = System.Text.Encoding.GetEncoding("UTF-8");
                     client.Encoding = System.Text.Encoding.UTF8;
 
                     // request header setting
@@ -804,7 +798,7 @@ namespace ZalriTix_Library.Services.v1
                     }
 
                     // request execute
-                    response = client.UploadString(new Uri(_apiUrl + apiUrn), "POST", convertJson(postData));
+                    response = client.UploadString(new Uri(apiUrl + apiUrn), "POST", convertJson(postData));
                 }
                 catch (WebException ex)
                 {
@@ -843,7 +837,6 @@ namespace ZalriTix_Library.Services.v1
         private string apiPut(string apiUrn)
         {
             // api url
-            var _apiUrl = this.apiUrl;
 
             // response
             string response = null;
@@ -853,7 +846,6 @@ namespace ZalriTix_Library.Services.v1
             {
                 try
                 {
-                    var encodeing = System.Text.Encoding.GetEncoding("UTF-8");
                     client.Encoding = System.Text.Encoding.UTF8;
 
                     // request header setting
@@ -873,7 +865,7 @@ namespace ZalriTix_Library.Services.v1
                     var postData = new NameValueCollection() {
                         { "dummy", "" },
                     };
-                    response = client.UploadString(new Uri(_apiUrl + apiUrn), "PUT", convertJson(postData));
+                    response = client.UploadString(new Uri(apiUrl + apiUrn), "PUT", convertJson(postData));
                 }
                 catch (WebException ex)
                 {
@@ -912,7 +904,6 @@ namespace ZalriTix_Library.Services.v1
         private string apiPut(string apiUrn, NameValueCollection postData)
         {
             // api url
-            var _apiUrl = this.apiUrl;
 
             // response
             string response = null;
@@ -922,7 +913,6 @@ namespace ZalriTix_Library.Services.v1
             {
                 try
                 {
-                    var encodeing = System.Text.Encoding.GetEncoding("UTF-8");
                     client.Encoding = System.Text.Encoding.UTF8;
 
                     // request header setting
@@ -939,7 +929,7 @@ namespace ZalriTix_Library.Services.v1
                     }
 
                     // request execute
-                    response = client.UploadString(new Uri(_apiUrl + apiUrn), "PUT", convertJson(postData));
+                    response = client.UploadString(new Uri(apiUrl + apiUrn), "PUT", convertJson(postData));
                 }
                 catch (WebException ex)
                 {
@@ -978,7 +968,6 @@ namespace ZalriTix_Library.Services.v1
         private string apiDelete(string apiUrn)
         {
             // api url
-            var _apiUrl = this.apiUrl;
 
             // response
             string response = null;
@@ -988,7 +977,6 @@ namespace ZalriTix_Library.Services.v1
             {
                 try
                 {
-                    var encodeing = System.Text.Encoding.GetEncoding("UTF-8");
                     client.Encoding = System.Text.Encoding.UTF8;
 
                     // request header setting
@@ -1005,7 +993,7 @@ namespace ZalriTix_Library.Services.v1
                     }
 
                     // request execute
-                    response = client.UploadString(new Uri(_apiUrl + apiUrn), "DELETE", string.Empty);
+                    response = client.UploadString(new Uri(apiUrl + apiUrn), "DELETE", string.Empty);
                 }
                 catch (WebException ex)
                 {
@@ -1044,14 +1032,12 @@ namespace ZalriTix_Library.Services.v1
         private bool apiHelthCheck(string apiUrn)
         {
             // api url
-            var _apiUrl = this.apiUrl;
 
 
             using (var client = new WebClient())
             {
                 try
                 {
-                    var encodeing = System.Text.Encoding.GetEncoding("UTF-8");
                     client.Encoding = System.Text.Encoding.UTF8;
 
                     // request header setting
@@ -1068,7 +1054,7 @@ namespace ZalriTix_Library.Services.v1
                     }
 
                     // request execute
-                    byte[] response = client.DownloadData(new Uri(_apiUrl + apiUrn));
+                    client.DownloadData(new Uri(apiUrl + apiUrn));
 
                     // response
                     return (true);
@@ -1116,7 +1102,7 @@ namespace ZalriTix_Library.Services.v1
             {
                 // A value that does not parse, including null, falls through as the original
                 // string or null.
-                if (Double.TryParse((string)postData[key], out double number))
+                if (Double.TryParse(postData[key], out double number))
                 {
                     // Only keys that contain "size" become JSON integers. For example, size="1024"
                     // gives 1024, while count="5" stays the string "5". Convert.ToInt64 rounds

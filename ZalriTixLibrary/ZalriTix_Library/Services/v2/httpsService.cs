@@ -109,9 +109,7 @@ namespace ZalriTix_Library.Services.v2
             {
                 // The refresh call sends only the placeholder body. Authentication relies entirely
                 // on the headers added in apiPost.
-                dynamic response = JObject.Parse(apiPost($"/api/{apiVersion}/ag/auth/refresh"));
-
-                return response;
+                return JObject.Parse(apiPost($"/api/{apiVersion}/ag/auth/refresh"));
             }
             catch (HttpException ex)
             {
@@ -176,49 +174,49 @@ namespace ZalriTix_Library.Services.v2
         {
             // The key and patient number go into the path without escaping, so any character that
             // is not valid in a URL path reaches the server unchanged.
-            string method = workspaceKey + "/ag-patients/" + patientNumber + "/entry-node";
+            string entryNodePath = workspaceKey + "/ag-patients/" + patientNumber + "/entry-node";
 
             try
             {
-                return JObject.Parse(apiGet($"/api/{apiVersion}/ag-workspaces/{method}"));
+                return JObject.Parse(apiGet($"/api/{apiVersion}/ag-workspaces/{entryNodePath}"));
             }
             catch (HttpException ex) when (ex.Status == 404)   // 404が返却された場合
             {
                 // Patient details come from the local CSV through the shared reader instance.
                 // LoadFromCsv replaces whatever patient that instance held before.
-                AGCAM40D.Utilities.PatientInfomationReader pc = AGCAM40D.Utilities.PatientInfomationReader.Instance();
-                pc.LoadFromCsv(patientNumber);
+                AGCAM40D.Utilities.PatientInfomationReader patientReader = AGCAM40D.Utilities.PatientInfomationReader.Instance();
+                patientReader.LoadFromCsv(patientNumber);
 
-                var pi = pc.PatientObj;
+                var patient = patientReader.PatientObj;
 
-                var p = new NameValueCollection
+                var patientParams = new NameValueCollection
                 {
-                { "patient_number", pi.Code },
-                { "name", pi.KanjiName },
-                { "name_kana", pi.KanaName },
-                { "gender", pi.Gender },
-                { "birth_date", pi.BirthDay.ToString() }
+                { "patient_number", patient.Code },
+                { "name", patient.KanjiName },
+                { "name_kana", patient.KanaName },
+                { "gender", patient.Gender },
+                { "birth_date", patient.BirthDay.ToString() }
                 };
 
                 // The response from registration is discarded. Only the second GET's result is
                 // returned.
-                createPatient(workspaceKey, p);
+                createPatient(workspaceKey, patientParams);
 
                 // The retry runs inside the catch block. A failure here, in createPatient, or in
                 // the CSV load propagates directly and skips the WebException and Exception
                 // handlers below, so it is not logged by this method.
-                return JObject.Parse(apiGet($"/api/{apiVersion}/ag-workspaces/{method}"));
+                return JObject.Parse(apiGet($"/api/{apiVersion}/ag-workspaces/{entryNodePath}"));
             }
             catch (WebException ex)
             {
                 loggerService.Exception(ex);
-                loggerService.Exception(null, null, "☆【G-Share】getEntryNodeメソッドのWebExceptionでエラーが発生。エンドポイント: /api/" + apiVersion + $"/ag-workspaces/{method}");
+                loggerService.Exception(null, null, "☆【G-Share】getEntryNodeメソッドのWebExceptionでエラーが発生。エンドポイント: /api/" + apiVersion + $"/ag-workspaces/{entryNodePath}");
                 throw ex;
             }
             catch (Exception ex)
             {
                 loggerService.Exception(ex);
-                loggerService.Exception(null, null, "☆【G-Share】getEntryNodeメソッドのExceptionでエラーが発生。エンドポイント: /api/" + apiVersion + $"/ag-workspaces/{method}");
+                loggerService.Exception(null, null, "☆【G-Share】getEntryNodeメソッドのExceptionでエラーが発生。エンドポイント: /api/" + apiVersion + $"/ag-workspaces/{entryNodePath}");
                 throw ex;
             }
         }
@@ -270,24 +268,24 @@ namespace ZalriTix_Library.Services.v2
                 // The CSV is read inside the try block, so a missing or invalid patient record is
                 // logged through the generic Exception handler using the patient-specific endpoint
                 // text.
-                AGCAM40D.Utilities.PatientInfomationReader pc = AGCAM40D.Utilities.PatientInfomationReader.Instance();
-                pc.LoadFromCsv(patientNumber);
+                AGCAM40D.Utilities.PatientInfomationReader patientReader = AGCAM40D.Utilities.PatientInfomationReader.Instance();
+                patientReader.LoadFromCsv(patientNumber);
 
-                var pi = pc.PatientObj;
+                var patient = patientReader.PatientObj;
 
-                var p = new NameValueCollection
+                var patientParams = new NameValueCollection
                 {
-                { "patient_number", pi.Code },
-                { "name", pi.KanjiName },
-                { "name_kana", pi.KanaName },
-                { "gender", pi.Gender },
-                { "birth_date", pi.BirthDay.ToString() }
+                { "patient_number", patient.Code },
+                { "name", patient.KanjiName },
+                { "name_kana", patient.KanaName },
+                { "gender", patient.Gender },
+                { "birth_date", patient.BirthDay.ToString() }
                 };
 
                 // The request is sent as a POST to the collection path, the same call
                 // createPatient makes. The "/{patientNumber}" in the log messages below does not
                 // match the URL actually called.
-                return JObject.Parse(apiPost($"/api/{apiVersion}/ag-workspaces/{workspaceKey}/ag-patients", p));
+                return JObject.Parse(apiPost($"/api/{apiVersion}/ag-workspaces/{workspaceKey}/ag-patients", patientParams));
             }
             catch (HttpException ex)
             {
@@ -395,7 +393,7 @@ namespace ZalriTix_Library.Services.v2
 
                 // The PUT response is not inspected. Success means only that no exception was
                 // thrown.
-                dynamic responsePut = apiPut($"/api/{apiVersion}/nodes/{nodeKey}/thumbnail", requestData);
+                apiPut($"/api/{apiVersion}/nodes/{nodeKey}/thumbnail", requestData);
             }
             catch (HttpException ex)
             {
@@ -520,7 +518,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -592,7 +589,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -660,7 +656,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -718,7 +713,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -782,7 +776,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -840,7 +833,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -900,7 +892,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -958,7 +949,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -1015,7 +1005,6 @@ namespace ZalriTix_Library.Services.v2
             {
                 try
                 {
-                    Encoding encoding = Encoding.GetEncoding("UTF-8");
                     webClient.Encoding = Encoding.UTF8;
                     webClient.Headers.Add("Content-Type", "application/json");
                     webClient.Headers.Add("Accept", "application/json");
@@ -1072,7 +1061,7 @@ namespace ZalriTix_Library.Services.v2
         /// <returns>string</returns>
         private string convertJson(NameValueCollection postData)
         {
-            Dictionary<string, object> d = new Dictionary<string, object>();
+            Dictionary<string, object> convertedPostData = new Dictionary<string, object>();
             // Enumerating a NameValueCollection yields each key once, so Add never sees a
             // duplicate. A key with several values gives the comma-joined string from the indexer.
             foreach (string key in postData)
@@ -1086,22 +1075,22 @@ namespace ZalriTix_Library.Services.v2
                     {
                         // Convert.ToInt64 rounds to even, so "2.5" becomes 2 and "3.5" becomes 4.
                         // A value beyond the Int64 range throws OverflowException.
-                        d.Add(key, Convert.ToInt64(number));
+                        convertedPostData.Add(key, Convert.ToInt64(number));
                     }
                     else
                     {
-                        d.Add(key, postData[key]);
+                        convertedPostData.Add(key, postData[key]);
                     }
                 }
                 else
                 {
                     // A null value, such as one from a key added with no value, is serialized as
                     // JSON null.
-                    d.Add(key, postData[key]);
+                    convertedPostData.Add(key, postData[key]);
                 }
             }
 
-            return JsonConvert.SerializeObject(d, Newtonsoft.Json.Formatting.Indented);
+            return JsonConvert.SerializeObject(convertedPostData, Newtonsoft.Json.Formatting.Indented);
         }
 
         /// <summary>

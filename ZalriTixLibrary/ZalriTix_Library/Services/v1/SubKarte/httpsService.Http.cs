@@ -48,7 +48,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -77,29 +76,29 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                     // The WebException is wrapped so that it alone decides whether the failure
                     // counts as permanent or temporary, and when it happened. The wrapper is what
                     // the caller receives.
-                    HttpException HttpException = new HttpException(e);
+                    HttpException err = new HttpException(e);
                     // A permanent failure always wins. It sets the permanent flag, clears the
                     // temporary one and records the time.
-                    if (HttpException.PermanentFailureOccurred)
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
                     // A temporary failure is recorded only while no permanent failure is flagged.
                     // Because the permanent flag is static, one from any earlier call also blocks
                     // this, and the stored time then stays at the permanent failure. The
                     // non-short-circuit & has no effect here, since both sides are plain reads.
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
                     // The wrapper is always thrown after the flags are updated. A caller that
                     // catches it can read the flags and already see this failure.
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -121,7 +120,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -145,21 +143,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -181,7 +179,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -202,21 +199,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -238,7 +235,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -259,21 +255,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -294,7 +290,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -316,21 +311,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -348,7 +343,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -369,21 +363,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -401,7 +395,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -422,21 +415,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -457,7 +450,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -478,21 +470,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -514,7 +506,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -535,21 +526,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -567,7 +558,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -588,21 +578,21 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
-                    throw HttpException;
+                    throw err;
                 }
                 catch (Exception e)
                 {
@@ -623,7 +613,6 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             {
                 try
                 {
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = System.Text.Encoding.UTF8;
                     //jsonで処理するよう設定
                     wc.Headers.Add("Content-Type", "application/json");
@@ -646,24 +635,24 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 }
                 catch (WebException e)
                 {
-                    HttpException HttpException = new HttpException(e);
-                    if (HttpException.PermanentFailureOccurred)
+                    HttpException err = new HttpException(e);
+                    if (err.PermanentFailureOccurred)
                     {
-                        permanentFailureOccurred = HttpException.PermanentFailureOccurred;
+                        permanentFailureOccurred = err.PermanentFailureOccurred;
                         temporaryFailureOccurred = false;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
 
-                    if (HttpException.TemporaryFailureOccurred & !permanentFailureOccurred)
+                    if (err.TemporaryFailureOccurred & !permanentFailureOccurred)
                     {
                         permanentFailureOccurred = false;
-                        temporaryFailureOccurred = HttpException.TemporaryFailureOccurred;
-                        OccurrenceDateTime = HttpException.OccurrenceDateTime;
+                        temporaryFailureOccurred = err.TemporaryFailureOccurred;
+                        OccurrenceDateTime = err.OccurrenceDateTime;
                     }
                     // This exception is not caught by the catch below, because sibling catch
                     // clauses do not catch each other's throws. HTTP and connection failures
                     // therefore reach the caller as an exception, after the flags are updated.
-                    throw HttpException;
+                    throw err;
 
                 }
                 catch (Exception)
@@ -684,10 +673,9 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             var jsonData = new Dictionary<string, dynamic>();
             foreach (string key in postData)
             {
-                double target;
                 // The value is parsed with the current culture only to decide whether it is
                 // numeric. A value that fails to parse is sent unchanged as a string.
-                if (double.TryParse(postData[key], out target))
+                if (double.TryParse(postData[key], out double number))
                 {
                     // Only numeric values whose key contains "size" (case-sensitive) are sent as
                     // JSON integers. Convert.ToInt64 rounds half to even: "12.5" becomes 12 and
@@ -695,7 +683,7 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                     // string with its leading zeros kept.
                     if (key.Contains("size"))
                     {
-                        jsonData.Add(key, Convert.ToInt64(target));
+                        jsonData.Add(key, Convert.ToInt64(number));
                     }
                     else
                     {
@@ -720,7 +708,7 @@ namespace ZalriTix_Library.Services.v1.SubKarte
             int result = 0;
             if (!string.IsNullOrWhiteSpace(input))
             {
-                return (bool)int.TryParse(input, out result);
+                return int.TryParse(input, out result);
             }
             else
             {

@@ -26,33 +26,33 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 var sendValue = new NameValueCollection { { "name", fileName }, { "thumbnail_name", thumbnailFileName }, { "path", filePath } };
                 // The response supplies the temporary S3 credentials, the bucket, both object keys
                 // and the karte public_id used below.
-                dynamic karte = JObject.Parse(apiPost("/api/" + apiVersion + "/" + Properties.Settings.Default.subKarteOrganizationPublicId + "/patients/" + karteNumber + "/kartes", sendValue));
+                dynamic response = JObject.Parse(apiPost("/api/" + apiVersion + "/" + Properties.Settings.Default.subKarteOrganizationPublicId + "/patients/" + karteNumber + "/kartes", sendValue));
 
                 // S3にアップロード
-                uploadS3(karte.s3_config.data.access_key_id.ToString(),
-                            karte.s3_config.data.secret_access_key.ToString(),
-                            karte.s3_config.data.session_token.ToString(),
-                            karte.s3_config.data.bucket.ToString(),
+                uploadS3(response.s3_config.data.access_key_id.ToString(),
+                            response.s3_config.data.secret_access_key.ToString(),
+                            response.s3_config.data.session_token.ToString(),
+                            response.s3_config.data.bucket.ToString(),
                             filePath,
-                            karte.karte.data.s3_object_key.ToString());
+                            response.karte.data.s3_object_key.ToString());
                 // The thumbnail is uploaded only after the main file succeeds. If the first upload
                 // throws, nothing is reported to the server.
-                uploadS3(karte.s3_config.data.access_key_id.ToString(),
-                            karte.s3_config.data.secret_access_key.ToString(),
-                            karte.s3_config.data.session_token.ToString(),
-                            karte.s3_config.data.bucket.ToString(),
+                uploadS3(response.s3_config.data.access_key_id.ToString(),
+                            response.s3_config.data.secret_access_key.ToString(),
+                            response.s3_config.data.session_token.ToString(),
+                            response.s3_config.data.bucket.ToString(),
                             thumbnailFilePath,
-                            karte.karte.data.thumbnail_s3_object_key.ToString());
+                            response.karte.data.thumbnail_s3_object_key.ToString());
 
                 NameValueCollection data = new NameValueCollection();
                 // S3のオブジェクトキー
-                data.Add("s3_object_key", karte.karte.data.s3_object_key.ToString());
-                data.Add("thumbnail_s3_object_key", karte.karte.data.thumbnail_s3_object_key.ToString());
+                data.Add("s3_object_key", response.karte.data.s3_object_key.ToString());
+                data.Add("thumbnail_s3_object_key", response.karte.data.thumbnail_s3_object_key.ToString());
                 // 最終更新日時
                 data.Add("last_updated_at", DateTime.Now.ToString());
 
                 // The server is told the keys only after both uploads have finished.
-                apiPatch(string.Format("/api/{0}/{1}/patients/{2}/kartes/{3}/file", apiVersion, Properties.Settings.Default.subKarteOrganizationPublicId, karteNumber, karte.karte.data.public_id), data);
+                apiPatch(string.Format("/api/{0}/{1}/patients/{2}/kartes/{3}/file", apiVersion, Properties.Settings.Default.subKarteOrganizationPublicId, karteNumber, response.karte.data.public_id), data);
                 return true;
             }
             catch (HttpException ex)

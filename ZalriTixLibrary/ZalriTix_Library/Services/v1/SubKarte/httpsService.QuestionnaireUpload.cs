@@ -30,7 +30,7 @@ namespace ZalriTix_Library.Services.v1.SubKarte
         {
             try
             {
-                var para = new NameValueCollection
+                var requestData = new NameValueCollection
                 {
                     { "name", fileName },
                     { "thumbnail_name", thumbnailFileName },
@@ -41,7 +41,7 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 // credentials, bucket and both object keys used below.
                 dynamic result = JObject.Parse(apiPost(
                     "/api/" + apiVersion + "/" + Settings.Default.subKarteOrganizationPublicId + "/patients/" + karteNumber + "/questionnaires",
-                    para)
+                    requestData)
                     );
 
                 dynamic s3_config = result.data.s3_config;
@@ -100,12 +100,12 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 // Rethrowing with "throw ex" resets the stack trace to this line.
                 throw ex;
             }
-            catch (WebException iwex)
+            catch (WebException ex)
             {
-                loggerService.Exception(iwex);
+                loggerService.Exception(ex);
                 loggerService.Exception(null, null, "☆【e-Record】uploadQuestionnairesFileメソッドのWebExceptionでエラーが発生。");
 
-                throw iwex;
+                throw ex;
             }
             catch(Exception ex)
             {

@@ -35,18 +35,17 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 /// S3 サムネイルファイルコピー
                 uploadS3((string)res.data.s3_config.access_key_id.ToString(), (string)res.data.s3_config.secret_access_key.ToString(), (string)res.data.s3_config.session_token.ToString(), (string)res.data.s3_config.bucket.ToString(), thumbnailFilePath, (string)res.data.scan.thumbnail_s3_object_key.ToString());
 
-                var params1 = new NameValueCollection();
-                params1.Add("s3_object_key", res.data.scan.s3_object_key.ToString());
-                params1.Add("thumbnail_s3_object_key", res.data.scan.thumbnail_s3_object_key.ToString());
+                var patch = new NameValueCollection();
+                patch.Add("s3_object_key", res.data.scan.s3_object_key.ToString());
+                patch.Add("thumbnail_s3_object_key", res.data.scan.thumbnail_s3_object_key.ToString());
                 // DateTime.Now.ToString() uses the machine's local time zone and current culture
                 // format.
-                params1.Add("last_updated_at", System.DateTime.Now.ToString());
+                patch.Add("last_updated_at", System.DateTime.Now.ToString());
 
-                var param = params1;
                 // The scan is addressed by the public_id returned at registration, so this must
                 // follow the POST and both S3 copies.
-                string actionName = string.Format("/api/{0}/{1}/patients/{2}/scans/{3}/file", new object[] { apiVersion, Properties.Settings.Default.subKarteOrganizationPublicId, karteNumber, res.data.scan.public_id });
-                apiPatch(actionName, param);
+                string apiUrn = string.Format("/api/{0}/{1}/patients/{2}/scans/{3}/file", new object[] { apiVersion, Properties.Settings.Default.subKarteOrganizationPublicId, karteNumber, res.data.scan.public_id });
+                apiPatch(apiUrn, patch);
 
                 return true;
             }
@@ -75,11 +74,11 @@ namespace ZalriTix_Library.Services.v1.SubKarte
                 loggerService.Exception(null, null, "☆【e-Record】uploadScanFileメソッドのWebExceptionでエラーが発生。");
                 throw ex;
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
-                loggerService.Exception(exx);
+                loggerService.Exception(ex);
                 loggerService.Exception(null, null, "☆【e-Record】uploadScanFileメソッドのExceptionでエラーが発生。");
-                throw exx;
+                throw ex;
             }
             finally
             {

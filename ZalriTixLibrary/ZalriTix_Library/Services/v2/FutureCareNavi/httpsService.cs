@@ -244,17 +244,17 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
         /// <returns></returns>
         public bool updatePatient(string organizationKey, string patientNumber)
         {
-            var pr = AGCAM40D.Utilities.PatientInfomationReader.Instance();
-            pr.LoadFromCsv(patientNumber);   //患者番号から姓名カナ生年月日・性別を取得
-            var p = pr.PatientObj;
+            var patientReader = AGCAM40D.Utilities.PatientInfomationReader.Instance();
+            patientReader.LoadFromCsv(patientNumber);   //患者番号から姓名カナ生年月日・性別を取得
+            var patient = patientReader.PatientObj;
             // Passes through convertJson. None of these keys contains "size", so numeric-looking
             // values such as a code of "00123" are sent as strings, with the leading zeros kept.
             NameValueCollection postParams = new NameValueCollection() {
-                {"patient_code", p.Code},
-                {"name", p.KanjiName},
-                {"name_kana", p.KanaName},
-                {"gender", p.Gender},
-                { "birthday", p.BirthDay.ToString() }
+                {"patient_code", patient.Code},
+                {"name", patient.KanjiName},
+                {"name_kana", patient.KanaName},
+                {"gender", patient.Gender},
+                { "birthday", patient.BirthDay.ToString() }
             };
             try
             {
@@ -290,8 +290,7 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
         {
             try
             {
-                JObject responseData = JObject.Parse(apiGet("/api/" + apiVersion + "/organizations/" + organizationKey + "/ag_file_outboxes"));
-                return responseData["ag_files"];
+                return JObject.Parse(apiGet("/api/" + apiVersion + "/organizations/" + organizationKey + "/ag_file_outboxes"))["ag_files"];
             }
             catch (ZalriTix_Library.Errors.HttpException ex)
             {
@@ -370,7 +369,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -439,7 +437,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -510,7 +507,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -576,7 +572,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -642,7 +637,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -712,7 +706,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -778,7 +771,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -844,7 +836,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -910,7 +901,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -973,7 +963,6 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
                 try
                 {
                     //送受信のエンコード(UTF-8)を指定します。
-                    Encoding.GetEncoding("UTF-8");
                     wc.Encoding = Encoding.UTF8;
 
                     //ヘッダー情報を追加します。
@@ -1035,14 +1024,13 @@ namespace ZalriTix_Library.Services.v2.FutureCareNavi
             Dictionary<string, object> convertPostData = new Dictionary<string, object>();
             foreach (string key in postData)
             {
-                double tmp;
-                if (double.TryParse(postData[key], out tmp))
+                if (double.TryParse(postData[key], out double number))
                 {
                     if (key.Contains("size"))
                     {
                         // Convert.ToInt64 rounds the double to the nearest integer, with halves
                         // going to the even neighbour. So "10.5" becomes 10 and "11.5" becomes 12.
-                        convertPostData.Add(key, Convert.ToInt64(tmp));
+                        convertPostData.Add(key, Convert.ToInt64(number));
                     }
                     else
                     {
