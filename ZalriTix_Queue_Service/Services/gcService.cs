@@ -64,8 +64,7 @@ namespace ZalriTix_Queue_Service.Services
                 outputText.Invoke(new Action<string>(setText), "gcスレッドスタート");
             }
 
-            double interval = ZalriTix_Library.Properties.Settings1.Default.garbage_collector_timer_interval;
-            execTimer.Interval = interval; 
+            execTimer.Interval = ZalriTix_Library.Properties.Settings1.Default.garbage_collector_timer_interval;
             execTimer.Elapsed += new ElapsedEventHandler(timer1_Tick);
             execTimer.AutoReset = true;
             execTimer.Enabled = true;
@@ -94,45 +93,45 @@ namespace ZalriTix_Queue_Service.Services
 
         private static void execGc()
         {
-            var KV = QueueManagement.EndQueueItems().ToList();
-            foreach (var e in KV)
+            var endItems = QueueManagement.EndQueueItems().ToList();
+            foreach (var entry in endItems)
             {
-                outputView?.Invoke(new Action<string, string, QueueItem>(setView), Path.GetFileName(e.Value.NewFullPath), "", QueueManagement.getItem(e.Key));
+                outputView?.Invoke(new Action<string, string, QueueItem>(setView), Path.GetFileName(entry.Value.NewFullPath), "", QueueManagement.getItem(entry.Key));
 
                 try
                 {
-                    QueueManagement.RemoveQueue(e.Key);
+                    QueueManagement.RemoveQueue(entry.Key);
 
                     string msg = "";
-                    if (e.Value.ExecType == structures.queueType.Create)
+                    if (entry.Value.ExecType == structures.queueType.Create)
                     {
                         msg = "作成";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Update)
+                    if (entry.Value.ExecType == structures.queueType.Update)
                     {
                         msg = "更新";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Move)
+                    if (entry.Value.ExecType == structures.queueType.Move)
                     {
                         msg = "移動";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Rename)
+                    if (entry.Value.ExecType == structures.queueType.Rename)
                     {
                         msg = "名前変更";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Delete)
+                    if (entry.Value.ExecType == structures.queueType.Delete)
                     {
                         msg = "削除";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
                 }
                 catch (Exception ex)
@@ -141,13 +140,13 @@ namespace ZalriTix_Queue_Service.Services
                 }
             }
             //PDFとかの時間切れ、タイムスタンプがなかったりするorファイルがない。
-            var KV2 = QueueManagement.ExecTimeoutQueueItems().ToList();
-            foreach (var e in KV2)
+            var timedOutItems = QueueManagement.ExecTimeoutQueueItems().ToList();
+            foreach (var entry in timedOutItems)
             {
                 try
                 {
-                    loggerService.Exception(null, e.Value.NewFullPath, $"所定回以上リトライしましたがアップロード条件がそろわなかったためキューから削除します。");
-                    QueueManagement.RemoveQueue(e.Key);
+                    loggerService.Exception(null, entry.Value.NewFullPath, "所定回以上リトライしましたがアップロード条件がそろわなかったためキューから削除します。");
+                    QueueManagement.RemoveQueue(entry.Key);
                 }
                 catch (Exception)
                 {
@@ -157,45 +156,45 @@ namespace ZalriTix_Queue_Service.Services
         }
         private static void execFutureCareGc()
         {
-            var KV = ZalriTix_Library.Models.FutureCareNavi.QueueManagement.EndQueueItems().ToList();
-            foreach (var e in KV)
+            var endItems = ZalriTix_Library.Models.FutureCareNavi.QueueManagement.EndQueueItems().ToList();
+            foreach (var entry in endItems)
             {
 
-                outputView?.Invoke(new Action<string, string, ZalriTix_Library.Models.FutureCareNavi.QueueItem>(setView), Path.GetFileName(e.Value.NewFullPath), "", ZalriTix_Library.Models.FutureCareNavi.QueueManagement.getItem(e.Key));
+                outputView?.Invoke(new Action<string, string, ZalriTix_Library.Models.FutureCareNavi.QueueItem>(setView), Path.GetFileName(entry.Value.NewFullPath), "", ZalriTix_Library.Models.FutureCareNavi.QueueManagement.getItem(entry.Key));
                 try
                 {
-                    ZalriTix_Library.Models.FutureCareNavi.QueueManagement.RemoveQueue(e.Key);
+                    ZalriTix_Library.Models.FutureCareNavi.QueueManagement.RemoveQueue(entry.Key);
 
                     string msg = "";
-                    if (e.Value.ExecType == structures.queueType.Create)
+                    if (entry.Value.ExecType == structures.queueType.Create)
                     {
                         msg = "作成";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Update)
+                    if (entry.Value.ExecType == structures.queueType.Update)
                     {
                         msg = "更新";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Move)
+                    if (entry.Value.ExecType == structures.queueType.Move)
                     {
                         msg = "移動";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Rename)
+                    if (entry.Value.ExecType == structures.queueType.Rename)
                     {
                         msg = "名前変更";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Delete)
+                    if (entry.Value.ExecType == structures.queueType.Delete)
                     {
                         msg = "削除";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
                 }
                 catch (Exception ex)
@@ -207,45 +206,45 @@ namespace ZalriTix_Queue_Service.Services
 
         private static void execSubKarteGc()
         {
-            var KV = ZalriTix_Library.Models.SubKarte.QueueManagement.EndQueueItems().ToList();
-            foreach (var e in KV)
+            var endItems = ZalriTix_Library.Models.SubKarte.QueueManagement.EndQueueItems().ToList();
+            foreach (var entry in endItems)
             {
 
-                outputView?.Invoke(new Action<string, string, ZalriTix_Library.Models.SubKarte.QueueItem>(setView), Path.GetFileName(e.Value.NewFullPath), "", ZalriTix_Library.Models.SubKarte.QueueManagement.getItem(e.Key));
+                outputView?.Invoke(new Action<string, string, ZalriTix_Library.Models.SubKarte.QueueItem>(setView), Path.GetFileName(entry.Value.NewFullPath), "", ZalriTix_Library.Models.SubKarte.QueueManagement.getItem(entry.Key));
                 try
                 {
-                    ZalriTix_Library.Models.SubKarte.QueueManagement.RemoveQueue(e.Key);
+                    ZalriTix_Library.Models.SubKarte.QueueManagement.RemoveQueue(entry.Key);
 
                     string msg = "";
-                    if (e.Value.ExecType == structures.queueType.Create)
+                    if (entry.Value.ExecType == structures.queueType.Create)
                     {
                         msg = "作成";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Update)
+                    if (entry.Value.ExecType == structures.queueType.Update)
                     {
                         msg = "更新";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Move)
+                    if (entry.Value.ExecType == structures.queueType.Move)
                     {
                         msg = "移動";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Rename)
+                    if (entry.Value.ExecType == structures.queueType.Rename)
                     {
                         msg = "名前変更";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Delete)
+                    if (entry.Value.ExecType == structures.queueType.Delete)
                     {
                         msg = "削除";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
                 }
                 catch (Exception ex)
@@ -257,43 +256,43 @@ namespace ZalriTix_Queue_Service.Services
 
         private static void execGcEnd()
         {
-            var KV = QueueManagement.SuccessQueueItems().ToList();
-            foreach (var e in KV)
+            var successItems = QueueManagement.SuccessQueueItems().ToList();
+            foreach (var entry in successItems)
             {
                 try
                 {
-                    QueueManagement.RemoveQueue(e.Key);
+                    QueueManagement.RemoveQueue(entry.Key);
 
                     string msg = "";
-                    if (e.Value.ExecType == structures.queueType.Create)
+                    if (entry.Value.ExecType == structures.queueType.Create)
                     {
                         msg = "作成";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Update)
+                    if (entry.Value.ExecType == structures.queueType.Update)
                     {
                         msg = "更新";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Move)
+                    if (entry.Value.ExecType == structures.queueType.Move)
                     {
                         msg = "移動";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Rename)
+                    if (entry.Value.ExecType == structures.queueType.Rename)
                     {
                         msg = "名前変更";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Delete)
+                    if (entry.Value.ExecType == structures.queueType.Delete)
                     {
                         msg = "削除";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
                 }
                 catch (Exception ex)
@@ -304,43 +303,43 @@ namespace ZalriTix_Queue_Service.Services
         }
         private static void execFutureCareGcEnd()
         {
-            var KV = ZalriTix_Library.Models.FutureCareNavi.QueueManagement.SuccessQueueItems().ToList();
-            foreach (var e in KV)
+            var successItems = ZalriTix_Library.Models.FutureCareNavi.QueueManagement.SuccessQueueItems().ToList();
+            foreach (var entry in successItems)
             {
                 try
                 {
-                    ZalriTix_Library.Models.FutureCareNavi.QueueManagement.RemoveQueue(e.Key);
+                    ZalriTix_Library.Models.FutureCareNavi.QueueManagement.RemoveQueue(entry.Key);
 
                     string msg = "";
-                    if (e.Value.ExecType == structures.queueType.Create)
+                    if (entry.Value.ExecType == structures.queueType.Create)
                     {
                         msg = "作成";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Update)
+                    if (entry.Value.ExecType == structures.queueType.Update)
                     {
                         msg = "更新";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Move)
+                    if (entry.Value.ExecType == structures.queueType.Move)
                     {
                         msg = "移動";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Rename)
+                    if (entry.Value.ExecType == structures.queueType.Rename)
                     {
                         msg = "名前変更";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Delete)
+                    if (entry.Value.ExecType == structures.queueType.Delete)
                     {
                         msg = "削除";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
                 }
                 catch (Exception ex)
@@ -351,43 +350,43 @@ namespace ZalriTix_Queue_Service.Services
         }
         private static void execSubKarteGcEnd()
         {
-            var KV = ZalriTix_Library.Models.SubKarte.QueueManagement.SuccessQueueItems().ToList();
-            foreach (var e in KV)
+            var successItems = ZalriTix_Library.Models.SubKarte.QueueManagement.SuccessQueueItems().ToList();
+            foreach (var entry in successItems)
             {
                 try
                 {
-                    ZalriTix_Library.Models.SubKarte.QueueManagement.RemoveQueue(e.Key);
+                    ZalriTix_Library.Models.SubKarte.QueueManagement.RemoveQueue(entry.Key);
 
                     string msg = "";
-                    if (e.Value.ExecType == structures.queueType.Create)
+                    if (entry.Value.ExecType == structures.queueType.Create)
                     {
                         msg = "作成";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Update)
+                    if (entry.Value.ExecType == structures.queueType.Update)
                     {
                         msg = "更新";
-                        loggerService.Log(msg + ":" + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Move)
+                    if (entry.Value.ExecType == structures.queueType.Move)
                     {
                         msg = "移動";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Rename)
+                    if (entry.Value.ExecType == structures.queueType.Rename)
                     {
                         msg = "名前変更";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath + " → " + e.Value.NewFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath + " → " + entry.Value.NewFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
-                    if (e.Value.ExecType == structures.queueType.Delete)
+                    if (entry.Value.ExecType == structures.queueType.Delete)
                     {
                         msg = "削除";
-                        loggerService.Log(msg + ":" + e.Value.OldFullPath);
-                        loggerService.Log($"{msg}時刻:{e.Value.CreateQueueDateTime}");
+                        loggerService.Log(msg + ":" + entry.Value.OldFullPath);
+                        loggerService.Log($"{msg}時刻:{entry.Value.CreateQueueDateTime}");
                     }
                 }
                 catch (Exception ex)

@@ -27,7 +27,7 @@ namespace ZalriTix_Queue_Service.Services
                 // The region is fixed, so every upload goes to APNortheast1 whatever bucket is
                 // named.
                 using (var client = new AmazonS3Client(accessKey, secretKey, Amazon.RegionEndpoint.APNortheast1))
-                using (var utility = new TransferUtility((IAmazonS3)client))
+                using (var utility = new TransferUtility(client))
                 {
                     utility.Upload(filePath, bucketName, keyName);
                 }

@@ -112,9 +112,9 @@ namespace ZalriTix_Library.Models
                     if (value != "")
                     {
                         this.fullPath = value;
-                        System.IO.FileInfo oFile = new System.IO.FileInfo(this.fullPath);
-                        this.path = oFile.Directory.FullName;
-                        this.name = oFile.Name;
+                        System.IO.FileInfo fileInfo = new System.IO.FileInfo(this.fullPath);
+                        this.path = fileInfo.Directory.FullName;
+                        this.name = fileInfo.Name;
                         this.UpdateQueueDateTime = DateTime.Now;
                         // Path changes stamp the update and parameter-change times with the same
                         // instant.
@@ -138,9 +138,9 @@ namespace ZalriTix_Library.Models
                     if (value != "")
                     {
                         this.oldFullPath = value;
-                        System.IO.FileInfo oFile = new System.IO.FileInfo(this.oldFullPath);
-                        this.oldPath = oFile.Directory.FullName;
-                        this.oldName = oFile.Name;
+                        System.IO.FileInfo fileInfo = new System.IO.FileInfo(this.oldFullPath);
+                        this.oldPath = fileInfo.Directory.FullName;
+                        this.oldName = fileInfo.Name;
                         this.UpdateQueueDateTime = DateTime.Now;
                         this.ParamChangeQueueDateTime = this.UpdateQueueDateTime;
                     }
@@ -174,7 +174,7 @@ namespace ZalriTix_Library.Models
         {
             get
             {
-                bool bResult = false;
+                bool expired = false;
 
                 // When the permanent fail flag is set, the item is always expired and the retry
                 // start is left untouched.
@@ -189,7 +189,7 @@ namespace ZalriTix_Library.Models
                         // start; the next FAILED then starts a new window from that time.
                         if (this.retryStartDateTime.AddMinutes(Settings1.Default.queue_retry_expire_interval_minutes) < DateTime.Now)
                         {
-                            bResult = true;
+                            expired = true;
 
                             //重要。連続でFALIEDに更新されてほしくない。初期化して5分待って再度FAILED状態になったらタイムアウトに設定してほしい
                             this.retryStartDateTime = new DateTime();
@@ -199,7 +199,7 @@ namespace ZalriTix_Library.Models
                     {
                         // Any status other than FAILED always counts as expired and also clears
                         // the retry start, so a later failure opens a new window.
-                        bResult = true;
+                        expired = true;
 
                         //重要。連続でFALIEDに更新されてほしくない。初期化して5分待って再度FAILED状態になったらタイムアウトに設定してほしい
                         this.retryStartDateTime = new DateTime();
@@ -207,10 +207,10 @@ namespace ZalriTix_Library.Models
                 }
                 else
                 {
-                    bResult = true;
+                    expired = true;
                 }
 
-                return bResult;
+                return expired;
             }
             // Assigned values are discarded; the setter exists only so the property can be
             // written, and the value is always computed on read.

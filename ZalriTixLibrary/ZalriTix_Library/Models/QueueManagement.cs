@@ -26,7 +26,7 @@ namespace ZalriTix_Library.Models
 
                 try
                 {
-                    Dictionary<string, QueueItem> queue_items = null;
+                    Dictionary<string, QueueItem> queueItemsCopy = null;
                     bool copied = false;
                     do
                     {
@@ -36,7 +36,7 @@ namespace ZalriTix_Library.Models
                             // the dictionary mid-copy.
                             lock (queueLock)
                             {
-                                queue_items = new Dictionary<string, QueueItem>(QueueItems);
+                                queueItemsCopy = new Dictionary<string, QueueItem>(QueueItems);
                             }
                             copied = true;
                         }
@@ -57,7 +57,7 @@ namespace ZalriTix_Library.Models
 
                     // The filter runs lazily over the private copy, so later changes to QueueItems
                     // do not affect it.
-                    return queue_items.Where(item => item.Value.AppType == Enums.structures.appType.AG_NEXUS);
+                    return queueItemsCopy.Where(item => item.Value.AppType == Enums.structures.appType.AG_NEXUS);
                 }
                 catch (Exception ex)
                 {
@@ -84,21 +84,21 @@ namespace ZalriTix_Library.Models
                 reEntrantChange(oldFullPath + "\\" + newChildDir.Name, newChildDir.FullName, queue_type);
 
                 // 処理中のファイルは処理停止
-                foreach (KeyValuePair<string, QueueItem> qI in NonSuccessQueueItems(newChildDir.FullName.Replace(newFullPath, oldFullPath)).ToList())
+                foreach (KeyValuePair<string, QueueItem> queueItem in NonSuccessQueueItems(newChildDir.FullName.Replace(newFullPath, oldFullPath)).ToList())
                 {
                     // Only the first matching item is touched. Both branches break after it: an
                     // upload is dropped, any other kind gets its status back.
-                    QueueItem item = getItem(qI.Key);
+                    QueueItem item = getItem(queueItem.Key);
 
-                    Enums.structures.executeStatus buf = item.ExecutingStatus;
+                    Enums.structures.executeStatus status = item.ExecutingStatus;
                     item.ExecutingStatus = Enums.structures.executeStatus.Cancel;
                     if (item.ExecType != Enums.structures.queueType.Upload)
                     {
-                        item.ExecutingStatus = buf;
+                        item.ExecutingStatus = status;
                         break;
                     }
 
-                    RemoveQueue(qI.Key);
+                    RemoveQueue(queueItem.Key);
                     break;
                 }
             }
@@ -107,33 +107,33 @@ namespace ZalriTix_Library.Models
             {
 
                 // Reads the file's recorded name under the old directory.
-                string oldFile = oldFullPath + "\\" + newFile;
+                string oldFilePath = oldFullPath + "\\" + newFile;
 
-                string newFile1 = newFullPath + "\\" + newFile;
+                string newFilePath = newFullPath + "\\" + newFile;
                 // The file may have been moved or deleted since the listing was taken. In that
                 // case it is skipped.
-                if (!File.Exists(newFile1))
+                if (!File.Exists(newFilePath))
                 {
                     continue;
                 }
 
-                foreach (KeyValuePair<string, QueueItem> qI in NonSuccessQueueItems(oldFile).ToList())
+                foreach (KeyValuePair<string, QueueItem> queueItem in NonSuccessQueueItems(oldFilePath).ToList())
                 {
-                    QueueItem item = getItem(qI.Key);
+                    QueueItem item = getItem(queueItem.Key);
 
                     // The status is held at Cancel while the path is rewritten, then restored.
                     // Other readers therefore see Cancel instead of an item that is mid-move.
-                    Enums.structures.executeStatus buf = item.ExecutingStatus;
+                    Enums.structures.executeStatus status = item.ExecutingStatus;
                     item.ExecutingStatus = Enums.structures.executeStatus.Cancel;
 
                     if (item.ExecType == Enums.structures.queueType.Upload)
                     {
                         // Only uploads follow the file to its new location. Other kinds keep their
                         // path.
-                        item.NewFullPath = newFile1;
+                        item.NewFullPath = newFilePath;
                     }
 
-                    item.ExecutingStatus = buf;
+                    item.ExecutingStatus = status;
                     break;
                 }
             }
@@ -188,36 +188,36 @@ namespace ZalriTix_Library.Models
                 }
 
 
-                QueueItem qI_e = null;
-                FileInfo fI = new FileInfo(fullPath);
+                QueueItem existingItem = null;
+                FileInfo fileInfo = new FileInfo(fullPath);
 
                 // Any item for this path that has not yet succeeded counts as a duplicate, so the
                 // file is not queued twice.
-                foreach (KeyValuePair<string, QueueItem> qI in NonSuccessQueueItems(fullPath).ToList())
+                foreach (KeyValuePair<string, QueueItem> queueItem in NonSuccessQueueItems(fullPath).ToList())
                 {
-                    qI_e = getItem(qI.Key);
+                    existingItem = getItem(queueItem.Key);
                 }
 
-                if (qI_e != null)
+                if (existingItem != null)
                 {
                     return null;
                 }
 
-                if (asUtilityService.isTodayKanCsv(fI.Name))
+                if (asUtilityService.isTodayKanCsv(fileInfo.Name))
                 {
-                    var item = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fI.FullName, AppType = Enums.structures.appType.AG_NEXUS };
+                    var item = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fileInfo.FullName, AppType = Enums.structures.appType.AG_NEXUS };
                     lock (queueLock)
                     {
                         QueueItems.Add(item.GUID, item);
                     }
                     return item;
                 }
-                else if (fI.Extension.ToLower() == ".csv")
+                else if (fileInfo.Extension.ToLower() == ".csv")
                 {
                     // A CSV is queued only if its file name contains the patient id.
-                    if (fI.Name.Contains(patientId))
+                    if (fileInfo.Name.Contains(patientId))
                     {
-                        var item = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fI.FullName, AppType = Enums.structures.appType.AG_NEXUS };
+                        var item = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fileInfo.FullName, AppType = Enums.structures.appType.AG_NEXUS };
                         lock (queueLock)
                         {
                             QueueItems.Add(item.GUID, item);
@@ -232,7 +232,7 @@ namespace ZalriTix_Library.Models
                     return processFile(fullPath);
                 }
 
-                return qI_e;
+                return existingItem;
             }
             catch (Exception ex)
             {
@@ -252,7 +252,7 @@ namespace ZalriTix_Library.Models
             try
             {
                 string patientId = asUtilityService.getPatientId(fullPath);
-                FileInfo fI = new FileInfo(fullPath);
+                FileInfo fileInfo = new FileInfo(fullPath);
 
                 if (patientId == null)
                 {
@@ -527,28 +527,28 @@ namespace ZalriTix_Library.Models
 
             if (File.Exists("QueueItems.json"))
             {
-                string queueitems_json = File.ReadAllText("QueueItems.json");
-                if (!queueitems_json.Equals(""))
+                string json = File.ReadAllText("QueueItems.json");
+                if (!json.Equals(""))
                 {
                     try
                     {
                         // Parsing with JObject first rejects malformed JSON before the queue is
                         // replaced.
-                        JObject oModel = JObject.Parse(queueitems_json);
-                        QueueItems = JsonSerializer.Deserialize<Dictionary<string, QueueItem>>(queueitems_json);
+                        JObject.Parse(json);
+                        QueueItems = JsonSerializer.Deserialize<Dictionary<string, QueueItem>>(json);
 
                         // 読込時は転送中は複数起動を避けるため待機中へ戻して起動時に転送する
-                        foreach (KeyValuePair<string, QueueItem> qI in UploadingQueueItems().ToList())
+                        foreach (KeyValuePair<string, QueueItem> queueItem in UploadingQueueItems().ToList())
                         {
-                            QueueItem oItem = getItem(qI.Key);
-                            oItem.ExecutingStatus = Enums.structures.executeStatus.NoExec;
+                            QueueItem item = getItem(queueItem.Key);
+                            item.ExecutingStatus = Enums.structures.executeStatus.NoExec;
                         }
                         // Failed items also go back to waiting, so they are retried after a
                         // restart.
-                        foreach (KeyValuePair<string, QueueItem> qI in FailureQueueItems().ToList())
+                        foreach (KeyValuePair<string, QueueItem> queueItem in FailureQueueItems().ToList())
                         {
-                            QueueItem oItem = getItem(qI.Key);
-                            oItem.ExecutingStatus = Enums.structures.executeStatus.NoExec;
+                            QueueItem item = getItem(queueItem.Key);
+                            item.ExecutingStatus = Enums.structures.executeStatus.NoExec;
                         }
 
                     }
@@ -569,12 +569,12 @@ namespace ZalriTix_Library.Models
         /// </summary>
         public static void saveQueueManagement()
         {
-            string queueitems_json;
+            string json;
             lock (queueLock)
             {
-                queueitems_json = JsonSerializer.Serialize(QueueItems);
+                json = JsonSerializer.Serialize(QueueItems);
             }
-            File.WriteAllText("QueueItems.json", queueitems_json);
+            File.WriteAllText("QueueItems.json", json);
         }
 
         public static void replaceEntryQueuePath(string oldPath, string newPath)
@@ -586,16 +586,16 @@ namespace ZalriTix_Library.Models
             {
                 entries = QueueItems.ToList();
             }
-            foreach (KeyValuePair<string, QueueItem> qI in entries)
+            foreach (KeyValuePair<string, QueueItem> queueItem in entries)
             {
-                QueueItem oItem = getItem(qI.Key);
+                QueueItem item = getItem(queueItem.Key);
 
                 // Only the leading oldPath of the new path, as a whole folder, is replaced, and
                 // OldFullPath is left unchanged. With oldPath C:\A and newPath C:\B, C:\A\x.xml
                 // becomes C:\B\x.xml, and C:\AB\x.xml stays.
-                if (oItem.NewFullPath == oldPath || oItem.NewFullPath.StartsWith(oldPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                if (item.NewFullPath == oldPath || item.NewFullPath.StartsWith(oldPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                 {
-                    oItem.NewFullPath = newPath + oItem.NewFullPath.Substring(oldPath.Length);
+                    item.NewFullPath = newPath + item.NewFullPath.Substring(oldPath.Length);
                 }
             }
         }
@@ -604,14 +604,14 @@ namespace ZalriTix_Library.Models
         /// </summary>
         private static void processDirectory(string rootPath)
         {
-            foreach (string fileName in Directory.GetFiles(rootPath))
+            foreach (string filePath in Directory.GetFiles(rootPath))
             {
-                processFile(fileName);
+                processFile(filePath);
             }
 
-            foreach (string subDirs in Directory.GetDirectories(rootPath))
+            foreach (string subDir in Directory.GetDirectories(rootPath))
             {
-                processDirectory(subDirs);
+                processDirectory(subDir);
             }
         }
 
@@ -619,16 +619,16 @@ namespace ZalriTix_Library.Models
 
         private static QueueItem processFile(string filePath)
         {
-            FileInfo fI = new FileInfo(filePath);
+            FileInfo fileInfo = new FileInfo(filePath);
 
             // Only files that asUtilityService.isXml accepts are queued. Other files are dropped
             // without logging.
-            if (!asUtilityService.isXml(fI.FullName))
+            if (!asUtilityService.isXml(fileInfo.FullName))
             {
                 return null;
             }
 
-            var qItem = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fI.FullName, AppType = Enums.structures.appType.AG_NEXUS };
+            var qItem = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.NoExec, ExecType = Enums.structures.queueType.Upload, NewFullPath = fileInfo.FullName, AppType = Enums.structures.appType.AG_NEXUS };
             // Stores the time with seven fractional-second digits, for example 2000/01/02
             // 03:04:05.1234567. This is only set here, not saved.
             ZalriTix_Library.Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
@@ -642,15 +642,15 @@ namespace ZalriTix_Library.Models
         }
         private static void processAutoRetryFile(string filePath)
         {
-            FileInfo fI = new FileInfo(filePath);
+            FileInfo fileInfo = new FileInfo(filePath);
 
-            if (!asUtilityService.isXml(fI.FullName))
+            if (!asUtilityService.isXml(fileInfo.FullName))
             {
                 return;
             }
 
             // Identical to processFile except that the item starts in AutoRetry, not NoExec.
-            var qItem = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.AutoRetry, ExecType = Enums.structures.queueType.Upload, NewFullPath = fI.FullName, AppType = Enums.structures.appType.AG_NEXUS };
+            var qItem = new QueueItem { ExecutingStatus = Enums.structures.executeStatus.AutoRetry, ExecType = Enums.structures.queueType.Upload, NewFullPath = fileInfo.FullName, AppType = Enums.structures.appType.AG_NEXUS };
             ZalriTix_Library.Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
 
             lock (queueLock)

@@ -244,7 +244,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
         {
             get
             {
-                bool retVal = false;
+                bool expired = false;
 
                 if (!permanentFailFlag)
                 {
@@ -252,7 +252,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                     {
                         if (retryStartDateTime.AddMinutes(Properties.Settings1.Default.queue_retry_expire_interval_minutes) < DateTime.Now)
                         {
-                            retVal = true;
+                            expired = true;
                             // Clearing the start time lets the next switch to retrying begin a
                             // fresh window, for example a 30-minute limit counted again from that
                             // later moment.
@@ -261,7 +261,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                     }
                     else
                     {
-                        retVal = true;
+                        expired = true;
                         // A status other than retrying also ends the retry window, so a later
                         // retrying state starts timing anew.
                         retryStartDateTime = default;
@@ -270,10 +270,10 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                 else
                 {
                     // A permanent failure stops retries but leaves the retry start time untouched.
-                    retVal = true;
+                    expired = true;
                 }
 
-                return retVal;
+                return expired;
             }
             set { }
         }

@@ -26,10 +26,10 @@ namespace ZalriTix_Library.Models.FutureCareNavi
         {
             get
             {
-                DateTime now = DateTime.Now;
+                DateTime start = DateTime.Now;
                 try
                 {
-                    Dictionary<string, QueueItem> _queueItems = null;
+                    Dictionary<string, QueueItem> queueItemsCopy = null;
                     bool copied = false;
                     // The copy is taken under the queue lock, so no other caller changes the
                     // dictionary mid-copy. Application.DoEvents keeps the UI message loop running
@@ -40,7 +40,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                         {
                             lock (queueLock)
                             {
-                                _queueItems = new Dictionary<string, QueueItem>(QueueItems);
+                                queueItemsCopy = new Dictionary<string, QueueItem>(QueueItems);
                             }
                             copied = true;
                         }
@@ -49,7 +49,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                             // After five minutes of failed attempts, the exception is logged and
                             // null is returned. Callers chaining LINQ onto the result will then
                             // throw.
-                            if (DateTime.Now > now.AddMinutes(5))
+                            if (DateTime.Now > start.AddMinutes(5))
                             {
                                 loggerService.Exception(e);
                                 return null;
@@ -57,7 +57,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                         }
                         Application.DoEvents();
                     } while (!copied);
-                    return _queueItems.Where(item => item.Value.AppType == structures.appType.CareNavi);
+                    return queueItemsCopy.Where(item => item.Value.AppType == structures.appType.CareNavi);
                 }
                 catch (Exception ex)
                 {
@@ -73,8 +73,8 @@ namespace ZalriTix_Library.Models.FutureCareNavi
         /// </summary>
         private static void reEntrantChange(string oldFullPath, string newFullPath, structures.queueType queue_type)
         {
-            DirectoryInfo new_dirInfo = new DirectoryInfo(newFullPath);
-            foreach (DirectoryInfo subDirInfo in new_dirInfo.GetDirectories("*", SearchOption.TopDirectoryOnly))
+            DirectoryInfo newDirInfo = new DirectoryInfo(newFullPath);
+            foreach (DirectoryInfo subDirInfo in newDirInfo.GetDirectories("*", SearchOption.TopDirectoryOnly))
             {
                 reEntrantChange(oldFullPath + @"\" + subDirInfo.Name, subDirInfo.FullName, queue_type);
 
@@ -100,7 +100,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                 }
             }
 
-            foreach (FileInfo fileInfo in new_dirInfo.GetFiles("*", SearchOption.TopDirectoryOnly))
+            foreach (FileInfo fileInfo in newDirInfo.GetFiles("*", SearchOption.TopDirectoryOnly))
             {
                 string newFilePath = newFullPath + @"\" + fileInfo;
                 string oldFilePath = oldFullPath + @"\" + fileInfo;
@@ -172,17 +172,17 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                     }
                 }
 
-                QueueItem newQueueItem = null;
+                QueueItem existingItem = null;
 
                 FileInfo fileInfo = new FileInfo(fullPath);
                 // If any entry for this path is still pending, the file is not queued again. This
                 // prevents duplicates when the same file event arrives twice.
                 foreach (KeyValuePair<string, QueueItem> queueItem in NonSuccessQueueItems(fullPath).ToList())
                 {
-                    newQueueItem = getItem(queueItem.Key);
+                    existingItem = getItem(queueItem.Key);
                 }
 
-                if (newQueueItem != null)
+                if (existingItem != null)
                 {
                     return null;
                 }
@@ -224,9 +224,9 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                         }
                         return qItem;
                     }
-                    return newQueueItem;
+                    return existingItem;
                 }
-                return newQueueItem;
+                return existingItem;
             }
             catch (Exception ex)
             {
@@ -268,9 +268,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                 // Only NotQueued items whose UpdateQueueDateTime is more than one second old are
                 // listed. This gives a just-written entry a moment to settle before it is picked
                 // up.
-                IEnumerable<KeyValuePair<string, QueueItem>> test =
-                    QueueItemsSnapshot.Where(item => item.Value.ExecutingStatus == structures.executeStatus.NotQueued && item.Value.UpdateQueueDateTime < DateTime.Now.AddSeconds(-1)).OrderBy(item => item.Value.NewFullPath).OrderBy(item => item.Value.UpdateQueueDateTime);
-                return test;
+                return QueueItemsSnapshot.Where(item => item.Value.ExecutingStatus == structures.executeStatus.NotQueued && item.Value.UpdateQueueDateTime < DateTime.Now.AddSeconds(-1)).OrderBy(item => item.Value.NewFullPath).OrderBy(item => item.Value.UpdateQueueDateTime);
             }
             catch (Exception ex)
             {
@@ -435,7 +433,7 @@ namespace ZalriTix_Library.Models.FutureCareNavi
                     {
                         // Parsing with JObject first rejects input that is not a JSON object
                         // before System.Text.Json replaces the queue.
-                        JObject jobject = JObject.Parse(json);
+                        JObject.Parse(json);
                         QueueItems = JsonSerializer.Deserialize<Dictionary<string, QueueItem>>(json);
 
                         // Uploads interrupted by a shutdown, and failed items, are reset to

@@ -51,7 +51,6 @@ namespace ZalriTix_Library.Models.SubKarte
                 // and DONE_CANCEL set it again.
                 this.FailedQueueDateTime = new DateTime();
 
-                var status = value;
                 if (status == structures.executeStatus.DONE_OK ||
                     status == structures.executeStatus.DONE_SKIP)
                 {
@@ -175,7 +174,7 @@ namespace ZalriTix_Library.Models.SubKarte
         {
             get
             {
-                bool rtnFlag = false;
+                bool expired = false;
 
                 if (permanentFailFlag == false)
                 {
@@ -187,7 +186,7 @@ namespace ZalriTix_Library.Models.SubKarte
                         // next DONE_ERR starts a new period.
                         if (retryStartDateTime.AddMinutes(Properties.Settings1.Default.queue_retry_expire_interval_minutes) < DateTime.Now)
                         {
-                            rtnFlag = true;
+                            expired = true;
                             retryStartDateTime = new DateTime();
                         }
                     }
@@ -195,7 +194,7 @@ namespace ZalriTix_Library.Models.SubKarte
                     {
                         // Any status other than DONE_ERR counts as expired and also clears the
                         // retry start.
-                        rtnFlag = true;
+                        expired = true;
                         retryStartDateTime = new DateTime();
                     }
                 }
@@ -203,10 +202,10 @@ namespace ZalriTix_Library.Models.SubKarte
                 {
                     // A permanent failure always reports expired and leaves the retry start as it
                     // is.
-                    rtnFlag = true;
+                    expired = true;
                 }
 
-                return rtnFlag;
+                return expired;
             }
             set { }
         }

@@ -25,34 +25,34 @@ namespace ZalriTix_Library.Models.SubKarte
         {
             get
             {
-                DateTime stdDate = DateTime.Now;
+                DateTime start = DateTime.Now;
                 try
                 {
-                    Dictionary<string, QueueItem> queue_item_copy = null;
-                    bool retBool = false;
+                    Dictionary<string, QueueItem> queueItemsCopy = null;
+                    bool copied = false;
 
                     do
                     {
                         try
                         {
                             lock (queueLock)
-                                queue_item_copy = new Dictionary<string, QueueItem>(QueueItems);
-                            retBool = true;
+                                queueItemsCopy = new Dictionary<string, QueueItem>(QueueItems);
+                            copied = true;
                         }
                         catch (Exception ex)
                         {
-                            if (DateTime.Now > stdDate.AddMinutes(5))
+                            if (DateTime.Now > start.AddMinutes(5))
                             {
                                 ZalriTix_Library.Services.loggerService.Exception(ex);
                                 return null;
                             }
                         }
                         System.Windows.Forms.Application.DoEvents();
-                    } while (retBool == false);
+                    } while (copied == false);
 
                     // Only the copy is enumerated, so callers can add or remove queue entries
                     // while walking the result.
-                    return queue_item_copy.Where(item => item.Value.AppType == appType.SubKarte);
+                    return queueItemsCopy.Where(item => item.Value.AppType == appType.SubKarte);
                 }
                 catch (Exception ex)
                 {
@@ -86,11 +86,11 @@ namespace ZalriTix_Library.Models.SubKarte
                     QueueItem item = getItem(nonSuccessQueueItem.Key);
                     // The entry is cancelled first. Create entries for the folder are then dropped
                     // from the queue, and other types get their status back.
-                    executeStatus executingStatus = item.ExecutingStatus;
+                    executeStatus status = item.ExecutingStatus;
                     item.ExecutingStatus = executeStatus.Cancel;
                     if (item.ExecType != queueType.Create)
                     {
-                        item.ExecutingStatus = executingStatus;
+                        item.ExecutingStatus = status;
                         break;
                     }
                     RemoveQueue(nonSuccessQueueItem.Key);
@@ -107,14 +107,14 @@ namespace ZalriTix_Library.Models.SubKarte
                 foreach (KeyValuePair<string, QueueItem> nonSuccessQueueItem in NonSuccessQueueItems(oldFile).ToList())
                 {
                     QueueItem item = getItem(nonSuccessQueueItem.Key);
-                    executeStatus executingStatus = item.ExecutingStatus;
+                    executeStatus status = item.ExecutingStatus;
                     // The status is held at Cancel while the path changes and then restored, so a
                     // worker watching the entry does not treat it as runnable mid-update. Only
                     // Create entries get the new path.
                     item.ExecutingStatus = executeStatus.Cancel;
                     if (item.ExecType == queueType.Create)
                         item.NewFullPath = newFile;
-                    item.ExecutingStatus = executingStatus;
+                    item.ExecutingStatus = status;
                     break;
                 }
             }
@@ -162,15 +162,15 @@ namespace ZalriTix_Library.Models.SubKarte
                         return null;
                 }
 
-                QueueItem queueItem = null;
+                QueueItem existingItem = null;
                 FileInfo fileInfo = new FileInfo(fullPath);
                 foreach (KeyValuePair<string, QueueItem> nonSuccessQueueItem in NonSuccessQueueItems(fullPath).ToList())
                 {
-                    queueItem = getItem(nonSuccessQueueItem.Key);
+                    existingItem = getItem(nonSuccessQueueItem.Key);
                 }
                 // A file that already has a pending, retrying or failed entry is not queued a
                 // second time.
-                if (queueItem != null)
+                if (existingItem != null)
                     return null;
                 // "AG-9896"
                 // todaykan.csv はscanと紐づかないため個別処理で転送キューへ登録する
@@ -204,13 +204,13 @@ namespace ZalriTix_Library.Models.SubKarte
                             QueueItems.Add(item.GUID, item);
                         return item;
                     }
-                    return queueItem;
+                    return existingItem;
                 }
                 // The file may already be gone by now, and processFile applies the type filter for
                 // scans, questionnaires and exported PDFs.
                 if (File.Exists(fullPath))
                     return processFile(fullPath);
-                return queueItem;
+                return existingItem;
             }
             catch (Exception ex)
             {
@@ -499,7 +499,7 @@ namespace ZalriTix_Library.Models.SubKarte
             FileInfo fileInfo = new FileInfo(filePath);
             if (!asUtilityService.isScan(fileInfo.FullName) && !asUtilityService.isQuestionnaires(fileInfo.FullName) && !(asUtilityService.isExpKartePdf(fileInfo.FullName)))
                 return null;
-            QueueItem val = new QueueItem()
+            QueueItem item = new QueueItem()
             {
                 ExecutingStatus = executeStatus.NonExec,
                 ExecType = queueType.Create,
@@ -512,8 +512,8 @@ namespace ZalriTix_Library.Models.SubKarte
             // Entries are keyed by their GUID. Dictionary.Add throws if that key is already
             // present.
             lock (queueLock)
-                QueueItems.Add(val.GUID, val);
-            return val;
+                QueueItems.Add(item.GUID, item);
+            return item;
         }
 
         private static void processAutoRetryFile(string filePath)
@@ -521,7 +521,7 @@ namespace ZalriTix_Library.Models.SubKarte
             FileInfo fileInfo = new FileInfo(filePath);
             if (!asUtilityService.isXml(fileInfo.FullName))
                 return;
-            QueueItem val = new QueueItem()
+            QueueItem item = new QueueItem()
             {
                 ExecutingStatus = executeStatus.AutoRetryExec,
                 ExecType = queueType.Create,
@@ -530,7 +530,7 @@ namespace ZalriTix_Library.Models.SubKarte
             };
             Properties.Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
             lock (queueLock)
-                QueueItems.Add(val.GUID, val);
+                QueueItems.Add(item.GUID, item);
         }
     }
 }
