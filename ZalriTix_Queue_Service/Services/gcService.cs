@@ -20,9 +20,9 @@ namespace ZalriTix_Queue_Service.Services
         public static bool exitFlag = false;
 
         public static ListView outputView = null;
-        public static ListView outputView2 = null;
+        public static ListView errorView = null;
 
-        private static void timer1_Tick(object sender, EventArgs e)
+        private static void execTimer_Tick(object sender, EventArgs e)
         {
             try
             {
@@ -65,7 +65,7 @@ namespace ZalriTix_Queue_Service.Services
             }
 
             execTimer.Interval = ZalriTix_Library.Properties.Settings1.Default.garbage_collector_timer_interval;
-            execTimer.Elapsed += new ElapsedEventHandler(timer1_Tick);
+            execTimer.Elapsed += new ElapsedEventHandler(execTimer_Tick);
             execTimer.AutoReset = true;
             execTimer.Enabled = true;
             exitFlag = false;
@@ -432,7 +432,7 @@ namespace ZalriTix_Queue_Service.Services
                 }
             }
         }
-        public static void setView2(string filename, string description, QueueItem queueItem)
+        public static void setErrorView(string filename, string description, QueueItem queueItem)
         {
 
             

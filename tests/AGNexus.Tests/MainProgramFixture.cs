@@ -56,7 +56,7 @@ namespace AGNexus.Tests
         public readonly MainController Form = new MainController();
         public string IExp => Path.Combine(Folder.Root, "i-exp");
         public ListView Results => Field<ListView>("outputView");
-        public ListView Errors => Field<ListView>("outputView2");
+        public ListView Errors => Field<ListView>("errorView");
         public string Log => Field<TextBox>("outputText").Text;
         public string Progress => Field<Label>("progressText").Text;
 
@@ -89,7 +89,7 @@ namespace AGNexus.Tests
             laravelService.MainController = updateVersionCheck.MainController = Form;
             laravelService.outputText = gcService.outputText = updateVersionCheck.outputText = Field<TextBox>("outputText");
             laravelService.outputView = gcService.outputView = updateVersionCheck.outputView = Results;
-            laravelService.outputView2 = gcService.outputView2 = updateVersionCheck.outputView2 = Errors;
+            laravelService.errorView = gcService.errorView = updateVersionCheck.errorView = Errors;
 
             // The activation job: each module switched on signs in with a made-up token.
             if (zalriTix) Assert.True(new syviNia.Services.loginService("act-" + Guid.NewGuid()).activate());
@@ -170,7 +170,7 @@ namespace AGNexus.Tests
             laravelService.stopFlag = laravelService.exitFlag = false;
             laravelService.MainController = updateVersionCheck.MainController = null;
             laravelService.outputText = gcService.outputText = updateVersionCheck.outputText = null;
-            laravelService.outputView = laravelService.outputView2 = gcService.outputView = gcService.outputView2 = updateVersionCheck.outputView = updateVersionCheck.outputView2 = null;
+            laravelService.outputView = laravelService.errorView = gcService.outputView = gcService.errorView = updateVersionCheck.outputView = updateVersionCheck.errorView = null;
             Form.Dispose();
             Settings.Default.Reset();
             Folder.Dispose();

@@ -143,7 +143,7 @@ namespace AGNexus.Tests
                 Assert.Contains("G-Share：サインインしました。", p.Log);
                 var token = StandIn.State()["tokens"][Settings.Default.token];
                 Assert.Equal("access", (string)token["kind"]);
-                Assert.True(laravelService.execTimer.Enabled && laravelService.execTimer2.Enabled);
+                Assert.True(laravelService.execTimer.Enabled && laravelService.retryTimer.Enabled);
             }
         }
 
@@ -160,7 +160,7 @@ namespace AGNexus.Tests
                 Assert.Equal(Status.一時停止, item.ExecutingStatus);
                 Assert.StartsWith("一時停止中", p.Progress);
 
-                MainProgram.Pass("execQueue2");
+                MainProgram.Pass("execRetryQueue");
                 Assert.Equal(Status.待機中, item.ExecutingStatus);
 
                 MainProgram.Pass("execQueue");
@@ -225,7 +225,7 @@ namespace AGNexus.Tests
                 Zalri.QueueManagement.Create(p.Patient("1001"));
                 MainProgram.Age();
                 var item = MainProgramUploadTests.ZalriItems.Single();
-                var tick = typeof(laravelService).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Static);
+                var tick = typeof(laravelService).GetMethod("execTimer_Tick", BindingFlags.NonPublic | BindingFlags.Static);
                 new Thread(() => tick.Invoke(null, new object[] { null, EventArgs.Empty })) { IsBackground = true }.Start();
                 while (item.ExecutingStatus == Status.待機中) Thread.Sleep(1);
 
@@ -271,7 +271,7 @@ namespace AGNexus.Tests
                 p.Form.Dispose();
                 try
                 {
-                    typeof(gcService).GetMethod("timer1_Tick", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, EventArgs.Empty });
+                    typeof(gcService).GetMethod("execTimer_Tick", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, EventArgs.Empty });
                     Assert.True(gcService.execTimer.Enabled);
                 }
                 finally

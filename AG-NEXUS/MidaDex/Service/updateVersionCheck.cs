@@ -28,7 +28,7 @@ namespace MidaDex.Service
         public static MainController MainController = null;
         public static TextBox outputText = null;
         public static ListView outputView = null;
-        public static ListView outputView2 = null;
+        public static ListView errorView = null;
         public static System.Timers.Timer execTimer = new System.Timers.Timer();
         public static System.Timers.Timer execTimer2 = new System.Timers.Timer();
 
@@ -49,11 +49,10 @@ namespace MidaDex.Service
                 // The status text is only written when called off the UI thread.
                 if (outputText != null && outputText.InvokeRequired)
                     outputText.Invoke(new Action<string>(setText), "updateVersionCheckスタート");
-                double interval = ZalriTix_Library.Properties.Settings1.Default.update_version_check_timer_interval;
-                execTimer.Interval = interval;
+                execTimer.Interval = ZalriTix_Library.Properties.Settings1.Default.update_version_check_timer_interval;
                 // Each call adds another handler, so calling StartThread twice makes every tick
                 // run the check twice.
-                execTimer.Elapsed += new ElapsedEventHandler(timer1_Tick);
+                execTimer.Elapsed += new ElapsedEventHandler(execTimer_Tick);
                 execTimer.AutoReset = true;
                 execTimer.Enabled = true;
                 exitFlag = false;
@@ -113,7 +112,7 @@ namespace MidaDex.Service
         /// <summary>
         /// タイマー処理
         /// </summary>
-        private static void timer1_Tick(object sender, EventArgs e)
+        private static void execTimer_Tick(object sender, EventArgs e)
         {
             execRunning = true;
             execTimer.Enabled = false;
@@ -142,8 +141,7 @@ namespace MidaDex.Service
             var appVersion = new System.Version(ver.ProductMajorPart, ver.ProductMinorPart, ver.ProductBuildPart, ver.ProductPrivatePart).ToString();
 
             // 最新版情報取得
-            string latestVersion = null;
-            (latestVersion, _) = GetLatestVersion();
+            var (latestVersion, _) = GetLatestVersion();
 
             // A newer or an older server version both lead to exit and update, since only equality
             // is tested.
@@ -174,7 +172,7 @@ namespace MidaDex.Service
         {
             using (var webClient = new WebClient())
             {
-                // Network or parse failures are thrown from here and caught in timer1_Tick, so a
+                // Network or parse failures are thrown from here and caught in execTimer_Tick, so a
                 // failed check just waits for the next tick.
                 var json = webClient.DownloadString(versionCheckUrl);
                 using (var document = JsonDocument.Parse(json))

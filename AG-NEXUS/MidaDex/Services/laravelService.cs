@@ -31,10 +31,10 @@ namespace MidaDex.Services
 
         public static TextBox outputText = null;
         public static ListView outputView = null;
-        public static ListView outputView2 = null;
+        public static ListView errorView = null;
         public static System.Timers.Timer execTimer = new System.Timers.Timer();
 
-        public static System.Timers.Timer execTimer2 = new System.Timers.Timer();
+        public static System.Timers.Timer retryTimer = new System.Timers.Timer();
 
         
         public static bool exitFlag = false;
@@ -42,7 +42,7 @@ namespace MidaDex.Services
         public static bool stopFlag = false;
         // True while a tick's pass runs, so EndThread can wait for it.
         private static volatile bool execRunning = false;
-        private static volatile bool execRunning2 = false;
+        private static volatile bool retryRunning = false;
         private static double nowCount = 0;
 
         private static readonly asUtilityService asUtilityService = asUtilityService.Instance();
@@ -56,20 +56,17 @@ namespace MidaDex.Services
                     outputText.Invoke(new Action<string>(setText), "laravelスレッドスタート");
                 }
 
-                var qInterval = Settings1.Default.queue_timer_interval;
-
-                execTimer.Interval = qInterval;
+                execTimer.Interval = Settings1.Default.queue_timer_interval;
                 // Each call adds another handler. Calling StartThread twice makes every tick run
                 // the queues twice.
-                execTimer.Elapsed += timer1_Tick;
+                execTimer.Elapsed += execTimer_Tick;
                 execTimer.AutoReset = true;
                 execTimer.Enabled = true;
 
-                var qInterval2 = Settings1.Default.queue_retry_timer_interval;
-                execTimer2.Interval = qInterval2;
-                execTimer2.Elapsed += timer2_Tick;
-                execTimer2.AutoReset = true;
-                execTimer2.Enabled = true;
+                retryTimer.Interval = Settings1.Default.queue_retry_timer_interval;
+                retryTimer.Elapsed += retryTimer_Tick;
+                retryTimer.AutoReset = true;
+                retryTimer.Enabled = true;
 
                 exitFlag = false;
                 canceledFlag = false;
@@ -109,9 +106,9 @@ namespace MidaDex.Services
                 } while (canceledFlag == false);
             }
             
-            if (execTimer2.Enabled)
+            if (retryTimer.Enabled)
             {
-                execTimer2.Stop();
+                retryTimer.Stop();
             }
             else
             {
@@ -119,7 +116,7 @@ namespace MidaDex.Services
                 do
                 {
                     Application.DoEvents();
-                    if (!execRunning2)
+                    if (!retryRunning)
                     {
                         canceledFlag = true;
                     }
@@ -141,9 +138,9 @@ namespace MidaDex.Services
                 execTimer.Stop();
             }
             
-            if (execTimer2.Enabled)
+            if (retryTimer.Enabled)
             {
-                execTimer2.Stop();
+                retryTimer.Stop();
             }
         }
         
@@ -160,8 +157,8 @@ namespace MidaDex.Services
             execTimer.AutoReset = true;
             execTimer.Start();
 
-            execTimer2.AutoReset = true;
-            execTimer2.Start();
+            retryTimer.AutoReset = true;
+            retryTimer.Start();
         }
 
         public static void setText(string text)
@@ -329,16 +326,15 @@ namespace MidaDex.Services
 
         public static void setView(string filename, string thumbnailPath, string description, QueueItem queueItem)
         {
-            var key = thumbnailPath;
             ListViewItem item;
             // The thumbnail path is the image-list key, one image for each path. The image is read
             // from the file's bytes, so the file is not held open while the image lives.
             if (File.Exists(thumbnailPath))
             {
                 var image = Image.FromStream(new MemoryStream(File.ReadAllBytes(thumbnailPath)));
-                outputView.LargeImageList.Images.RemoveByKey(key);
-                outputView.LargeImageList.Images.Add(key, image);
-                item = new ListViewItem(filename, key);
+                outputView.LargeImageList.Images.RemoveByKey(thumbnailPath);
+                outputView.LargeImageList.Images.Add(thumbnailPath, image);
+                item = new ListViewItem(filename, thumbnailPath);
             }
             else
             {
@@ -358,7 +354,7 @@ namespace MidaDex.Services
             }
         }
         
-        public static void setView2(string filename, string description, QueueItem queueItem)
+        public static void setErrorView(string filename, string description, QueueItem queueItem)
         {
             // This list uses its own icon indices: 1 for images, 2 for ".mov", 3 for other
             // extensions and 0 for none.
@@ -385,12 +381,12 @@ namespace MidaDex.Services
             ListViewItem item = new ListViewItem(filename, img);
             queueItem.ListViewItem = item;
             item.SubItems.Add(description);
-            outputView2.BeginUpdate();
-            outputView2.Items.Insert(0, item);
-            outputView2.EndUpdate();
+            errorView.BeginUpdate();
+            errorView.Items.Insert(0, item);
+            errorView.EndUpdate();
         }
         
-        public static void setView2(string filename, string description, FutureCareNavi.QueueItem queueItem)
+        public static void setErrorView(string filename, string description, FutureCareNavi.QueueItem queueItem)
         {
             string[] imageExtensions = new[] { ".jpg", ".jpeg", ".png", ".gif", ".giff", ".tiff" };
             var img = 0;
@@ -415,13 +411,13 @@ namespace MidaDex.Services
             ListViewItem item = new ListViewItem(filename, img);
             queueItem.ListViewItem = item;
             item.SubItems.Add(description);
-            outputView2.BeginUpdate();
-            outputView2.Items.Insert(0, item);
-            outputView2.EndUpdate();
+            errorView.BeginUpdate();
+            errorView.Items.Insert(0, item);
+            errorView.EndUpdate();
         }
         
 
-        public static void setView2(string filename, string description, SubKarte.QueueItem queueItem)
+        public static void setErrorView(string filename, string description, SubKarte.QueueItem queueItem)
         {
             string[] imageExtensions = new[] { ".jpg", ".jpeg", ".png", ".gif", ".giff", ".tiff" };
             var img = 0;
@@ -446,10 +442,10 @@ namespace MidaDex.Services
             ListViewItem item = new ListViewItem(filename, img);
             queueItem.ListViewItem = item;
             item.SubItems.Add(description);
-            outputView2.BeginUpdate();
-            outputView2.Items.Insert(0, item);
-            outputView2.Sort();
-            outputView2.EndUpdate();
+            errorView.BeginUpdate();
+            errorView.Items.Insert(0, item);
+            errorView.Sort();
+            errorView.EndUpdate();
         }
 
         public static void execRedrow()
@@ -501,7 +497,7 @@ namespace MidaDex.Services
             MainController.stopLaravel();
         }
         
-        private static void timer1_Tick(object sender, EventArgs e)
+        private static void execTimer_Tick(object sender, EventArgs e)
         {
             // The timer is disabled while the three queues run, so a slow pass cannot overlap the
             // next Elapsed event. It is re-enabled at the end only when neither exitFlag nor
@@ -540,15 +536,15 @@ namespace MidaDex.Services
             execRunning = false;
         }
         
-        private static void timer2_Tick(object sender, EventArgs e)
+        private static void retryTimer_Tick(object sender, EventArgs e)
         {
-            execRunning2 = true;
+            retryRunning = true;
             try
             {
                 // The retry pass turns off its own timer for the same reason, and turns it on
-                // again after the pass, also when execQueue2 throws.
-                execTimer2.Enabled = false;
-                execQueue2();
+                // again after the pass, also when execRetryQueue throws.
+                retryTimer.Enabled = false;
+                execRetryQueue();
             }
             catch (Exception ex)
             {
@@ -556,27 +552,24 @@ namespace MidaDex.Services
             }
             if (!exitFlag && !stopFlag)
             {
-                execTimer2.Enabled = true;
+                retryTimer.Enabled = true;
             }
-            execRunning2 = false;
+            retryRunning = false;
         }
 
         
         
         private static void execQueue()
         {
-            var startTime = DateTime.Now;
             var nonExecQueue = QueueManagement.NonExecQueueItems().ToList();
 
-            var timeSpan = Settings1.Default.apiRequestTimes;
             double resultSize = 0;
             double resultCount = 0;
             double pauseCount = 0;
             var pauseFlag = false;
-            // This local shadows the static stopFlag. A "Stop" HttpException only ends this pass
-            // and calls execStop. The static flag that timer1_Tick checks is not set here;
-            // stopping relies on execStop.
-            var stopFlag = false;
+            // A "Stop" HttpException only ends this pass and calls execStop. The static stopFlag
+            // that execTimer_Tick checks is not set here; stopping relies on execStop.
+            var stopRequested = false;
             nowCount = 0;
 
             foreach (var item in nonExecQueue)
@@ -604,17 +597,17 @@ namespace MidaDex.Services
                         if (asUtilityService.isTodayKanCsv(file.Name) == true)
                         {
                             var todayKanCsvReader = new CsvReader(file.FullName);
-                            List<string> patientId = new List<string>();
-                            Dictionary<string, List<string>> metaDataList = new Dictionary<string, List<string>>();
-                            foreach (string[] rowVal in todayKanCsvReader.getResult())
+                            List<string> patientNumbers = new List<string>();
+                            Dictionary<string, List<string>> requestData = new Dictionary<string, List<string>>();
+                            foreach (string[] row in todayKanCsvReader.getResult())
                             {
-                                string no = rowVal[0];
-                                patientId.Add(no);
+                                string patientNumber = row[0];
+                                patientNumbers.Add(patientNumber);
                             }
-                            metaDataList.Add("latest_patients", patientId);
+                            requestData.Add("latest_patients", patientNumbers);
                             using (var https = new httpsService())
                             {
-                                var result = https.updateTodayKan(Settings.Default.workspaceKey, metaDataList);
+                                var result = https.updateTodayKan(Settings.Default.workspaceKey, requestData);
 
                                 //API送信
                                 if (result)
@@ -631,7 +624,7 @@ namespace MidaDex.Services
                                     // アップロード終了　ログ書き込み
                                     loggerService.Exception(null, file.FullName, "☆【G-Share】todaykan csvのアップロードに失敗しました。");
                                     QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                    outputView.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "にG-Shareへのアップロードエラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新 
+                                    outputView.Invoke(new Action<string, string, QueueItem>(setErrorView), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "にG-Shareへのアップロードエラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新 
                                 }
                             }
                             continue;
@@ -752,7 +745,7 @@ namespace MidaDex.Services
                                     // アップロード終了　ログ書き込み
                                     loggerService.Exception(null, file.FullName, "☆【G-Share】CT zipのアップロードに失敗しました。");
                                     QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                    outputView.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(zipFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                    outputView.Invoke(new Action<string, string, QueueItem>(setErrorView), Path.GetFileName(zipFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
  
                                 }
                             }
@@ -783,7 +776,7 @@ namespace MidaDex.Services
                                 // アップロード終了　ログ書き込み
                                 loggerService.Exception(null, file.FullName, "☆【G-Share】PDFのアップロードに失敗しました。");
                                 QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                outputView.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(documentFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                outputView.Invoke(new Action<string, string, QueueItem>(setErrorView), Path.GetFileName(documentFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                             }
                         }
                         else if (asUtilityService.isMovie(file.FullName))
@@ -822,7 +815,7 @@ namespace MidaDex.Services
                                     // アップロード終了　ログ書き込み
                                     loggerService.Exception(null, file.FullName, "☆【G-Share】動画のアップロードに失敗しました。");
                                     QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                    outputView.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(movieFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                    outputView.Invoke(new Action<string, string, QueueItem>(setErrorView), Path.GetFileName(movieFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                                 }
                             }
                             else
@@ -832,24 +825,24 @@ namespace MidaDex.Services
                         }
                         else
                         {
-                            var filePath = new FileInfo(file.FullName.Replace(".xml", ".jpg"));
+                            var imageFile = new FileInfo(file.FullName.Replace(".xml", ".jpg"));
                             var thumbnailFile = asUtilityService.getThumbnailFile(file.DirectoryName, file.Name.Replace(".xml", ".jpg"));
 
-                            if (!filePath.Exists || !thumbnailFile.Exists)
+                            if (!imageFile.Exists || !thumbnailFile.Exists)
                             {
                                 QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.待機中;
                                 continue;
                             }
 
                             //　アップロード　画像の場合
-                            if (uploadFile(item, filePath, thumbnailFile, metaData) == true)
+                            if (uploadFile(item, imageFile, thumbnailFile, metaData) == true)
                             {
                                 // アップロード終了　ログ書き込み
                                 QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.完了;
                                 Settings.Default.lastAccessDateTime = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fffffff");
                                 Settings.Default.Save();
                                 settingService.BackupSettingsToFile();
-                                outputView.Invoke(new Action<string, string, string, QueueItem>(setView), Path.GetFileName(filePath.FullName), thumbnailFile.FullName, DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成が完了しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                outputView.Invoke(new Action<string, string, string, QueueItem>(setView), Path.GetFileName(imageFile.FullName), thumbnailFile.FullName, DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成が完了しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                             }
                             else
                             {
@@ -857,9 +850,9 @@ namespace MidaDex.Services
                                 loggerService.Exception(null, file.FullName, "☆【G-Share】画像のアップロードに失敗しました。");
                                 QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
                                 // A failed image upload still uses the thumbnail setView in
-                                // outputView, not setView2 as the other types do, so the error row
+                                // outputView, not setErrorView as the other types do, so the error row
                                 // appears in the main list.
-                                outputView.Invoke(new Action<string, string, string, QueueItem>(setView), Path.GetFileName(filePath.FullName), thumbnailFile.FullName, DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                outputView.Invoke(new Action<string, string, string, QueueItem>(setView), Path.GetFileName(imageFile.FullName), thumbnailFile.FullName, DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                             }
                         }
                     }
@@ -907,7 +900,7 @@ namespace MidaDex.Services
                     {
                         QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
 
-                        if (outputView2 != null)
+                        if (errorView != null)
                         {
                             var type = "";
                             if (item.Value.ExecType == ZalriTix_Library.Enums.structures.queueType.新規)
@@ -919,7 +912,7 @@ namespace MidaDex.Services
                                 type = "更新";
                             }
 
-                            outputView2.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(item.Value.NewFullPath), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に" + type + "エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                            errorView.Invoke(new Action<string, string, QueueItem>(setErrorView), Path.GetFileName(item.Value.NewFullPath), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に" + type + "エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                         }
 
                         if (ex.ErrorAction == "Logout")
@@ -929,7 +922,7 @@ namespace MidaDex.Services
                         }
                         else if (ex.ErrorAction == "Stop")
                         {
-                            stopFlag = true;
+                            stopRequested = true;
                             MainController?.Invoke(new Action(execStop));
                             break;
                         }
@@ -953,7 +946,7 @@ namespace MidaDex.Services
 
                         QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
 
-                        if (outputView2 != null)
+                        if (errorView != null)
                         {
                             var type = "";
                             if (item.Value.ExecType == ZalriTix_Library.Enums.structures.queueType.新規)
@@ -965,7 +958,7 @@ namespace MidaDex.Services
                                 type = "更新";
                             }
 
-                            outputView2.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(item.Value.NewFullPath), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に" + type + "エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                            errorView.Invoke(new Action<string, string, QueueItem>(setErrorView), Path.GetFileName(item.Value.NewFullPath), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に" + type + "エラーが発生しました。", QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                         }
                         loggerService.Exception(ex, item.Value.NewFullPath);
                     }
@@ -983,7 +976,7 @@ namespace MidaDex.Services
                 // pass with at least one item triggers a redraw.
                 if (pauseFlag == false)
                 {
-                    if (!stopFlag)
+                    if (!stopRequested)
                     {
                         if (nonExecQueue.Count() > 0)
                         {
@@ -1003,20 +996,18 @@ namespace MidaDex.Services
             }
 
             // This runs even when MainController is null, which the check above allows for, and it
-            // would then throw into timer1_Tick's catch.
+            // would then throw into execTimer_Tick's catch.
             MainController.setStatus("レディ状態");
         }
 
         private static void execFutureCareNaviQueue()
         {
-            var startTime = DateTime.Now;
             var nonExecQueue = FutureCareNavi.QueueManagement.NonExecQueueItems().ToList();
-            var timeSpan = Settings1.Default.apiRequestTimes;
             List<NameValueCollection> successPatientCollection = new List<NameValueCollection>();
             double resultCount = 0;
             double pauseCount = 0;
             var pauseFlag = false;
-            var stopFlag = false;
+            var stopRequested = false;
             nowCount = 0;
 
             foreach (var item in nonExecQueue)
@@ -1044,16 +1035,16 @@ namespace MidaDex.Services
                         {
                             var todayKanCsvReader = new CsvReader(file.FullName);
                             List<string> karteNumberList = new List<string>();
-                            Dictionary<string, List<string>> metaDataList = new Dictionary<string, List<string>>();
-                            foreach (string[] rowVal in todayKanCsvReader.getResult())
+                            Dictionary<string, List<string>> requestData = new Dictionary<string, List<string>>();
+                            foreach (string[] row in todayKanCsvReader.getResult())
                             {
-                                string no = rowVal[0];
-                                karteNumberList.Add(no);
+                                string karteNumber = row[0];
+                                karteNumberList.Add(karteNumber);
                             }
-                            metaDataList.Add("karte_numbers", karteNumberList);
+                            requestData.Add("karte_numbers", karteNumberList);
                             using (var https = new ZalriTix_Library.Services.v2.FutureCareNavi.httpsService())
                             {
-                                var result = https.updateTodayKan(Settings.Default.organizationKey, metaDataList);
+                                var result = https.updateTodayKan(Settings.Default.organizationKey, requestData);
 
                                 //API送信
                                 if (result)
@@ -1070,7 +1061,7 @@ namespace MidaDex.Services
                                     // アップロード終了　ログ書き込み
                                     loggerService.Exception(null, file.FullName, "☆【未来ケアナビ】todaykan csvのアップロードに失敗しました。");
                                     FutureCareNavi.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                    outputView.Invoke(new Action<string, string, FutureCareNavi.QueueItem>(setView2), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に未来ケアナビへのアップロードエラーが発生しました。", FutureCareNavi.QueueManagement.getItem(item.Key)); //ファイルアイコン更新 
+                                    outputView.Invoke(new Action<string, string, FutureCareNavi.QueueItem>(setErrorView), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に未来ケアナビへのアップロードエラーが発生しました。", FutureCareNavi.QueueManagement.getItem(item.Key)); //ファイルアイコン更新 
                                 }
                             }
                             continue;
@@ -1100,7 +1091,7 @@ namespace MidaDex.Services
                                 {
                                     loggerService.Exception(null, file.FullName, "☆【未来ケアナビ】csvのアップロードに失敗しました。");
                                     FutureCareNavi.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                    outputView.Invoke(new Action<string, string, FutureCareNavi.QueueItem>(setView2), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に未来ケアナビへのアップロードエラーが発生しました。", FutureCareNavi.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                    outputView.Invoke(new Action<string, string, FutureCareNavi.QueueItem>(setErrorView), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に未来ケアナビへのアップロードエラーが発生しました。", FutureCareNavi.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                                 }
                             }
                         }
@@ -1149,9 +1140,9 @@ namespace MidaDex.Services
             // The per-patient completion rows are added only after the whole queue has been
             // walked, so each patient appears once. Example: three CSVs for patient 12 and one for
             // patient 40 give two rows.
-            foreach (var item in successPatientCollection)
+            foreach (var successPatient in successPatientCollection)
             {
-                outputView.Invoke(new Action<string, string, FutureCareNavi.QueueItem>(setView), "カルテ番号: " + item["patient_number"], DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に患者の新規作成が完了しました。", FutureCareNavi.QueueManagement.getItem(item["item_key"]));
+                outputView.Invoke(new Action<string, string, FutureCareNavi.QueueItem>(setView), "カルテ番号: " + successPatient["patient_number"], DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に患者の新規作成が完了しました。", FutureCareNavi.QueueManagement.getItem(successPatient["item_key"]));
             }
             FutureCareNavi.QueueManagement.saveQueueManagement();
 
@@ -1160,7 +1151,7 @@ namespace MidaDex.Services
             {
                 if (pauseFlag == false)
                 {
-                    if (!stopFlag)
+                    if (!stopRequested)
                     {
                         if (nonExecQueue.Count() > 0)
                         {
@@ -1183,14 +1174,12 @@ namespace MidaDex.Services
 
         private static void execSubKarteQueue()
         {
-            var startTime = DateTime.Now;
             var nonExecQueue = SubKarte.QueueManagement.NonExecQueueItems().ToList();
-            var timeSpan = Settings1.Default.apiRequestTimes;
             List<NameValueCollection> successPatientCollection = new List<NameValueCollection>();
             double resultCount = 0;
             double pauseCount = 0;
             var pauseFlag = false;
-            var stopFlag = false;
+            var stopRequested = false;
             nowCount = 0;
 
             foreach (var item in nonExecQueue)
@@ -1215,16 +1204,16 @@ namespace MidaDex.Services
                         {
                             var todayKanCsvReader = new CsvReader(file.FullName);
                             List<string> karteNumberList = new List<string>();
-                            Dictionary<string, List<string>> metaDataList = new Dictionary<string, List<string>>();
-                            foreach (string[] rowVal in todayKanCsvReader.getResult())
+                            Dictionary<string, List<string>> requestData = new Dictionary<string, List<string>>();
+                            foreach (string[] row in todayKanCsvReader.getResult())
                             {
-                                string no = rowVal[0];
-                                karteNumberList.Add(no);
+                                string karteNumber = row[0];
+                                karteNumberList.Add(karteNumber);
                             }
-                            metaDataList.Add("karte_numbers", karteNumberList);
+                            requestData.Add("karte_numbers", karteNumberList);
                             using (var https = new ZalriTix_Library.Services.v1.SubKarte.httpsService())
                             {
-                                var result = https.updateTodayKan(Settings.Default.subKarteOrganizationPublicId, metaDataList);
+                                var result = https.updateTodayKan(Settings.Default.subKarteOrganizationPublicId, requestData);
 
                                 //API送信
                                 if (result)
@@ -1241,7 +1230,7 @@ namespace MidaDex.Services
                                     // アップロード終了　ログ書き込み
                                     loggerService.Exception(null, file.FullName, "☆【e-Record】todaykan csvのアップロードに失敗しました。");
                                     SubKarte.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                    outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setView2), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "にe-Recordへのアップロードエラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新 
+                                    outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setErrorView), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "にe-Recordへのアップロードエラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新 
                                 }
                             }
                             continue;
@@ -1271,7 +1260,7 @@ namespace MidaDex.Services
                                 {
                                     loggerService.Exception(null, file.FullName, "☆【e-Record】csvのアップロードに失敗しました。");
                                     SubKarte.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                    outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setView2), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "にe-Recordへのアップロードエラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                    outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setErrorView), Path.GetFileName(file.Name), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "にe-Recordへのアップロードエラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                                 }
                             }
 
@@ -1299,7 +1288,7 @@ namespace MidaDex.Services
                                 // アップロード終了　ログ書き込み
                                 loggerService.Exception(null, file.FullName, "☆スキャンデータのアップロードに失敗しました。");
                                 SubKarte.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setView2), Path.GetFileName(scanFile.FullName), asUtilityService.getPatientId(file.FullName) + ": " + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setErrorView), Path.GetFileName(scanFile.FullName), asUtilityService.getPatientId(file.FullName) + ": " + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                             }
                         }
                         else if (asUtilityService.isQuestionnaires(file.FullName))
@@ -1325,7 +1314,7 @@ namespace MidaDex.Services
                                 // アップロード終了　ログ書き込み
                                 loggerService.Exception(null, file.FullName, "☆問診データのアップロードに失敗しました。");
                                 SubKarte.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setView2), Path.GetFileName(questionnairesFile.FullName), asUtilityService.getPatientId(file.FullName) + ": " + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setErrorView), Path.GetFileName(questionnairesFile.FullName), asUtilityService.getPatientId(file.FullName) + ": " + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                             }
                         }
                         else if (asUtilityService.isExpKartePdf(file.FullName))
@@ -1348,7 +1337,7 @@ namespace MidaDex.Services
                             {
                                 loggerService.Exception(null, file.FullName, "☆カルテデータのアップロードに失敗しました。");
                                 SubKarte.QueueManagement.getItem(item.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
-                                outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setView2), Path.GetFileName(karteFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
+                                outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setErrorView), Path.GetFileName(karteFile.FullName), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に新規作成エラーが発生しました。", SubKarte.QueueManagement.getItem(item.Key)); //ファイルアイコン更新
                             }
                         }
                     }
@@ -1393,9 +1382,9 @@ namespace MidaDex.Services
                     }
                 }
             }
-            foreach (var item in successPatientCollection)
+            foreach (var successPatient in successPatientCollection)
             {
-                outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setView), "カルテ番号: " + item["patient_number"], DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に患者の新規作成が完了しました。", SubKarte.QueueManagement.getItem(item["item_key"]));
+                outputView.Invoke(new Action<string, string, SubKarte.QueueItem>(setView), "カルテ番号: " + successPatient["patient_number"], DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に患者の新規作成が完了しました。", SubKarte.QueueManagement.getItem(successPatient["item_key"]));
             }
             SubKarte.QueueManagement.saveQueueManagement();
 
@@ -1403,7 +1392,7 @@ namespace MidaDex.Services
             {
                 if (pauseFlag == false)
                 {
-                    if (!stopFlag)
+                    if (!stopRequested)
                     {
                         if (nonExecQueue.Count() > 0)
                         {
@@ -1437,7 +1426,7 @@ namespace MidaDex.Services
             {
                 using (var http = new httpsService())
                 {
-                    var uploadNodeId = http.getEntryNode(Settings.Default.workspaceKey, asUtilityService.getPatientId(item.Value.NewFullPath));
+                    var entryNode = http.getEntryNode(Settings.Default.workspaceKey, asUtilityService.getPatientId(item.Value.NewFullPath));
                     var imageDate = metaData["meta_data"]["image_date"].ToString();
                     DateTime imageDateObj;
                     // A missing or unparsable image_date, or a year before 1900, falls back to
@@ -1457,13 +1446,13 @@ namespace MidaDex.Services
                         { "size", file.Length.ToString()},
                         { "last_updated_at", imageDate},
                     };
-                    var uploadFileId = http.uploadFile(uploadNodeId.data.key.ToString(), file, parameter);
-                    http.updateMetaData(uploadFileId.data.key.ToString(), metaData);
+                    var uploadedFile = http.uploadFile(entryNode.data.key.ToString(), file, parameter);
+                    http.updateMetaData(uploadedFile.data.key.ToString(), metaData);
                     NameValueCollection thumbnailParameter = new NameValueCollection()
                     {
                         { "name", thumbnailFile.Name},
                     };
-                    http.uploadThumnail(uploadFileId.data.key.ToString(), thumbnailFile, thumbnailParameter);
+                    http.uploadThumnail(uploadedFile.data.key.ToString(), thumbnailFile, thumbnailParameter);
                 }
                 return true;
             }
@@ -1486,8 +1475,8 @@ namespace MidaDex.Services
             {
                 using (var http = new ZalriTix_Library.Services.v1.SubKarte.httpsService())
                 {
-                    string hashkey = asUtilityService.getPatientId(file.FullName);
-                    if (hashkey == null)
+                    string karteNumber = asUtilityService.getPatientId(file.FullName);
+                    if (karteNumber == null)
                     {
                         return false;
                     }
@@ -1501,7 +1490,7 @@ namespace MidaDex.Services
                         }
                     }
                     var thumbnail = new FileInfo(file.FullName.Replace(Path.GetExtension(file.FullName), ".jpeg"));
-                    http.uploadScanFile(hashkey, file.Name, thumbnail.Name, file.FullName, thumbnail.FullName);
+                    http.uploadScanFile(karteNumber, file.Name, thumbnail.Name, file.FullName, thumbnail.FullName);
                 }
                 return true;
             }
@@ -1518,8 +1507,8 @@ namespace MidaDex.Services
             {
                 using (var http = new ZalriTix_Library.Services.v1.SubKarte.httpsService())
                 {
-                    string hashkey = asUtilityService.getPatientId(file.FullName);
-                    if (hashkey == null)
+                    string karteNumber = asUtilityService.getPatientId(file.FullName);
+                    if (karteNumber == null)
                     {
                         return false;
                     }
@@ -1531,7 +1520,7 @@ namespace MidaDex.Services
                         }
                     }
                     var thumbnail = new FileInfo(file.FullName.Replace(Path.GetExtension(file.FullName), ".jpeg"));
-                    http.uploadQuestionnairesFile(hashkey, file.Name, thumbnail.Name, file.FullName, thumbnail.FullName);
+                    http.uploadQuestionnairesFile(karteNumber, file.Name, thumbnail.Name, file.FullName, thumbnail.FullName);
                 }
                 return true;
             }
@@ -1550,8 +1539,8 @@ namespace MidaDex.Services
                 {
                     // Chart PDFs take the patient id from the chart itself, not from the file name
                     // as in the scan and questionnaire uploads.
-                    string hashkey = asUtilityService.getPatientIdFromExpKarte(file.FullName);
-                    if (hashkey == null)
+                    string karteNumber = asUtilityService.getPatientIdFromExpKarte(file.FullName);
+                    if (karteNumber == null)
                     {
                         return false;
                     }
@@ -1563,7 +1552,7 @@ namespace MidaDex.Services
                         }
                     }
                     var thumbnail = new FileInfo(file.FullName.Replace(Path.GetExtension(file.FullName), ".jpeg"));
-                    http.uploadKarteFile(hashkey, file.Name, thumbnail.Name, file.FullName, thumbnail.FullName);
+                    http.uploadKarteFile(karteNumber, file.Name, thumbnail.Name, file.FullName, thumbnail.FullName);
                 }
                 return true;
             }
@@ -1579,7 +1568,7 @@ namespace MidaDex.Services
         /// them up again. Expired ones become errors, get a row in the second list, and stop the
         /// whole service.
         /// </summary>
-        private static void execQueue2()
+        private static void execRetryQueue()
         {
             var autoRetryExecQueueItems = QueueManagement.AutoRetryExecQueueItems().ToList();
 
@@ -1593,7 +1582,7 @@ namespace MidaDex.Services
                 {
                     QueueManagement.getItem(autoRetryExecQueueItem.Key).ExecutingStatus = ZalriTix_Library.Enums.structures.executeStatus.エラー;
 
-                    if (outputView2 != null)
+                    if (errorView != null)
                     {
                         var type = "";
                         if (autoRetryExecQueueItem.Value.ExecType == ZalriTix_Library.Enums.structures.queueType.新規)
@@ -1617,12 +1606,11 @@ namespace MidaDex.Services
                             type = "削除";
                         }
 
-                        outputView2.Invoke(new Action<string, string, QueueItem>(setView2), Path.GetFileName(autoRetryExecQueueItem.Value.NewFullPath), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に" + type + "エラーが発生しました。", QueueManagement.getItem(autoRetryExecQueueItem.Key)); //ファイルアイコン更新
+                        errorView.Invoke(new Action<string, string, QueueItem>(setErrorView), Path.GetFileName(autoRetryExecQueueItem.Value.NewFullPath), DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + "に" + type + "エラーが発生しました。", QueueManagement.getItem(autoRetryExecQueueItem.Key)); //ファイルアイコン更新
 
                         // The list holds the current item, so the count is always above zero here.
                         // Every expired item calls execStop.
-                        var autoRetryExecQueueItemsCount = autoRetryExecQueueItems.Count();
-                        if (autoRetryExecQueueItemsCount > 0)
+                        if (autoRetryExecQueueItems.Count() > 0)
                         {
                             MainController?.Invoke(new Action(execStop));
                         }

@@ -31,10 +31,9 @@ namespace syviNia.Services
         {
             try
             {
-                string token = this.token;
                 // The token is put into settings before the request, so httpsService presumably
                 // reads it from there; a rejected token is cleared from settings again.
-                Settings.Default.token = token;
+                Settings.Default.token = this.token;
 
                 NameValueCollection post_data = new NameValueCollection()
                 {
@@ -47,7 +46,7 @@ namespace syviNia.Services
                 }
                 return true;
             }
-            catch (HttpException he)
+            catch (HttpException)
             {
                 // Only HttpException is caught; other exceptions reach the caller.
                 this.token = "";
@@ -77,11 +76,11 @@ namespace syviNia.Services
                     using (var service = new httpsService())
                     {
 
-                        var login = service.login();
-                        Settings.Default.token = login.data.token.ToString();
-                        JObject config = (JObject)login.data.config;
+                        var response = service.login();
+                        Settings.Default.token = response.data.token.ToString();
+                        JObject config = (JObject)response.data.config;
                         Settings.Default.config = config.ToString(Formatting.Indented);
-                        Settings.Default.gPlusOcClinicId = (string)login.data.g_plus_oc_clinic_id;
+                        Settings.Default.gPlusOcClinicId = (string)response.data.g_plus_oc_clinic_id;
                         // Save runs only after all three values are set, so a partial response
                         // does not reach persisted settings.
                         Settings.Default.Save();
@@ -89,7 +88,7 @@ namespace syviNia.Services
                     }
                     status = true;
                 }
-                catch (HttpException he)
+                catch (HttpException)
                 {
                     count++;
                     Settings.Default.token = token_store;
@@ -113,18 +112,18 @@ namespace syviNia.Services
         {
             try
             {
-                using ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
-                using ManagementObjectCollection mbsList = mo.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+                using ManagementObjectCollection products = searcher.Get();
                 string id = "";
                 // Only the first row is examined; an empty or null UUID there gives an empty id
                 // rather than checking later rows.
-                foreach (ManagementObject mj in mbsList)
+                foreach (ManagementObject product in products)
                 {
-                    string getId = mj["UUID"] as string;
+                    string uuid = product["UUID"] as string;
 
-                    if (!string.IsNullOrEmpty(getId))
+                    if (!string.IsNullOrEmpty(uuid))
                     {
-                        id = getId;
+                        id = uuid;
                         break;
                     }
                     else

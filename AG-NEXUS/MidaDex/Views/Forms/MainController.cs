@@ -21,7 +21,7 @@ namespace MidaDex.Views.Forms
     public class MainController : Form
     {
         private readonly ListView outputView = newListView();
-        private readonly ListView outputView2 = newListView();
+        private readonly ListView errorView = newListView();
         private readonly TextBox outputText = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
         private readonly Label statusText = new Label { AutoSize = true, Text = "レディ状態" };
         private readonly Label progressText = new Label { AutoSize = true };
@@ -32,7 +32,7 @@ namespace MidaDex.Views.Forms
             Text = "AG-NEXUS";
             ClientSize = new Size(800, 600);
             // setView uses the icon indexes 0-7; the icons are blank placeholders.
-            outputView.SmallImageList = outputView2.SmallImageList = new ImageList();
+            outputView.SmallImageList = errorView.SmallImageList = new ImageList();
             for (int i = 0; i < 8; i++)
             {
                 outputView.SmallImageList.Images.Add(new Bitmap(16, 16));
@@ -45,7 +45,7 @@ namespace MidaDex.Views.Forms
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 25));
-            layout.Controls.AddRange(new Control[] { statusText, progressText, outputView, outputView2, outputText });
+            layout.Controls.AddRange(new Control[] { statusText, progressText, outputView, errorView, outputText });
             Controls.Add(layout);
 
             Shown += (sender, e) => startServices();
@@ -68,14 +68,14 @@ namespace MidaDex.Views.Forms
             laravelService.MainController = this;
             laravelService.outputText = outputText;
             laravelService.outputView = outputView;
-            laravelService.outputView2 = outputView2;
+            laravelService.errorView = errorView;
             gcService.outputText = outputText;
             gcService.outputView = outputView;
-            gcService.outputView2 = outputView2;
+            gcService.errorView = errorView;
             updateVersionCheck.MainController = this;
             updateVersionCheck.outputText = outputText;
             updateVersionCheck.outputView = outputView;
-            updateVersionCheck.outputView2 = outputView2;
+            updateVersionCheck.errorView = errorView;
 
             signIn();
             laravelService.StartThread();
@@ -157,7 +157,7 @@ namespace MidaDex.Views.Forms
 
         public void updateSyncFileResult()
         {
-            progressText.Text = $"完了 {outputView.Items.Count} 件　エラー {outputView2.Items.Count} 件";
+            progressText.Text = $"完了 {outputView.Items.Count} 件　エラー {errorView.Items.Count} 件";
         }
 
         public void updateSyncFileResult(double totalSize, double totalCount, double nowSize, double nowCount)

@@ -28,9 +28,8 @@ namespace syviNia.Services.FutureCareNavi
         {
             try
             {
-                string token = this.token;
                 // Set before the request and cleared from settings again when it is rejected.
-                Settings.Default.careNaviToken = token;
+                Settings.Default.careNaviToken = this.token;
 
                 NameValueCollection post_data = new NameValueCollection()
                 {
@@ -43,7 +42,7 @@ namespace syviNia.Services.FutureCareNavi
                 }
                 return true;
             }
-            catch (HttpException he)
+            catch (HttpException)
             {
                 // Only HttpException is caught; other exceptions reach the caller.
                 this.token = "";
@@ -71,11 +70,11 @@ namespace syviNia.Services.FutureCareNavi
 
                         // The response is discarded; settings are neither updated from it nor
                         // saved.
-                        var login = service.login();
+                        service.login();
                     }
                     status = true;
                 }
-                catch (HttpException he)
+                catch (HttpException)
                 {
                     count++;
                     Settings.Default.careNaviToken = token_store;
@@ -98,17 +97,17 @@ namespace syviNia.Services.FutureCareNavi
         {
             try
             {
-                using ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
-                using ManagementObjectCollection mbsList = mo.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+                using ManagementObjectCollection products = searcher.Get();
                 string id = "";
                 // The first row alone sets the id; an empty UUID yields an empty string.
-                foreach (ManagementObject mj in mbsList)
+                foreach (ManagementObject product in products)
                 {
-                    string getId = mj["UUID"] as string;
+                    string uuid = product["UUID"] as string;
 
-                    if (!string.IsNullOrEmpty(getId))
+                    if (!string.IsNullOrEmpty(uuid))
                     {
-                        id = getId;
+                        id = uuid;
                         break;
                     }
                     else

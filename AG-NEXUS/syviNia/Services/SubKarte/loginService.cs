@@ -28,10 +28,9 @@ namespace syviNia.Services.SubKarte
         {
             try
             {
-                string token = this.token;
                 // The token goes into settings before the request and is cleared from settings
                 // again if it is rejected.
-                Settings.Default.subKarteToken = token;
+                Settings.Default.subKarteToken = this.token;
 
                 NameValueCollection post_data = new NameValueCollection()
                 {
@@ -44,7 +43,7 @@ namespace syviNia.Services.SubKarte
                 }
                 return true;
             }
-            catch (HttpException he)
+            catch (HttpException)
             {
                 // Only HttpException is caught; any other exception propagates.
                 this.token = "";
@@ -73,11 +72,11 @@ namespace syviNia.Services.SubKarte
 
                         // The response is not read, so no new token or setting is stored and Save
                         // is not called here.
-                        var login = service.login();
+                        service.login();
                     }
                     status = true;
                 }
-                catch (HttpException he)
+                catch (HttpException)
                 {
                     count++;
                     Settings.Default.subKarteToken = token_store;
@@ -100,17 +99,17 @@ namespace syviNia.Services.SubKarte
         {
             try
             {
-                using ManagementObjectSearcher mo = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
-                using ManagementObjectCollection mbsList = mo.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+                using ManagementObjectCollection products = searcher.Get();
                 string id = "";
                 // Only the first row decides the id; an empty UUID there gives an empty string.
-                foreach (ManagementObject mj in mbsList)
+                foreach (ManagementObject product in products)
                 {
-                    string getId = mj["UUID"] as string;
+                    string uuid = product["UUID"] as string;
 
-                    if (!string.IsNullOrEmpty(getId))
+                    if (!string.IsNullOrEmpty(uuid))
                     {
-                        id = getId;
+                        id = uuid;
                         break;
                     }
                     else
