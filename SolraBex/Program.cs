@@ -48,20 +48,20 @@ namespace SolraBex
             // --ReBootモードの処理
             int i = 0;
             string[] argsCopy = new string[0];
-            bool MainReBootMode = false;
+            bool reBootModeFound = false;
             foreach (var arg in args)
             {
                 if (arg.Equals("--ReBootMode")) 
                 {
                     reBootMode = true;
                     argsCopy = RemoveAt<string>(args, i);
-                    MainReBootMode = true;
+                    reBootModeFound = true;
                     break;
                 }
                 i++;
             }
 
-            if (MainReBootMode) 
+            if (reBootModeFound) 
             {
                 args = argsCopy;
             }
@@ -79,29 +79,28 @@ namespace SolraBex
 
                     var fileInfo = FileVersionInfo.GetVersionInfo(nexusAppPath);
 
-                    var version = new Version(fileInfo.ProductMajorPart, fileInfo.ProductMinorPart, fileInfo.ProductBuildPart, fileInfo.ProductPrivatePart);
-                    currentVersion = version.ToString();
+                    currentVersion = new Version(fileInfo.ProductMajorPart, fileInfo.ProductMinorPart, fileInfo.ProductBuildPart, fileInfo.ProductPrivatePart).ToString();
                 } else {
                     currentVersion = initialVersion;
                 }
                 
                 Console.WriteLine("アップデート処理を開始します。");
-                string lastVersion = null;
-                string lastVersionZip = null;
+                string latestVersion = null;
+                string latestVersionZipUrl = null;
                 try
                 {   
                     try{
-                        (lastVersion, lastVersionZip) = GetLatestVersion();
-                        if (lastVersion == currentVersion)
+                        (latestVersion, latestVersionZipUrl) = GetLatestVersion();
+                        if (latestVersion == currentVersion)
                         {
                             Console.WriteLine("すでに最新バージョンです。");
                             return;
                         }
                         try
                         {
-                            Console.WriteLine($"アップデート開始: {currentVersion} → {lastVersion}");
-                            DownloadAndApplyUpdate(lastVersion, lastVersionZip);
-                            UpdateVersionServer(lastVersion);
+                            Console.WriteLine($"アップデート開始: {currentVersion} → {latestVersion}");
+                            DownloadAndApplyUpdate(latestVersion, latestVersionZipUrl);
+                            UpdateVersionServer(latestVersion);
                             Console.WriteLine("アップデート完了。");
                         }
                         catch (Exception ex)
@@ -201,7 +200,7 @@ namespace SolraBex
             }
         }
 
-        static void DownloadAndApplyUpdate(string lastVersion, string lastVersionZip)
+        static void DownloadAndApplyUpdate(string latestVersion, string latestVersionZipUrl)
         {
 
             var wc = new WebClient();
@@ -211,7 +210,7 @@ namespace SolraBex
                 Directory.CreateDirectory(tempPath);
                 Directory.CreateDirectory(installPath); // 初回インストールではインストール先がまだない
 
-                string zipPath = Path.Combine(tempPath, Path.GetFileName(lastVersionZip));
+                string zipPath = Path.Combine(tempPath, Path.GetFileName(latestVersionZipUrl));
                 string jsonLogPath = Path.Combine(installPath, "delayedUpdate.json"); // エラーファイルを遅延するファイルをログ記録する
                 
                 if (File.Exists(jsonLogPath))
@@ -219,7 +218,7 @@ namespace SolraBex
 
                 File.Delete(jsonLogPath);
 
-                wc.DownloadFile(lastVersionZip, zipPath);
+                wc.DownloadFile(latestVersionZipUrl, zipPath);
 
                 // アップデート処理（展開してファイルを置き換える）
                 // バックアップ作成
@@ -267,8 +266,7 @@ namespace SolraBex
                             if (!isExcluded)
                             {
                                 // アプリファイルがロックされている場合は更新を中断
-                                bool keyValue = installApps.Contains(entry.FullName);
-                                if (keyValue)
+                                if (installApps.Contains(entry.FullName))
                                 {
                                     Console.WriteLine($"エラー発生: {ex.Message}");
                                     throw new IOException($"ファイルがロックされているため、{entry.FullName}を更新できません。アプリケーションを終了してください。", ex);   
