@@ -145,7 +145,8 @@ namespace AGNexus.Tests
             Exception error = null;
             var thread = new Thread(() =>
             {
-                try { type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
+                var pass = type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static);
+                try { pass.Invoke(null, new object[pass.GetParameters().Length]); }
                 catch (TargetInvocationException e) { error = e.InnerException; }
             });
             thread.Start();

@@ -45,6 +45,16 @@ namespace AGNexus.Tests
 
         static void CheckVersion() => MainProgram.OnTimerThread(typeof(updateVersionCheck), "execCheckVersion");
 
+        // The check as its timer runs it. A hand-over that waits for the tick that started it never
+        // ends, so after 30 s that wait is let go and the test fails.
+        static void Tick()
+        {
+            var waited = false;
+            using (new System.Threading.Timer(_ => { waited = true; updateVersionCheck.canceledFlag = true; }, null, 30000, System.Threading.Timeout.Infinite))
+                MainProgram.OnTimerThread(typeof(updateVersionCheck), "execTimer_Tick");
+            Assert.False(waited, "the hand-over waited for its own tick");
+        }
+
         [Fact]
         public void LatestVersionIsTheNewestOnTheVersionServer()
         {
@@ -70,7 +80,7 @@ namespace AGNexus.Tests
             {
                 Settings.Default.isEnabledZalriTix = true;
                 Zalri.QueueManagement.Create(p.Patient("1001"));
-                WithVersions(CheckVersion, "1.0.0.7");
+                WithVersions(Tick, "1.0.0.7");
                 Assert.True(laravelService.exitFlag);
                 Assert.Contains("1001_1.csv", File.ReadAllText("QueueItems.json"));
                 // The updater is not beside the test runner, so starting it fails and is logged.

@@ -35,7 +35,7 @@ namespace MidaDex.Service
         public static bool exitFlag = false;
         public static bool canceledFlag = false;
         public static bool stopFlag = false;
-        // True while a tick's check runs, so EndThread can wait for it.
+        // True while a tick's check runs, until it hands over, so EndThread can wait for it.
         private static volatile bool execRunning = false;
         private static double nowCount = 0d;
         private static readonly asUtilityService asUtilityService = asUtilityService.Instance();
@@ -151,6 +151,8 @@ namespace MidaDex.Service
                 return;
             }
 
+            // The hand-over ends the timers from inside this tick, so EndThread must not wait for it.
+            execRunning = false;
             try
             {
                 // アプリケーション終了・更新処理をメインスレッドから発行
